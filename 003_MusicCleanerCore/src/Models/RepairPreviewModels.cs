@@ -1,0 +1,38 @@
+namespace MusicCleaner.Core.Models;
+
+/// <summary>
+/// Proposed changes shown before a repair runs; nothing is changed on disk.
+/// </summary>
+public sealed class RepairPreviewResult
+{
+    public required RepairActionType ActionType { get; init; }
+
+    public required string Title { get; init; }
+
+    public List<RepairPreviewItem> Items { get; } = [];
+}
+
+public sealed class RepairPreviewItem
+{
+    public required string FilePath { get; init; }
+
+    public required string FileName { get; init; }
+
+    public required string Description { get; init; }
+
+    /// <summary>
+    /// CurrentValue and SuggestedValue default to empty rather than null.
+    /// </summary>
+    public string CurrentValue { get; init; } = "";
+
+    public string SuggestedValue { get; init; } = "";
+
+    /// <summary>
+    /// True when applying the suggestion would replace an existing value.
+    /// </summary>
+    public bool WillOverwrite { get; init; }
+
+    public string IssueType { get; init; } = "";
+
+    public string Source { get; init; } = "";
+}

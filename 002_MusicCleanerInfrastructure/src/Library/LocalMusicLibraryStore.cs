@@ -343,13 +343,12 @@ public sealed class LocalMusicLibraryStore
                     .ToList();
             }
 
-            // A skip of one of these four actions is kept for good. Its issue categories are
+            // A skip of one of these three actions is kept for good. Its issue categories are
             // hidden on every later scan of this file, not just today.
             var shouldRemember = result.Status == RepairExecutionStatus.Skipped &&
-                actionType is RepairActionType.FillMissingMetadataFromFileName or
-                    RepairActionType.ConfirmBestOnlineSongInfoMatch or
-                    RepairActionType.ApplyMisplacedTagValues or
-                    RepairActionType.DownloadOrCorrectLyrics;
+                actionType is RepairActionType.FixId3Info or
+                    RepairActionType.RefreshSongInfo or
+                    RepairActionType.FixLyrics;
             if (shouldRemember)
             {
                 foreach (var category in GetIssueCategoriesForAction(actionType))
@@ -361,7 +360,7 @@ public sealed class LocalMusicLibraryStore
             // A confirmed online match is saved, and future potential-mismatch warnings for this
             // file are hidden.
             if (result.Status == RepairExecutionStatus.Succeeded &&
-                actionType == RepairActionType.ConfirmBestOnlineSongInfoMatch)
+                actionType == RepairActionType.RefreshSongInfo)
             {
                 entry.ConfirmedOnlineMatch = new LocalLibraryOnlineMatch
                 {
@@ -372,7 +371,7 @@ public sealed class LocalMusicLibraryStore
                     MusicBrainzRecordingId = sourceRecord.MusicBrainzRecordingId,
                     MusicBrainzReleaseId = sourceRecord.MusicBrainzReleaseId
                 };
-                entry.IgnoredIssueKeys.Add(IssueCategory.PotentialMismatch.ToString());
+                entry.IgnoredIssueKeys.Add(IssueCategory.LowConfidenceSongInfo.ToString());
             }
 
             Save();
@@ -690,17 +689,16 @@ public sealed class LocalMusicLibraryStore
     }
 
     /// <summary>
-    /// Success of any action counts. A skip counts only for the four actions whose skips are also
+    /// Success of any action counts. A skip counts only for the three actions whose skips are also
     /// remembered permanently in RememberRepairResult.
     /// </summary>
     private static bool IsRememberedAsHandledToday(LocalLibraryRepairHistory item)
     {
         return item.Status == RepairExecutionStatus.Succeeded ||
             (item.Status == RepairExecutionStatus.Skipped &&
-                item.ActionType is RepairActionType.FillMissingMetadataFromFileName or
-                    RepairActionType.ConfirmBestOnlineSongInfoMatch or
-                    RepairActionType.ApplyMisplacedTagValues or
-                    RepairActionType.DownloadOrCorrectLyrics);
+                item.ActionType is RepairActionType.FixId3Info or
+                    RepairActionType.RefreshSongInfo or
+                    RepairActionType.FixLyrics);
     }
 
     /// <summary>
@@ -858,20 +856,14 @@ public sealed class LocalMusicLibraryStore
     {
         return actionType switch
         {
-            RepairActionType.FillMissingMetadataFromFileName =>
-                new HashSet<IssueCategory> { IssueCategory.MissingMetadata },
-            RepairActionType.ConfirmBestOnlineSongInfoMatch =>
-                new HashSet<IssueCategory> { IssueCategory.MissingMetadata, IssueCategory.PotentialMismatch },
-            RepairActionType.ApplyMisplacedTagValues =>
-                new HashSet<IssueCategory> { IssueCategory.MisplacedTags },
-            RepairActionType.DownloadOrCorrectLyrics =>
-                new HashSet<IssueCategory> { IssueCategory.MissingLyrics, IssueCategory.LyricsIncomplete },
-            RepairActionType.DownloadCoverArt =>
-                new HashSet<IssueCategory> { IssueCategory.MissingCoverArt },
-            RepairActionType.ApplyDuplicateActions =>
-                new HashSet<IssueCategory> { IssueCategory.DuplicateContent },
-            RepairActionType.ReplaceLowResolutionCoverArt =>
-                new HashSet<IssueCategory> { IssueCategory.LowResolutionCoverArt },
+            RepairActionType.FixId3Info =>
+                new HashSet<IssueCategory> { IssueCategory.MissingSongInfo },
+            RepairActionType.RefreshSongInfo =>
+                new HashSet<IssueCategory> { IssueCategory.MissingSongInfo, IssueCategory.LowConfidenceSongInfo },
+            RepairActionType.FixLyrics =>
+                new HashSet<IssueCategory> { IssueCategory.MissingLyrics },
+            RepairActionType.UpgradeCoverArt =>
+                new HashSet<IssueCategory> { IssueCategory.MissingCoverArt, IssueCategory.LowQualityCoverArt },
             _ => new HashSet<IssueCategory>()
         };
     }

@@ -21,18 +21,18 @@ internal sealed class CoverLookupService
     /// </summary>
     private static readonly HttpClient HttpClient = CreateHttpClient();
     private static readonly OnlineLookupCache<CoverLookupResult> ImageCache = new(
-        maximumEntries: 256,
-        successTimeToLive: TimeSpan.FromHours(12),
-        failureTimeToLive: TimeSpan.FromMinutes(30));
+        maxEntries: 256,
+        successTtl: TimeSpan.FromHours(12),
+        missingTtl: TimeSpan.FromMinutes(30));
     /// <summary>
     /// Stores the '|'-joined candidate URL list per album or track key, so later tracks of the same
     /// album skip the catalogue searches.
     /// </summary>
     private static readonly OnlineLookupCache<string?> CoverUrlCache = new(
-        maximumEntries: 512,
-        successTimeToLive: TimeSpan.FromDays(7),
-        failureTimeToLive: TimeSpan.FromDays(1),
-        persistenceKeyPrefix: "cover-url");
+        maxEntries: 512,
+        successTtl: TimeSpan.FromDays(7),
+        missingTtl: TimeSpan.FromDays(1),
+        diskCacheName: "cover-url");
     /// <summary>
     /// 1200 is the edge requested from the catalogues. For example, an iTunes "100x100bb" URL
     /// becomes "1200x1200bb".

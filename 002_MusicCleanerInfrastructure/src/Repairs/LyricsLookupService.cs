@@ -20,8 +20,8 @@ internal sealed class LyricsLookupService
     private static readonly OnlineLookupCache<string> Cache = new(
         maxEntries: 512,
         successTtl: TimeSpan.FromHours(12),
-        failureTtl: TimeSpan.FromDays(1),
-        providerName: "lyrics");
+        missingTtl: TimeSpan.FromDays(1),
+        diskCacheName: "lyrics");
 
     public async Task<string?> TryGetLyricsAsync(
         string artist,

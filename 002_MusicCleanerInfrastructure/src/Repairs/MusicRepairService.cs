@@ -54,12 +54,12 @@ public sealed partial class MusicRepairService
         CancellationToken cancellationToken = default,
         bool forceSelectedRecords = false)
     {
-        var targets = GetExecutionTargets(RepairActionType.Id3, records, writeLimit, forceSelectedRecords);
+        var targets = GetExecutionTargets(RepairActionType.FixId3Info, records, writeLimit, forceSelectedRecords);
         var orderedTargets = OrderSongInfoRepairs(targets);
 
         return _executionRunner.RunAsync(
             orderedTargets,
-            RepairActionType.Id3,
+            RepairActionType.FixId3Info,
             ApplyId3FixAsync,
             progress,
             cancellationToken,
@@ -73,11 +73,11 @@ public sealed partial class MusicRepairService
         CancellationToken cancellationToken = default,
         bool forceSelectedRecords = false)
     {
-        var targets = GetExecutionTargets(RepairActionType.OnlineRefresh, records, writeLimit, forceSelectedRecords);
+        var targets = GetExecutionTargets(RepairActionType.RefreshSongInfo, records, writeLimit, forceSelectedRecords);
 
         return _executionRunner.RunAsync(
             targets,
-            RepairActionType.OnlineRefresh,
+            RepairActionType.RefreshSongInfo,
             ApplyOnlineRefreshAsync,
             progress,
             cancellationToken,
@@ -92,11 +92,11 @@ public sealed partial class MusicRepairService
         CancellationToken cancellationToken = default,
         bool forceSelectedRecords = false)
     {
-        var targets = GetExecutionTargets(RepairActionType.Lyrics, records, writeLimit, forceSelectedRecords);
+        var targets = GetExecutionTargets(RepairActionType.FixLyrics, records, writeLimit, forceSelectedRecords);
 
         return _executionRunner.RunAsync(
             targets,
-            RepairActionType.Lyrics,
+            RepairActionType.FixLyrics,
             (record, itemProgress, token) => ApplyLyricsFixAsync(record, itemProgress, token, forceSelectedRecords),
             progress,
             cancellationToken,
@@ -110,10 +110,10 @@ public sealed partial class MusicRepairService
         CancellationToken cancellationToken = default,
         bool forceSelectedRecords = false)
     {
-        var targets = GetExecutionTargets(RepairActionType.Cover, records, writeLimit, forceSelectedRecords);
+        var targets = GetExecutionTargets(RepairActionType.UpgradeCoverArt, records, writeLimit, forceSelectedRecords);
         return _executionRunner.RunAsync(
             targets,
-            RepairActionType.Cover,
+            RepairActionType.UpgradeCoverArt,
             ApplyCoverFixAsync,
             progress,
             cancellationToken,
@@ -126,11 +126,11 @@ public sealed partial class MusicRepairService
         IProgress<RepairProgressInfo>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        var targets = RepairExecutionCatalog.GetEligibleRecords(RepairActionType.Volume, records, writeLimit);
+        var targets = RepairExecutionCatalog.GetEligibleRecords(RepairActionType.NormalizeVolume, records, writeLimit);
 
         return _executionRunner.RunAsync(
             targets,
-            RepairActionType.Volume,
+            RepairActionType.NormalizeVolume,
             ApplyVolumeFixAsync,
             progress,
             cancellationToken,
@@ -144,11 +144,11 @@ public sealed partial class MusicRepairService
         IProgress<RepairProgressInfo>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        var targets = RepairExecutionCatalog.GetEligibleRecords(RepairActionType.Rename, records, writeLimit);
+        var targets = RepairExecutionCatalog.GetEligibleRecords(RepairActionType.RenameFiles, records, writeLimit);
 
         return _executionRunner.RunAsync(
             targets,
-            RepairActionType.Rename,
+            RepairActionType.RenameFiles,
             (record, itemProgress, token) => ApplyRenameFileAsync(record, renameTemplate, itemProgress, token),
             progress,
             cancellationToken,
@@ -170,7 +170,7 @@ public sealed partial class MusicRepairService
 
         return _executionRunner.RunAsync(
             targets,
-            RepairActionType.Organize,
+            RepairActionType.OrganizeLibrary,
             (record, itemProgress, token) => ApplyOrganizeLibraryAsyncInternal(record, folderOrganizationSettings, itemProgress, token),
             progress,
             cancellationToken,
@@ -189,13 +189,13 @@ public sealed partial class MusicRepairService
     {
         return actionType switch
         {
-            RepairActionType.Id3 => ApplyId3FixesAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
-            RepairActionType.OnlineRefresh => ApplyOnlineRefreshAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
-            RepairActionType.Lyrics => ApplyLyricsFixesAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
-            RepairActionType.Cover => ApplyCoverFixesAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
-            RepairActionType.Volume => ApplyVolumeFixesAsync(records, writeLimit, progress, cancellationToken),
-            RepairActionType.Rename => ApplyRenameFilesAsync(records, renameTemplate ?? "{artist} - {title}", writeLimit, progress, cancellationToken),
-            RepairActionType.Organize => ApplyOrganizeLibraryAsync(records, folderOrganizationSettings, writeLimit, progress, cancellationToken),
+            RepairActionType.FixId3Info => ApplyId3FixesAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
+            RepairActionType.RefreshSongInfo => ApplyOnlineRefreshAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
+            RepairActionType.FixLyrics => ApplyLyricsFixesAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
+            RepairActionType.UpgradeCoverArt => ApplyCoverFixesAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
+            RepairActionType.NormalizeVolume => ApplyVolumeFixesAsync(records, writeLimit, progress, cancellationToken),
+            RepairActionType.RenameFiles => ApplyRenameFilesAsync(records, renameTemplate ?? "{artist} - {title}", writeLimit, progress, cancellationToken),
+            RepairActionType.OrganizeLibrary => ApplyOrganizeLibraryAsync(records, folderOrganizationSettings, writeLimit, progress, cancellationToken),
             _ => throw new NotSupportedException($"Unsupported repair action: {actionType}")
         };
     }
@@ -246,7 +246,7 @@ public sealed partial class MusicRepairService
                     FilePath = file.OriginalFilePath,
                     OriginalFilePath = file.OriginalFilePath,
                     FileName = file.FileName,
-                    Status = RepairExecutionStatus.Fixed,
+                    Status = RepairExecutionStatus.Succeeded,
                     Message = LanguageCatalog.Get("repair.restore.original_restored"),
                     DetailMessage = cleanupWarning
                 });
@@ -566,7 +566,7 @@ public sealed partial class MusicRepairService
                     TargetFilePath = stepResult.NewFilePath,
                     OriginalFilePath = currentRecord.FilePath,
                     FileName = Path.GetFileName(stepResult.NewFilePath ?? currentRecord.FilePath),
-                    Status = stepResult.Changed ? RepairExecutionStatus.Fixed : RepairExecutionStatus.Skipped,
+                    Status = stepResult.Changed ? RepairExecutionStatus.Succeeded : RepairExecutionStatus.Skipped,
                     Message = stepResult.Message,
                     DetailMessage = stepResult.DetailMessage,
                     OnlineMatchSuggestion = stepResult.OnlineMatchSuggestion
@@ -710,13 +710,13 @@ public sealed partial class MusicRepairService
     {
         return actionType switch
         {
-            RepairActionType.Id3 => await ApplyId3FixAsync(record, itemProgress, cancellationToken),
-            RepairActionType.Lyrics => await ApplyLyricsFixAsync(record, itemProgress, cancellationToken, forceSelectedRecords),
-            RepairActionType.Cover => await ApplyCoverFixAsync(record, itemProgress, cancellationToken),
-            RepairActionType.Volume => await ApplyVolumeFixAsync(record, itemProgress, cancellationToken),
-            RepairActionType.Rename => await ApplyRenameFileAsync(record, renameTemplate, itemProgress, cancellationToken),
-            RepairActionType.Organize => await ApplyOrganizeLibraryAsyncInternal(record, folderOrganizationSettings, itemProgress, cancellationToken),
-            RepairActionType.OnlineRefresh => await ApplyOnlineRefreshAsync(record, itemProgress, cancellationToken),
+            RepairActionType.FixId3Info => await ApplyId3FixAsync(record, itemProgress, cancellationToken),
+            RepairActionType.FixLyrics => await ApplyLyricsFixAsync(record, itemProgress, cancellationToken, forceSelectedRecords),
+            RepairActionType.UpgradeCoverArt => await ApplyCoverFixAsync(record, itemProgress, cancellationToken),
+            RepairActionType.NormalizeVolume => await ApplyVolumeFixAsync(record, itemProgress, cancellationToken),
+            RepairActionType.RenameFiles => await ApplyRenameFileAsync(record, renameTemplate, itemProgress, cancellationToken),
+            RepairActionType.OrganizeLibrary => await ApplyOrganizeLibraryAsyncInternal(record, folderOrganizationSettings, itemProgress, cancellationToken),
+            RepairActionType.RefreshSongInfo => await ApplyOnlineRefreshAsync(record, itemProgress, cancellationToken),
             _ => new RepairExecutionStepResult(false, LanguageCatalog.Get("result.status.skipped"), null, null, null)
         };
     }
@@ -752,17 +752,17 @@ public sealed partial class MusicRepairService
 
         switch (actionType)
         {
-            case RepairActionType.Lyrics:
+            case RepairActionType.FixLyrics:
                 clone.HasLyrics = true;
                 clone.Issues.RemoveAll(issue => issue.Category == IssueCategory.MissingLyrics);
                 break;
-            case RepairActionType.Cover:
+            case RepairActionType.UpgradeCoverArt:
                 clone.HasCoverArt = true;
-                clone.Issues.RemoveAll(issue => issue.Category is IssueCategory.MissingCover or IssueCategory.LowQualityCover);
+                clone.Issues.RemoveAll(issue => issue.Category is IssueCategory.MissingCoverArt or IssueCategory.LowQualityCoverArt);
                 break;
-            case RepairActionType.Volume:
+            case RepairActionType.NormalizeVolume:
                 clone.HasReplayGainData = true;
-                clone.Issues.RemoveAll(issue => issue.Category == IssueCategory.VolumeInconsistency);
+                clone.Issues.RemoveAll(issue => issue.Category == IssueCategory.VolumeNotUnified);
                 break;
         }
 
@@ -819,13 +819,13 @@ public sealed partial class MusicRepairService
     {
         return actionType switch
         {
-            RepairActionType.Id3 => record.Issues.Any(issue => issue.Category == IssueCategory.InfoAmbiguous),
-            RepairActionType.Lyrics => RepairActionDependencyPolicy.CanRunAction(record, actionType)
+            RepairActionType.FixId3Info => record.Issues.Any(issue => issue.Category == IssueCategory.MissingSongInfo),
+            RepairActionType.FixLyrics => RepairActionDependencyPolicy.CanRunAction(record, actionType)
                 && record.Issues.Any(issue => issue.Category == IssueCategory.MissingLyrics),
-            RepairActionType.Cover => RepairActionDependencyPolicy.CanRunAction(record, actionType)
-                && record.Issues.Any(issue => issue.Category is IssueCategory.MissingCover or IssueCategory.LowQualityCover),
-            RepairActionType.Volume => record.Issues.Any(issue => issue.Category == IssueCategory.VolumeInconsistency),
-            RepairActionType.Rename => RepairActionDependencyPolicy.CanRunAction(record, actionType)
+            RepairActionType.UpgradeCoverArt => RepairActionDependencyPolicy.CanRunAction(record, actionType)
+                && record.Issues.Any(issue => issue.Category is IssueCategory.MissingCoverArt or IssueCategory.LowQualityCoverArt),
+            RepairActionType.NormalizeVolume => record.Issues.Any(issue => issue.Category == IssueCategory.VolumeNotUnified),
+            RepairActionType.RenameFiles => RepairActionDependencyPolicy.CanRunAction(record, actionType)
                 && FileNameHeuristics.TryBuildAvailableRepairFileName(
                         record,
                         renameTemplate,
@@ -833,9 +833,9 @@ public sealed partial class MusicRepairService
                         out var suggestedFileName,
                         out _)
                 && !string.Equals(record.FileName, suggestedFileName, StringComparison.OrdinalIgnoreCase),
-            RepairActionType.Organize => RepairActionDependencyPolicy.CanRunAction(record, actionType)
+            RepairActionType.OrganizeLibrary => RepairActionDependencyPolicy.CanRunAction(record, actionType)
                 && FileNameHeuristics.LooksLikeMisorganizedPath(record, folderOrganizationSettings),
-            RepairActionType.OnlineRefresh => record.Issues.Any(issue => issue.Category == IssueCategory.MissingInfo),
+            RepairActionType.RefreshSongInfo => record.Issues.Any(issue => issue.Category == IssueCategory.LowConfidenceSongInfo),
             _ => false
         };
     }

@@ -13,21 +13,21 @@ internal static class RepairExecutionCatalog
         // RefreshCoreMetadata takes every record; unknown actions get none.
         IEnumerable<MusicFileRecord> filtered = actionType switch
         {
-            RepairActionType.Id3Tags => records.Where(record => record.Issues.Any(issue => issue.Category is IssueCategory.MissingMetadata)),
-            RepairActionType.RefreshCoreMetadata => records,
-            RepairActionType.Lyrics => records.Where(record =>
+            RepairActionType.FixId3Info => records.Where(record => record.Issues.Any(issue => issue.Category is IssueCategory.MissingSongInfo)),
+            RepairActionType.RefreshSongInfo => records,
+            RepairActionType.FixLyrics => records.Where(record =>
                 MusicCleaner.Core.Services.RepairActionDependencyPolicy.CanRunAction(record, actionType) &&
                 record.Issues.Any(issue => issue.Category is IssueCategory.MissingLyrics)),
-            RepairActionType.Cover => records.Where(record =>
+            RepairActionType.UpgradeCoverArt => records.Where(record =>
                 MusicCleaner.Core.Services.RepairActionDependencyPolicy.CanRunAction(record, actionType) &&
-                record.Issues.Any(issue => issue.Category is IssueCategory.MissingCover or IssueCategory.LowQualityCover)),
-            RepairActionType.Volume => records.Where(record => record.Issues.Any(issue => issue.Category is IssueCategory.QualityIssue)),
-            RepairActionType.Filename => records.Where(record =>
+                record.Issues.Any(issue => issue.Category is IssueCategory.MissingCoverArt or IssueCategory.LowQualityCoverArt)),
+            RepairActionType.NormalizeVolume => records.Where(record => record.Issues.Any(issue => issue.Category is IssueCategory.VolumeNotUnified)),
+            RepairActionType.RenameFiles => records.Where(record =>
                 MusicCleaner.Core.Services.RepairActionDependencyPolicy.CanRunAction(record, actionType) &&
-                record.Issues.Any(issue => issue.Category is IssueCategory.FileNameConflict)),
-            RepairActionType.Folder => records.Where(record =>
+                record.Issues.Any(issue => issue.Category is IssueCategory.FilenameIssues)),
+            RepairActionType.OrganizeLibrary => records.Where(record =>
                 MusicCleaner.Core.Services.RepairActionDependencyPolicy.CanRunAction(record, actionType) &&
-                record.Issues.Any(issue => issue.Category is IssueCategory.FolderStructure)),
+                record.Issues.Any(issue => issue.Category is IssueCategory.DirectoryIssues)),
             _ => Array.Empty<MusicFileRecord>()
         };
 
@@ -44,13 +44,13 @@ internal static class RepairExecutionCatalog
 
     public static string GetExecutionTitle(RepairActionType actionType) => actionType switch
     {
-        RepairActionType.Id3Tags => Localization.LanguageCatalog.Get("repair.result_title.id3"),
-        RepairActionType.RefreshCoreMetadata => Localization.LanguageCatalog.Get("repair.result_title.refresh"),
-        RepairActionType.Lyrics => Localization.LanguageCatalog.Get("repair.result_title.lyrics"),
-        RepairActionType.Cover => Localization.LanguageCatalog.Get("repair.result_title.cover"),
-        RepairActionType.Volume => Localization.LanguageCatalog.Get("repair.result_title.volume"),
-        RepairActionType.Filename => Localization.LanguageCatalog.Get("repair.result_title.filename"),
-        RepairActionType.Folder => Localization.LanguageCatalog.Get("repair.result_title.folder"),
+        RepairActionType.FixId3Info => Localization.LanguageCatalog.Get("repair.result_title.id3"),
+        RepairActionType.RefreshSongInfo => Localization.LanguageCatalog.Get("repair.result_title.refresh"),
+        RepairActionType.FixLyrics => Localization.LanguageCatalog.Get("repair.result_title.lyrics"),
+        RepairActionType.UpgradeCoverArt => Localization.LanguageCatalog.Get("repair.result_title.cover"),
+        RepairActionType.NormalizeVolume => Localization.LanguageCatalog.Get("repair.result_title.volume"),
+        RepairActionType.RenameFiles => Localization.LanguageCatalog.Get("repair.result_title.filename"),
+        RepairActionType.OrganizeLibrary => Localization.LanguageCatalog.Get("repair.result_title.folder"),
         _ => Localization.LanguageCatalog.Get("repair.result_title.default")
     };
 

@@ -432,7 +432,7 @@ internal sealed class SongInfoRepairService
         // The cover replaces all existing pictures with one front cover.
         file.Tag.Pictures =
         [
-            new Picture(new ByteVector(normalizedCover.Bytes))
+            new Picture(new ByteVector(normalizedCover.Data))
             {
                 Type = PictureType.FrontCover,
                 Description = "Cover",

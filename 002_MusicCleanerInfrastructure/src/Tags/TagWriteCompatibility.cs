@@ -13,7 +13,7 @@ public static class TagWriteCompatibility
     /// 当前封面图嵌入体积预设。
     /// </summary>
     public static MusicCleaner.Core.Models.CoverArtWriteMode CurrentCoverArtWriteMode { get; set; }
-        = MusicCleaner.Core.Models.CoverArtWriteMode.Small;
+        = MusicCleaner.Core.Models.CoverArtWriteMode.Compatibility;
 
     /// <summary>
     /// ID3 兼容偏好扩展名集合：对旧播放器（Traktor、iTunes、DJ 设备）最稳定的格式。
@@ -143,8 +143,8 @@ public static class TagWriteCompatibility
     {
         return mode switch
         {
-            MusicCleaner.Core.Models.CoverArtWriteMode.Medium => new(1000, 90),
-            MusicCleaner.Core.Models.CoverArtWriteMode.Large => new(1600, 93),
+            MusicCleaner.Core.Models.CoverArtWriteMode.Standard => new(1000, 90),
+            MusicCleaner.Core.Models.CoverArtWriteMode.HighQuality => new(1600, 93),
             _ => new(600, 88),
         };
     }

@@ -164,7 +164,7 @@ public static class RepairPreviewBuilder
             return;
         }
 
-        if (!record.Issues.Any(issue => issue.Category == IssueCategory.MissingCoverArt || issue.Category == IssueCategory.CoverTooSmall))
+        if (!record.Issues.Any(issue => issue.Category == IssueCategory.MissingCoverArt || issue.Category == IssueCategory.LowQualityCoverArt))
         {
             return;
         }

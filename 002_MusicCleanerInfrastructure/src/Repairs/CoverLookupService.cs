@@ -620,7 +620,7 @@ internal sealed class CoverLookupService
     /// Each reader bounds-checks its header, and the catch turns any out-of-range read into a 0x0
     /// result.
     /// </summary>
-    private static bool TryReadImageDimensions(byte[] bytes, out int width, out int height)
+    internal static bool TryReadImageDimensions(byte[] bytes, out int width, out int height)
     {
         width = 0;
         height = 0;

@@ -1,4 +1,5 @@
 using MusicCleaner.Core.Models;
+using MusicCleaner.Core.Parsing;
 using MusicCleaner.Core.Scanning;
 using MusicCleaner.Core.Services;
 using MusicCleaner.Infrastructure.Library;
@@ -9,8 +10,9 @@ namespace MusicCleaner.Infrastructure.Scanning;
 
 /// <summary>
 /// Reads the tags of every supported audio file under a folder, of one file or of a given list,
-/// and turns each into a MusicFileRecord with its issues. With a library store, a file that has
-/// not changed since its last scan is taken from the store instead of being read again.
+/// and turns each into a MusicFileRecord with its issues; cue sheets found beside them become
+/// CueAlbumCandidates. With a library store, a file that has not changed since its last scan is
+/// taken from the store instead of being read again.
 /// </summary>
 public sealed class MusicLibraryScanner
 {
@@ -36,8 +38,9 @@ public sealed class MusicLibraryScanner
     }
 
     /// <summary>
-    /// The path may be a folder, searched with its sub-folders, or a single file, which gives at
-    /// most one record (none when it is unsupported or cannot be read).
+    /// The path may be a folder, searched with its sub-folders for audio files and cue sheets, or a
+    /// single file, which gives at most one record (none when it is unsupported or cannot be read)
+    /// and no cue albums.
     /// </summary>
     public Task<ScanResult> ScanAsync(
         string path,
@@ -57,27 +60,20 @@ public sealed class MusicLibraryScanner
                 throw new DirectoryNotFoundException(path);
             }
 
-            progress?.Report(new ScanProgressInfo
-            {
-                Phase = "Prepare",
-                Message = LanguageCatalog.Get("scan.progress.preparing"),
-                CurrentItem = path
-            });
-            var files = Directory.EnumerateFiles(path, "*", new EnumerationOptions
-                {
-                    RecurseSubdirectories = true,
-                    IgnoreInaccessible = true
-                })
+            ReportPrepare(progress, path);
+            var files = Directory.EnumerateFiles(path, "*", SearchOptions(recurse: true))
                 .Where(SupportedAudioFileCatalog.IsSupported)
                 .Order(StringComparer.OrdinalIgnoreCase)
                 .ToList();
-            return Scan(path, files, [path], options, progress, cancellationToken);
+            var cueSheets = Directory.EnumerateFiles(path, "*.cue", SearchOptions(recurse: true)).ToList();
+            return Scan(path, files, cueSheets, options, progress, cancellationToken);
         }, cancellationToken);
     }
 
     /// <summary>
     /// Scans the given files; sourceLabel becomes the result's SourcePath. Unsupported paths are
-    /// left out.
+    /// left out. Cue sheets are looked for in the folders that hold the files, since a folder
+    /// import reaches the scanner as its list of files.
     /// </summary>
     public Task<ScanResult> ScanFilesAsync(
         IReadOnlyList<string> files,
@@ -88,15 +84,22 @@ public sealed class MusicLibraryScanner
     {
         return Task.Run(() =>
         {
+            ReportPrepare(progress, sourceLabel);
             var supportedFiles = files.Where(SupportedAudioFileCatalog.IsSupported).ToList();
-            return Scan(sourceLabel, supportedFiles, [], options, progress, cancellationToken);
+            var cueSheets = supportedFiles
+                .Select(Path.GetDirectoryName)
+                .Where(Directory.Exists)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .SelectMany(folder => Directory.EnumerateFiles(folder!, "*.cue", SearchOptions(recurse: false)))
+                .ToList();
+            return Scan(sourceLabel, supportedFiles, cueSheets, options, progress, cancellationToken);
         }, cancellationToken);
     }
 
     private ScanResult Scan(
         string sourcePath,
         IReadOnlyList<string> files,
-        IReadOnlyList<string> cueFolders,
+        IReadOnlyList<string> cueSheets,
         MusicLibraryScanOptions options,
         IProgress<ScanProgressInfo>? progress,
         CancellationToken cancellationToken)
@@ -116,7 +119,7 @@ public sealed class MusicLibraryScanner
                     batch.Add(record);
                 }
 
-                var isLast = index == files.Count - 1;
+                var handOver = batch.Count >= CompletedRecordBatchSize || (index == files.Count - 1 && batch.Count > 0);
                 progress?.Report(new ScanProgressInfo
                 {
                     Phase = "Scan",
@@ -124,9 +127,9 @@ public sealed class MusicLibraryScanner
                     ProcessedFiles = index + 1,
                     TotalFiles = files.Count,
                     CurrentItem = Path.GetFileName(files[index]),
-                    CompletedRecords = batch.Count >= CompletedRecordBatchSize || (isLast && batch.Count > 0) ? batch : null
+                    CompletedRecords = handOver ? batch : null
                 });
-                if (batch.Count >= CompletedRecordBatchSize || isLast)
+                if (handOver)
                 {
                     batch = [];
                 }
@@ -141,7 +144,40 @@ public sealed class MusicLibraryScanner
             TotalFiles = files.Count
         });
         result.Summaries.AddRange(MusicLibraryAnalyzer.BuildSummaries(result.Files));
+        foreach (var cueSheet in cueSheets)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            result.CueAlbums.Add(CueSheetParser.Parse(cueSheet));
+        }
+
         return result;
+    }
+
+    /// <summary>
+    /// The count is not known while files and cue sheets are being looked for, so TotalFiles stays
+    /// zero.
+    /// </summary>
+    private static void ReportPrepare(IProgress<ScanProgressInfo>? progress, string currentItem)
+    {
+        progress?.Report(new ScanProgressInfo
+        {
+            Phase = "Prepare",
+            Message = LanguageCatalog.Get("scan.progress.preparing"),
+            CurrentItem = currentItem
+        });
+    }
+
+    /// <summary>
+    /// Unreadable folders are skipped, and "*.cue" matches ".CUE" on every platform.
+    /// </summary>
+    private static EnumerationOptions SearchOptions(bool recurse)
+    {
+        return new EnumerationOptions
+        {
+            RecurseSubdirectories = recurse,
+            IgnoreInaccessible = true,
+            MatchCasing = MatchCasing.CaseInsensitive
+        };
     }
 
     /// <summary>

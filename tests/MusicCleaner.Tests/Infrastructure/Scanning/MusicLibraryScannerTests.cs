@@ -108,6 +108,45 @@ public class MusicLibraryScannerTests
     }
 
     [Fact]
+    public async Task ScanFilesAsync_FindsCueSheetsBesideTheFiles()
+    {
+        var folder = TestEnvironment.CreateTempDirectory();
+        var album = ScannerTestAudio.CopyMp3(folder, "Album.mp3");
+        File.WriteAllText(Path.Combine(folder, "Album.cue"), """
+            REM GENRE Pop
+            PERFORMER "The Band"
+            TITLE "Live Album"
+            FILE "Album.mp3" MP3
+              TRACK 01 AUDIO
+                TITLE "Opening"
+                INDEX 00 00:00:00
+                INDEX 01 00:30:00
+              TRACK 02 AUDIO
+                TITLE "Encore"
+                PERFORMER "Guest"
+                INDEX 01 01:02:15
+            """);
+        File.WriteAllText(Path.Combine(folder, "Other.CUE"), """
+            FILE "Missing.flac" WAVE
+              TRACK 01 AUDIO
+                INDEX 01 00:00:00
+            """);
+
+        var result = await new MusicLibraryScanner().ScanFilesAsync([album], "1 file", MusicLibraryScanOptions.Default, null, CancellationToken.None);
+
+        var ready = result.CueAlbums.Single(candidate => candidate.CuePath.EndsWith("Album.cue"));
+        Assert.Equal(CueCandidateStatus.Ready, ready.Status);
+        Assert.Equal(album, ready.AudioPath);
+        Assert.Equal(("Live Album", "The Band"), (ready.AlbumTitle, ready.AlbumArtist));
+        Assert.Equal(
+            [(1, "Opening", "The Band", TimeSpan.FromSeconds(30)), (2, "Encore", "Guest", new TimeSpan(0, 1, 2) + TimeSpan.FromSeconds(0.2))],
+            ready.Tracks.Select(track => (track.Number, track.Title, track.Artist, track.StartTime)));
+        var missing = result.CueAlbums.Single(candidate => candidate.CuePath.EndsWith("Other.CUE"));
+        Assert.Equal(CueCandidateStatus.MissingAudioFile, missing.Status);
+        Assert.Null(missing.AudioPath);
+    }
+
+    [Fact]
     public async Task ScanAsync_CancelledDuringTheScan_Stops()
     {
         var folder = TestEnvironment.CreateTempDirectory();

@@ -70,5 +70,5 @@ public sealed class LicenseServerConfig
     /// Relative path, joined with a server base address elsewhere.
     /// </summary>
     [JsonPropertyName("entitlement_status_endpoint")]
-    public string EntitlementStatusEndpoint { get; init; } = "/wp-json/vendor/v2/entitlement/status";
+    public string EntitlementStatusEndpoint { get; init; } = LicensingEndpoints.EntitlementStatusPath;
 }

@@ -526,7 +526,7 @@ public partial class MainWindow
                     result.SuccessCount > 0 ? exportWindow.OutputFolder : null);
                 // Each failure is described by the most specific text available: the reason, then
                 // the target path, then the source path. At most eight are shown.
-                var failures = result.Items.Where(item => !item.Success).Select(item => item.FailureReason ?? item.TargetPath ?? item.SourcePath).Take(8);
+                var failures = result.Items.Where(item => !item.Success).Select(item => item.Message ?? item.OutputPath ?? item.SourcePath).Take(8);
                 AppMessageBox.Show(
                     this,
                     LanguageCatalog.Format("compatible_export.result.partial.dialog", result.SuccessCount, result.FailureCount, string.Join(Environment.NewLine, failures)),

@@ -715,6 +715,7 @@ public sealed class LocalMusicLibraryStore
             Artist = record.Artist,
             Album = record.Album,
             AlbumArtist = record.AlbumArtist,
+            Genre = record.Genre,
             Year = record.Year,
             TrackNumber = record.TrackNumber,
             DiscNumber = record.DiscNumber,

@@ -18,15 +18,6 @@ namespace MusicCleaner;
 
 public partial class MainWindow : Window
 {
-    private ScanResult? _scanResult;
-    private DateTimeOffset? _lastActionCompletedAt;
-    private bool _lastActionCanUndo;
-    private LastActionKind _lastActionKind = LastActionKind.None;
-    private readonly MusicRepairService _repairService;
-    private string? _lastActionSummary;
-    private string? _lastActionTitle;
-    private IReadOnlyList<ActionRow>? _lastActionRows;
-    private ImportCheckSettings _importCheckSettings = new();
 
     /// <summary>
     /// Picks the single repair action to offer for one track, or null when none of its issues has a

@@ -74,7 +74,7 @@ namespace MusicCleaner {
         private readonly object _scanProgressDispatchLock = new object();
         private readonly List<RenameTemplatePreset> _renameTemplatePresets = new List<RenameTemplatePreset>();
         private readonly List<FolderTemplatePreset> _folderTemplatePresets = new List<FolderTemplatePreset>();
-        private AppStep _activeStep = AppStep.Import;
+        private AppStep _activeStep = AppStep.Scan;
         private string _scanProgressPhase = "";
         private string _scanProgressStatus = "";
         private string _scanProgressMode = "";
@@ -86,68 +86,6 @@ namespace MusicCleaner {
         private string _renameTemplate = "{artist} - {title}";
         private FolderOrganizationSettings _folderOrganizationSettings = new FolderOrganizationSettings();
         private ImportCheckSettings _importCheckSettings = new ImportCheckSettings();
-        
-        public MainWindow() {
-            InitializeComponent();
-            ApplyAdaptiveStartupBounds();
-            
-            _scanner = new MusicLibraryScanner(_localLibraryStore);
-            _cleanupProgressDispatchService = new CleanupProgressDispatchService(TimeSpan.FromMilliseconds(90));
-            _libraryRecordRefreshService = new LibraryRecordRefreshService(_scanner, _localLibraryStore);
-            _librarySelectionRestoreService = new LibrarySelectionRestoreService();
-            _recentImportsStore = new RecentImportsStore(RecentImportsFilePath, 8);
-            _shellLaunchService = new ShellLaunchService();
-            
-            BorderlessWindowMaximizeHelper.Attach(this, 14);
-            UpdateWindowControlButtons();
-            
-            _scanUiTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            _scanUiTimer.Tick += ScanUiTimer_Tick;
-            _cleanupUiTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            _cleanupUiTimer.Tick += CleanupUiTimer_Tick;
-            _statusBannerTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3.5) };
-            _statusBannerTimer.Tick += StatusBannerTimer_Tick;
-            _libraryQueueSummaryAutoCollapseTimer = new DispatcherTimer { Interval = LibraryQueueSummaryAutoCollapseDelay };
-            _libraryQueueSummaryAutoCollapseTimer.Tick += LibraryQueueSummaryAutoCollapseTimer_Tick;
-            _librarySearchDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
-            _librarySearchDebounceTimer.Tick += LibrarySearchDebounceTimer_Tick;
-            _audioPreviewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
-            _audioPreviewTimer.Tick += AudioPreviewTimer_Tick;
-            _repairStatusPulseTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(420) };
-            _repairStatusPulseTimer.Tick += RepairStatusPulseTimer_Tick;
-            
-            _selectedTrackPlayer.MediaOpened += SelectedTrackPlayer_MediaOpened;
-            _selectedTrackPlayer.MediaEnded += SelectedTrackPlayer_MediaEnded;
-            _selectedTrackPlayer.MediaFailed += SelectedTrackPlayer_MediaFailed;
-            _selectedTrackPlayer.Volume = 0.85;
-            
-            IssueDetailsGrid.ItemsSource = _libraryItems;
-            
-            LoadRecentImports();
-            InitializeRenameTemplate();
-            ApplyLocalizedStaticText();
-            
-            _lastActionSummary = LanguageCatalog.Get("history.last_action.none_summary");
-            _lastActionTitle = LanguageCatalog.Get("history.last_action.none_title");
-            _lastActionKind = LastActionKind.None;
-            
-            UpdateSidebarLibrarySummary();
-            UpdateLastActionUi();
-            UpdateQuickRepairCallToAction();
-            UpdateRepairAvailability();
-            RefreshLatestBackupUndoStateAsync();
-            ShowStatusBanner(
-                LanguageCatalog.Get("status.ready.title"),
-                LanguageCatalog.Get("status.ready.detail"),
-                "#EAF1FD",
-                "#B8CAE6",
-                null,
-                null,
-                null);
-            ShowStep(AppStep.Import);
-            UpdateResponsiveLayout();
-            RefreshActionState();
-        }
         
         private static string BuildLiveProgressSummary(RepairProgressInfo info) {
             switch (info.Status) {

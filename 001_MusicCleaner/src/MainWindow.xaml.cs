@@ -4,7 +4,9 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using System.Windows.Interop;
 using MusicCleaner.Core.Models;
+using MusicCleaner.Core.Workflow;
 using MusicCleaner.Infrastructure.Scanning;
+using MusicCleaner.Localization;
 
 namespace MusicCleaner;
 
@@ -558,21 +560,26 @@ public partial class MainWindow : Window
         Loaded += MainWindow_Loaded;
         Closing += MainWindow_Closing;
         Closed += MainWindow_Closed;
+        ApplyAdaptiveStartupBounds();
         // Services are created before the timers, so any tick handler that uses them finds them
         // already assigned.
-        _scanner = new MusicLibraryScanner();
-        _cleanupProgressDispatchService = new CleanupProgressDispatchService();
-        _libraryRecordRefreshService = new LibraryRecordRefreshService();
+        _scanner = new MusicLibraryScanner(_localLibraryStore);
+        _cleanupProgressDispatchService = new CleanupProgressDispatchService(TimeSpan.FromMilliseconds(90));
+        _libraryRecordRefreshService = new LibraryRecordRefreshService(_scanner, _localLibraryStore);
         _librarySelectionRestoreService = new LibrarySelectionRestoreService();
-        _recentImportsStore = new RecentImportsStore();
+        _recentImportsStore = new RecentImportsStore(RecentImportsFilePath, 8);
         _shellLaunchService = new ShellLaunchService();
+
+        BorderlessWindowMaximizeHelper.Attach(this, 14);
+        UpdateWindowControlButtons();
+
         // All timers run at Background priority, so their ticks yield to input and rendering. None
         // is started here, and every tick runs on the UI thread.
         _scanUiTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromMilliseconds(40.0)
         };
-        _scanUiTimer.Tick += ScanUiTimer_OnTick;
+        _scanUiTimer.Tick += ScanUiTimer_Tick;
 
         // Cleanup progress uses the same 40 ms cadence as scan progress, so both progress displays
         // update at the same rate.
@@ -580,33 +587,65 @@ public partial class MainWindow : Window
         {
             Interval = TimeSpan.FromMilliseconds(40.0)
         };
-        _cleanupUiTimer.Tick += CleanupUiTimer_OnTick;
+        _cleanupUiTimer.Tick += CleanupUiTimer_Tick;
 
         _statusBannerTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromSeconds(3.0)
         };
-        _statusBannerTimer.Tick += StatusBannerTimer_OnTick;
+        _statusBannerTimer.Tick += StatusBannerTimer_Tick;
         _libraryQueueSummaryAutoCollapseTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromSeconds(8.0)
         };
-        _libraryQueueSummaryAutoCollapseTimer.Tick += LibraryQueueSummaryAutoCollapseTimer_OnTick;
+        _libraryQueueSummaryAutoCollapseTimer.Tick += LibraryQueueSummaryAutoCollapseTimer_Tick;
 
         _librarySearchDebounceTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromMilliseconds(180)
         };
-        _librarySearchDebounceTimer.Tick += LibrarySearchDebounceTimer_OnTick;
+        _librarySearchDebounceTimer.Tick += LibrarySearchDebounceTimer_Tick;
         _audioPreviewTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromMilliseconds(220)
         };
-        _audioPreviewTimer.Tick += AudioPreviewTimer_OnTick;
+        _audioPreviewTimer.Tick += AudioPreviewTimer_Tick;
         _repairStatusPulseTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromMilliseconds(900)
         };
-        _repairStatusPulseTimer.Tick += RepairStatusPulseTimer_OnTick;
+        _repairStatusPulseTimer.Tick += RepairStatusPulseTimer_Tick;
+
+        _selectedTrackPlayer.MediaOpened += SelectedTrackPlayer_MediaOpened;
+        _selectedTrackPlayer.MediaEnded += SelectedTrackPlayer_MediaEnded;
+        _selectedTrackPlayer.MediaFailed += SelectedTrackPlayer_MediaFailed;
+        _selectedTrackPlayer.Volume = 0.85;
+
+        IssueDetailsGrid.ItemsSource = _libraryItems;
+
+        LoadRecentImports();
+        InitializeRenameTemplate();
+        ApplyLocalizedStaticText();
+
+        _lastActionSummary = LanguageCatalog.Get("history.last_action.none_summary");
+        _lastActionTitle = LanguageCatalog.Get("history.last_action.none_title");
+        _lastActionKind = LastActionKind.None;
+
+        UpdateSidebarLibrarySummary();
+        UpdateLastActionUi();
+        UpdateQuickRepairCallToAction();
+        UpdateRepairAvailability();
+        RefreshLatestBackupUndoStateAsync();
+        ShowStatusBanner(
+            LanguageCatalog.Get("status.ready.title"),
+            LanguageCatalog.Get("status.ready.detail"),
+            "#EAF1FD",
+            "#B8CAE6",
+            null,
+            null,
+            null);
+        ShowStep(AppStep.Scan);
+        UpdateResponsiveLayout();
+        RefreshActionState();
     }
 }

@@ -46,12 +46,12 @@ public partial class MainWindow : Window
         string? renameTemplate = null;
         // Template validation runs only when a rename is requested. A failed validation returns
         // before anything is logged or any UI session starts.
-        if (actions.Contains(RepairActionType.RenameFileByTags) && !TryGetValidatedRenameTemplate(saveNormalized: true, out renameTemplate))
+        if (actions.Contains(RepairActionType.RenameFiles) && !TryGetValidatedRenameTemplate(saveNormalized: true, out renameTemplate))
         {
             return;
         }
 
-        if (actions.Contains(RepairActionType.OrganizeFilesIntoFolders) &&
+        if (actions.Contains(RepairActionType.OrganizeLibrary) &&
             !TryGetValidatedFolderOrganizationSettings(saveNormalized: true, out folderOrganizationSettings))
         {
             return;
@@ -289,7 +289,7 @@ public partial class MainWindow : Window
                     new
                     {
                         action = action.ToString(),
-                        updatedCount = actionResult.Count(entry => entry.Status == RepairExecutionStatus.Updated),
+                        updatedCount = actionResult.Count(entry => entry.Status == RepairExecutionStatus.Succeeded),
                         skippedCount = actionResult.Count(entry => entry.Status == RepairExecutionStatus.Skipped),
                         failedCount = actionResult.Count(entry => entry.Status == RepairExecutionStatus.Failed),
                         failures = actionResult
@@ -314,7 +314,7 @@ public partial class MainWindow : Window
                 // Only Updated results count here. A run made up only of skips or failures uses no
                 // trial, even when SucceededCount is positive.
                 var updatedTrackCount = sessionResult.Entries
-                    .Where(entry => entry.Result.Status == RepairExecutionStatus.Updated)
+                    .Where(entry => entry.Result.Status == RepairExecutionStatus.Succeeded)
                     .Select(entry => entry.RootOriginalFilePath)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .Count();

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         {
             // Only successful moves or renames whose target differs from the source, ignoring
             // case, need a path update; case-only renames keep the same record.
-            if (item.Status != RepairExecutionStatus.Success ||
+            if (item.Status != RepairExecutionStatus.Succeeded ||
                 string.IsNullOrWhiteSpace(item.TargetFilePath) ||
                 string.IsNullOrWhiteSpace(item.OriginalFilePath) ||
                 string.Equals(item.TargetFilePath, item.OriginalFilePath, StringComparison.OrdinalIgnoreCase))
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         IEnumerable<RepairExecutionItemResult> results)
     {
         List<RepairExecutionItemResult> successfulItems = results
-            .Where(item => item.Status == RepairExecutionStatus.Success)
+            .Where(item => item.Status == RepairExecutionStatus.Succeeded)
             .ToList();
         if (successfulItems.Count == 0)
         {
@@ -199,25 +199,25 @@ public partial class MainWindow : Window
     {
         switch (actionType)
         {
-            case RepairActionType.WriteTags:
-            case RepairActionType.VerifyOnlineSongInfo:
+            case RepairActionType.FixId3Info:
+            case RepairActionType.RefreshSongInfo:
                 // Tag flags are recomputed from the current text fields rather than set to true,
                 // so a blank title stays flagged as missing.
                 record.HasTitleMetadata = !string.IsNullOrWhiteSpace(record.Title);
                 record.HasArtistMetadata = !string.IsNullOrWhiteSpace(record.Artist);
                 record.HasAlbumMetadata = !string.IsNullOrWhiteSpace(record.Album);
                 break;
-            case RepairActionType.EmbedLyrics:
+            case RepairActionType.FixLyrics:
                 record.HasLyrics = true;
                 break;
-            case RepairActionType.EmbedCoverArt:
+            case RepairActionType.UpgradeCoverArt:
                 record.HasCoverArt = true;
                 // The cover size is raised to at least 500 by 500, so a 300x300 record reads as
                 // 500x500 and a 600x400 one as 600x500.
                 record.CoverWidth = Math.Max(record.CoverWidth, 500);
                 record.CoverHeight = Math.Max(record.CoverHeight, 500);
                 break;
-            case RepairActionType.AnalyzeVolume:
+            case RepairActionType.NormalizeVolume:
                 record.HasReplayGainData = true;
                 break;
         }
@@ -260,10 +260,10 @@ public partial class MainWindow : Window
 
     private static bool IsOnlineCooldownAction(RepairActionType actionType)
     {
-        return actionType is RepairActionType.WriteTags or
-            RepairActionType.VerifyOnlineSongInfo or
-            RepairActionType.EmbedLyrics or
-            RepairActionType.EmbedCoverArt;
+        return actionType is RepairActionType.FixId3Info or
+            RepairActionType.RefreshSongInfo or
+            RepairActionType.FixLyrics or
+            RepairActionType.UpgradeCoverArt;
     }
 
     private static void ReplaceQuickRepairWorkingRecord(
@@ -279,32 +279,32 @@ public partial class MainWindow : Window
 
     private void PreviewId3FixesButton_Click(object sender, RoutedEventArgs e)
     {
-        ShowPreview(RepairActionType.WriteTags);
+        ShowPreview(RepairActionType.FixId3Info);
     }
 
     private void PreviewLyricsFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        ShowPreview(RepairActionType.EmbedLyrics);
+        ShowPreview(RepairActionType.FixLyrics);
     }
 
     private void PreviewCoverFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        ShowPreview(RepairActionType.EmbedCoverArt);
+        ShowPreview(RepairActionType.UpgradeCoverArt);
     }
 
     private void PreviewVolumeFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        ShowPreview(RepairActionType.AnalyzeVolume);
+        ShowPreview(RepairActionType.NormalizeVolume);
     }
 
     private void PreviewRenameFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        ShowPreview(RepairActionType.RenameFromTags);
+        ShowPreview(RepairActionType.RenameFiles);
     }
 
     private void PreviewOrganizeFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        ShowPreview(RepairActionType.OrganizeFolders);
+        ShowPreview(RepairActionType.OrganizeLibrary);
     }
 
     private void RenameTemplateSettingsButton_Click(object sender, RoutedEventArgs e)
@@ -314,32 +314,32 @@ public partial class MainWindow : Window
 
     private async void ApplyId3FixesButton_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.WriteTags);
+        await ApplyRepairAsync(RepairActionType.FixId3Info);
     }
 
     private async void ApplyLyricsFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.EmbedLyrics);
+        await ApplyRepairAsync(RepairActionType.FixLyrics);
     }
 
     private async void ApplyCoverFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.EmbedCoverArt);
+        await ApplyRepairAsync(RepairActionType.UpgradeCoverArt);
     }
 
     private async void ApplyVolumeFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.AnalyzeVolume);
+        await ApplyRepairAsync(RepairActionType.NormalizeVolume);
     }
 
     private async void ApplyRenameFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.RenameFromTags);
+        await ApplyRepairAsync(RepairActionType.RenameFiles);
     }
 
     private async void ApplyOrganizeFixesButton_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.OrganizeFolders);
+        await ApplyRepairAsync(RepairActionType.OrganizeLibrary);
     }
 
     /// <summary>
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
             .ToList();
         actionableRecords = ExcludeOnlineCooldownRecords(actionType, actionableRecords).ToList();
 
-        if (actionType == RepairActionType.OrganizeFolders)
+        if (actionType == RepairActionType.OrganizeLibrary)
         {
             if (!TryGetValidatedFolderOrganizationSettings(showRenameTemplateErrors, out FolderOrganizationSettings organizationSettings))
             {
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             return RepairPreviewBuilder.BuildPreview(actionType, actionableRecords, null, organizationSettings);
         }
 
-        if (actionType != RepairActionType.RenameFromTags)
+        if (actionType != RepairActionType.RenameFiles)
         {
             return RepairPreviewBuilder.BuildPreview(actionType, actionableRecords, null, _folderOrganizationSettings);
         }

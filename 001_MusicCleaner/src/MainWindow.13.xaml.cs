@@ -39,14 +39,14 @@ public partial class MainWindow : Window
         // entry changes which repair a track is offered first.
         var orderedCategories = new[]
         {
-            IssueCategory.MissingTags,
+            IssueCategory.MissingSongInfo,
             IssueCategory.MissingCoverArt,
-            IssueCategory.MetadataConflict,
-            IssueCategory.LossyAudio,
-            IssueCategory.CorruptFile,
-            IssueCategory.MergeRecord,
-            IssueCategory.BadFilename,
-            IssueCategory.BadFolder
+            IssueCategory.LowConfidenceSongInfo,
+            IssueCategory.VolumeNotUnified,
+            IssueCategory.LowQualityCoverArt,
+            IssueCategory.MissingLyrics,
+            IssueCategory.FilenameIssues,
+            IssueCategory.DirectoryIssues
         };
 
         foreach (var category in orderedCategories)
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Maps an issue category to the repair that handles it. CorruptFile shares the LossyAudio
+    /// Maps an issue category to the repair that handles it. LowQualityCoverArt shares the MissingCoverArt
     /// repair. The default arm only gives the out value something to hold; the return value is what
     /// says whether a mapping exists, so callers must check it before using actionType.
     /// </summary>
@@ -112,25 +112,25 @@ public partial class MainWindow : Window
     {
         actionType = category switch
         {
-            IssueCategory.MissingTags => RepairActionType.MissingTags,
-            IssueCategory.MissingCoverArt => RepairActionType.MissingCoverArt,
-            IssueCategory.MetadataConflict => RepairActionType.MetadataConflicts,
-            IssueCategory.LossyAudio => RepairActionType.LossyAudio,
-            IssueCategory.CorruptFile => RepairActionType.LossyAudio,
-            IssueCategory.MergeRecord => RepairActionType.MergeRecords,
-            IssueCategory.BadFilename => RepairActionType.BadFilename,
-            IssueCategory.BadFolder => RepairActionType.BadFolder,
-            _ => RepairActionType.MissingTags
+            IssueCategory.MissingSongInfo => RepairActionType.FixId3Info,
+            IssueCategory.MissingCoverArt => RepairActionType.UpgradeCoverArt,
+            IssueCategory.LowConfidenceSongInfo => RepairActionType.RefreshSongInfo,
+            IssueCategory.VolumeNotUnified => RepairActionType.NormalizeVolume,
+            IssueCategory.LowQualityCoverArt => RepairActionType.UpgradeCoverArt,
+            IssueCategory.MissingLyrics => RepairActionType.FixLyrics,
+            IssueCategory.FilenameIssues => RepairActionType.RenameFiles,
+            IssueCategory.DirectoryIssues => RepairActionType.OrganizeLibrary,
+            _ => RepairActionType.FixId3Info
         };
 
-        return category is IssueCategory.MissingTags
+        return category is IssueCategory.MissingSongInfo
             or IssueCategory.MissingCoverArt
-            or IssueCategory.BadFilename
-            or IssueCategory.BadFolder
-            or IssueCategory.MetadataConflict
-            or IssueCategory.MergeRecord
-            or IssueCategory.LossyAudio
-            or IssueCategory.CorruptFile;
+            or IssueCategory.FilenameIssues
+            or IssueCategory.DirectoryIssues
+            or IssueCategory.LowConfidenceSongInfo
+            or IssueCategory.MissingLyrics
+            or IssueCategory.VolumeNotUnified
+            or IssueCategory.LowQualityCoverArt;
     }
 
     /// <summary>
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         Button applyButton)
     {
         var successBrush = (Brush)Application.Current.Resources["SuccessStrongTextBrush"];
-        // Merge records get their own amber count colour; every other action uses the accent
+        // The song-info refresh gets its own amber count colour; every other action uses the accent
         // brush.
         var mergeBrush = new SolidColorBrush(Color.FromRgb(185, 119, 19));
 
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
             countText.Text = candidateCount == 1
                 ? LanguageCatalog.Format("general.file_ready.singular", candidateCount)
                 : LanguageCatalog.Format("general.file_ready.plural", candidateCount);
-            countText.Foreground = actionType == RepairActionType.MergeRecords
+            countText.Foreground = actionType == RepairActionType.RefreshSongInfo
                 ? mergeBrush
                 : (Brush)Application.Current.Resources["AccentBrush"];
         }
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
             _lastActionCanUndo = false;
             _lastActionKind = LastActionKind.SingleAction;
             UpdateLastActionUi();
-            ShowStep(AppStep.Done);
+            ShowStep(AppStep.Results);
             DiagnosticsLog.Info("duplicate_review.delete_completed", new
             {
                 SelectedCount = selectedItems.Count,
@@ -402,7 +402,7 @@ public partial class MainWindow : Window
                 await RunScanAsync();
             }
 
-            ShowStep(AppStep.Done);
+            ShowStep(AppStep.Results);
             StatusPillText.Text = LanguageCatalog.Get("restore.title.complete");
             ShowStatusBanner(LanguageCatalog.Get("restore.banner.title"), LanguageCatalog.Get("restore.banner.detail"), "#EEF4FF", "#C8D8EE");
             ShowLastActionDetails();
@@ -484,8 +484,8 @@ public partial class MainWindow : Window
     private static string GetEmptyPreviewMessageKey(RepairActionType actionType)
         => actionType switch
         {
-            RepairActionType.BadFilename => "context.menu.disabled.no_filename_changes",
-            RepairActionType.BadFolder => "context.menu.disabled.no_folder_changes",
+            RepairActionType.RenameFiles => "context.menu.disabled.no_filename_changes",
+            RepairActionType.OrganizeLibrary => "context.menu.disabled.no_folder_changes",
             _ => "preview.window.empty"
         };
 }

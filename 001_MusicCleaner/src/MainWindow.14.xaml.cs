@@ -272,7 +272,7 @@ public partial class MainWindow : Window
                 if (!_licenseSnapshot.IsActivated && result.SucceededCount > 0 && !LocalPreviewBuildBypassesTrial)
                 {
                     var successfulUniqueFileCount = result.Items
-                        .Where(item => item.Status == RepairExecutionStatus.Success)
+                        .Where(item => item.Status == RepairExecutionStatus.Succeeded)
                         .Select(item => item.FilePath)
                         .Distinct(StringComparer.OrdinalIgnoreCase)
                         .Count();
@@ -362,10 +362,9 @@ public partial class MainWindow : Window
 
     private static bool IsForcedSelectionRepairAction(RepairActionType actionType)
         => actionType is
-            RepairActionType.IdentifyAndRefreshOnline or
             RepairActionType.RefreshSongInfo or
-            RepairActionType.RefreshLyricsOnly or
-            RepairActionType.RefreshCoverOnly;
+            RepairActionType.FixLyrics or
+            RepairActionType.UpgradeCoverArt;
 
     /// <summary>
     /// The fallback key covers actions that have no online cooldown, so the message stays generic
@@ -374,9 +373,9 @@ public partial class MainWindow : Window
     private static string GetOnlineCooldownMessageKey(RepairActionType actionType)
         => actionType switch
         {
-            RepairActionType.RefreshSongInfo or RepairActionType.IdentifyAndRefreshOnline => "context.menu.disabled.cooldown.song_info_recent",
-            RepairActionType.RefreshLyricsOnly => "context.menu.disabled.cooldown.lyrics_recent",
-            RepairActionType.RefreshCoverOnly => "context.menu.disabled.cooldown.cover_recent",
+            RepairActionType.RefreshSongInfo => "context.menu.disabled.cooldown.song_info_recent",
+            RepairActionType.FixLyrics => "context.menu.disabled.cooldown.lyrics_recent",
+            RepairActionType.UpgradeCoverArt => "context.menu.disabled.cooldown.cover_recent",
             _ => "dialog.quick_repair.nothing_selected.body"
         };
 
@@ -573,7 +572,7 @@ public partial class MainWindow : Window
     {
         Brush foreground = status switch
         {
-            RepairExecutionStatus.Success => new SolidColorBrush(System.Windows.Media.Color.FromRgb(53, 125, 70)),
+            RepairExecutionStatus.Succeeded => new SolidColorBrush(System.Windows.Media.Color.FromRgb(53, 125, 70)),
             RepairExecutionStatus.Skipped => new SolidColorBrush(System.Windows.Media.Color.FromRgb(160, 120, 48)),
             RepairExecutionStatus.Failed => new SolidColorBrush(System.Windows.Media.Color.FromRgb(181, 72, 52)),
             _ => System.Windows.Media.Brushes.Transparent

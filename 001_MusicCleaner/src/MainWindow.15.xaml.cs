@@ -33,7 +33,7 @@ public partial class MainWindow
         // TargetFilePath, so every action on the same file, including one that moved it, lands in
         // one group. Paths compare case-insensitively.
         foreach (var repairGroup in repairItems
-            .Where(item => item.Result.Status == RepairExecutionStatus.Updated)
+            .Where(item => item.Result.Status == RepairExecutionStatus.Succeeded)
             .GroupBy(item => string.IsNullOrWhiteSpace(item.Result.TargetFilePath) ? item.Result.FilePath : item.Result.TargetFilePath, StringComparer.OrdinalIgnoreCase))
         {
             var repairGroupItems = repairGroup.ToList();
@@ -76,8 +76,8 @@ public partial class MainWindow
                 repairDisplayStatesChanged = true;
             }
 
-            // Markers are widened here, so an EmbeddedTitle repair also counts as completed for
-            // Id3Tags, as GetCompletedActionMarkers defines.
+            // Markers are widened here, so a RefreshSongInfo repair also counts as completed for
+            // FixId3Info, as GetCompletedActionMarkers defines.
             completedActions.UnionWith(repairGroupItems.SelectMany(GetCompletedActionMarkers));
             var completedIssueCategories = completedActions.SelectMany(GetIssueCategoriesForAction).ToHashSet();
             // Labels come from this batch's actions plus everything carried forward. They are
@@ -175,40 +175,40 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Not every NeedsManualReview result counts as unresolved. Tag, title, lyrics and cover
-    /// results always do. FileName and Folder results count only when the message is the localized
+    /// Not every skipped (manual review) result counts as unresolved. Tag, title, lyrics and cover
+    /// results always do. RenameFiles and OrganizeLibrary results count only when the message is the localized
     /// target-exists text, so other review reasons for those actions leave the card unchanged. The
     /// comparison is exact, so it depends on both sides using the same catalog language.
     /// </summary>
     private static bool IsUnresolvedAutomaticRepairResult(RepairSessionItem item)
     {
-        if (item.Result.Status != RepairExecutionStatus.NeedsManualReview)
+        if (item.Result.Status != RepairExecutionStatus.Skipped)
         {
             return false;
         }
 
         return item.ActionType switch
         {
-            RepairActionType.Id3Tags
-                or RepairActionType.EmbeddedTitle
-                or RepairActionType.EmbeddedLyrics
-                or RepairActionType.EmbeddedCover => true,
-            RepairActionType.FileName => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.filename.target_exists"), StringComparison.Ordinal),
-            RepairActionType.Folder => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.folder.target_exists"), StringComparison.Ordinal),
+            RepairActionType.FixId3Info
+                or RepairActionType.RefreshSongInfo
+                or RepairActionType.FixLyrics
+                or RepairActionType.UpgradeCoverArt => true,
+            RepairActionType.RenameFiles => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.filename.target_exists"), StringComparison.Ordinal),
+            RepairActionType.OrganizeLibrary => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.folder.target_exists"), StringComparison.Ordinal),
             _ => false
         };
     }
 
     /// <summary>
-    /// An EmbeddedTitle repair also yields Id3Tags, so a title fix marks the tag repair as done as
+    /// A RefreshSongInfo repair also yields FixId3Info, so a title fix marks the tag repair as done as
     /// well.
     /// </summary>
     private static IEnumerable<RepairActionType> GetCompletedActionMarkers(RepairSessionItem item)
     {
         yield return item.ActionType;
-        if (item.ActionType == RepairActionType.EmbeddedTitle)
+        if (item.ActionType == RepairActionType.RefreshSongInfo)
         {
-            yield return RepairActionType.Id3Tags;
+            yield return RepairActionType.FixId3Info;
         }
     }
 
@@ -241,22 +241,22 @@ public partial class MainWindow
         IEnumerable<MusicFileRecord> records)
     {
         // Lyrics, cover, file name and folder targets must also pass
-        // RepairActionDependencyPolicy.CanRunAction. Id3Tags, EmbeddedTitle and Loudness need only
-        // a matching issue. A cover target can match on either EmbeddedCover or CoverQuality. Any
+        // RepairActionDependencyPolicy.CanRunAction. FixId3Info, RefreshSongInfo and NormalizeVolume need only
+        // a matching issue. A cover target can match on either MissingCoverArt or LowQualityCoverArt. Any
         // other action yields nothing.
         return actionType switch
         {
-            RepairActionType.Id3Tags => records.Where(record => record.Issues.Any(issue => issue.Category == IssueCategory.Id3Tags)),
-            RepairActionType.EmbeddedTitle => records.Where(record => record.Issues.Any(issue => issue.Category == IssueCategory.EmbeddedTitle)),
-            RepairActionType.EmbeddedLyrics => records.Where(record => RepairActionDependencyPolicy.CanRunAction(record, actionType)
-                && record.Issues.Any(issue => issue.Category == IssueCategory.EmbeddedLyrics)),
-            RepairActionType.EmbeddedCover => records.Where(record => RepairActionDependencyPolicy.CanRunAction(record, actionType)
-                && record.Issues.Any(issue => issue.Category is IssueCategory.EmbeddedCover or IssueCategory.CoverQuality)),
-            RepairActionType.Loudness => records.Where(record => record.Issues.Any(issue => issue.Category == IssueCategory.Loudness)),
-            RepairActionType.FileName => records.Where(record => RepairActionDependencyPolicy.CanRunAction(record, actionType)
-                && record.Issues.Any(issue => issue.Category == IssueCategory.FileName)),
-            RepairActionType.Folder => records.Where(record => RepairActionDependencyPolicy.CanRunAction(record, actionType)
-                && record.Issues.Any(issue => issue.Category == IssueCategory.FolderStructure)),
+            RepairActionType.FixId3Info => records.Where(record => record.Issues.Any(issue => issue.Category == IssueCategory.MissingSongInfo)),
+            RepairActionType.RefreshSongInfo => records.Where(record => record.Issues.Any(issue => issue.Category == IssueCategory.LowConfidenceSongInfo)),
+            RepairActionType.FixLyrics => records.Where(record => RepairActionDependencyPolicy.CanRunAction(record, actionType)
+                && record.Issues.Any(issue => issue.Category == IssueCategory.MissingLyrics)),
+            RepairActionType.UpgradeCoverArt => records.Where(record => RepairActionDependencyPolicy.CanRunAction(record, actionType)
+                && record.Issues.Any(issue => issue.Category is IssueCategory.MissingCoverArt or IssueCategory.LowQualityCoverArt)),
+            RepairActionType.NormalizeVolume => records.Where(record => record.Issues.Any(issue => issue.Category == IssueCategory.VolumeNotUnified)),
+            RepairActionType.RenameFiles => records.Where(record => RepairActionDependencyPolicy.CanRunAction(record, actionType)
+                && record.Issues.Any(issue => issue.Category == IssueCategory.FilenameIssues)),
+            RepairActionType.OrganizeLibrary => records.Where(record => RepairActionDependencyPolicy.CanRunAction(record, actionType)
+                && record.Issues.Any(issue => issue.Category == IssueCategory.DirectoryIssues)),
             _ => Array.Empty<MusicFileRecord>()
         };
     }
@@ -281,13 +281,13 @@ public partial class MainWindow
         // RememberRepairDisplayStates may have invalidated them.
         EnsureScanMetrics();
 
-        // EmbeddedTitle has no card of its own here.
-        UpdateRepairCard(RepairActionType.Id3Tags, Id3FixCountText, PreviewId3FixesButton, ApplyId3FixesButton);
-        UpdateRepairCard(RepairActionType.EmbeddedLyrics, LyricsFixCountText, PreviewLyricsFixesButton, ApplyLyricsFixesButton);
-        UpdateRepairCard(RepairActionType.EmbeddedCover, CoverFixCountText, PreviewCoverFixesButton, ApplyCoverFixesButton);
-        UpdateRepairCard(RepairActionType.Loudness, VolumeFixCountText, PreviewVolumeFixesButton, ApplyVolumeFixesButton);
-        UpdateRepairCard(RepairActionType.FileName, RenameFixCountText, PreviewRenameFixesButton, ApplyRenameFixesButton);
-        UpdateRepairCard(RepairActionType.Folder, OrganizeFixCountText, PreviewOrganizeFixesButton, ApplyOrganizeFixesButton);
+        // RefreshSongInfo has no card of its own here.
+        UpdateRepairCard(RepairActionType.FixId3Info, Id3FixCountText, PreviewId3FixesButton, ApplyId3FixesButton);
+        UpdateRepairCard(RepairActionType.FixLyrics, LyricsFixCountText, PreviewLyricsFixesButton, ApplyLyricsFixesButton);
+        UpdateRepairCard(RepairActionType.UpgradeCoverArt, CoverFixCountText, PreviewCoverFixesButton, ApplyCoverFixesButton);
+        UpdateRepairCard(RepairActionType.NormalizeVolume, VolumeFixCountText, PreviewVolumeFixesButton, ApplyVolumeFixesButton);
+        UpdateRepairCard(RepairActionType.RenameFiles, RenameFixCountText, PreviewRenameFixesButton, ApplyRenameFixesButton);
+        UpdateRepairCard(RepairActionType.OrganizeLibrary, OrganizeFixCountText, PreviewOrganizeFixesButton, ApplyOrganizeFixesButton);
         UpdateLibraryWorkbenchSummaryText();
         UpdateQuickFixQueueHint();
         UpdateQuickFixQueueMeta();

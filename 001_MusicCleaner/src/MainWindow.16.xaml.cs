@@ -124,13 +124,13 @@ public partial class MainWindow : Window
     {
         return
         [
-            RepairActionType.FixTitle,
-            RepairActionType.FixArtist,
-            RepairActionType.FixAlbum,
-            RepairActionType.MoveInvalidToLedidi,
-            RepairActionType.MoveUntaggedToUnknown,
-            RepairActionType.FormatFilename,
-            RepairActionType.MoveFolder
+            RepairActionType.FixId3Info,
+            RepairActionType.RefreshSongInfo,
+            RepairActionType.FixLyrics,
+            RepairActionType.UpgradeCoverArt,
+            RepairActionType.NormalizeVolume,
+            RepairActionType.RenameFiles,
+            RepairActionType.OrganizeLibrary
         ];
     }
 
@@ -174,22 +174,22 @@ public partial class MainWindow : Window
 
     private static bool IsOrganizationAction(RepairActionType actionType)
     {
-        return actionType is RepairActionType.FormatFilename or RepairActionType.MoveFolder;
+        return actionType is RepairActionType.RenameFiles or RepairActionType.OrganizeLibrary;
     }
 
     /// <summary>
-    /// FixArtist is not in either bucket, so Total comes from the snapshot and may exceed Cleanup
+    /// RefreshSongInfo is not in either bucket, so Total comes from the snapshot and may exceed Cleanup
     /// plus Organize.
     /// </summary>
     private (int Cleanup, int Organize, int Total) GetSuggestedActionCounts(IReadOnlyList<MusicFileRecord>? records = null)
     {
         var snapshot = GetLibraryRepairStatistics(records);
-        var cleanupCount = snapshot.ActionableTrackCounts[RepairActionType.FixTitle]
-                        + snapshot.ActionableTrackCounts[RepairActionType.FixAlbum]
-                        + snapshot.ActionableTrackCounts[RepairActionType.MoveInvalidToLedidi]
-                        + snapshot.ActionableTrackCounts[RepairActionType.MoveUntaggedToUnknown];
-        var organizeCount = snapshot.ActionableTrackCounts[RepairActionType.FormatFilename]
-                         + snapshot.ActionableTrackCounts[RepairActionType.MoveFolder];
+        var cleanupCount = snapshot.ActionableTrackCounts[RepairActionType.FixId3Info]
+                        + snapshot.ActionableTrackCounts[RepairActionType.FixLyrics]
+                        + snapshot.ActionableTrackCounts[RepairActionType.UpgradeCoverArt]
+                        + snapshot.ActionableTrackCounts[RepairActionType.NormalizeVolume];
+        var organizeCount = snapshot.ActionableTrackCounts[RepairActionType.RenameFiles]
+                         + snapshot.ActionableTrackCounts[RepairActionType.OrganizeLibrary];
         return (
             cleanupCount,
             organizeCount,
@@ -720,12 +720,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Applied results always clear the repaired issues; every status other than Applied or Skipped
+    /// Succeeded results always clear the repaired issues; every status other than Succeeded or Skipped
     /// never does.
     /// </summary>
     private static bool ShouldClearIssuesFromRepairResult(RepairSessionItem item)
     {
-        if (item.Result.Status == RepairExecutionStatus.Applied)
+        if (item.Result.Status == RepairExecutionStatus.Succeeded)
         {
             return true;
         }
@@ -740,9 +740,9 @@ public partial class MainWindow : Window
         // catalog strings in the same language.
         return item.ActionType switch
         {
-            RepairActionType.FormatFilename => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.filename.already_clean"), StringComparison.Ordinal)
+            RepairActionType.RenameFiles => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.filename.already_clean"), StringComparison.Ordinal)
                 || string.Equals(item.Result.Message, LanguageCatalog.Get("repair.filename.already_target"), StringComparison.Ordinal),
-            RepairActionType.MoveFolder => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.folder.already_target"), StringComparison.Ordinal),
+            RepairActionType.OrganizeLibrary => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.folder.already_target"), StringComparison.Ordinal),
             _ => false
         };
     }

@@ -625,7 +625,7 @@ public partial class MainWindow : Window
             runFullLibraryPipeline: true,
             mode: "RefreshLibrary",
             forceFullRescan: true);
-        ShowStep(AppStep.Import);
+        ShowStep(AppStep.Scan);
         ShowStatusBanner(
             LanguageCatalog.Get("library.refresh.banner.title"),
             LanguageCatalog.Format("library.refresh.banner.detail", _scanResult?.TotalFiles ?? 0),

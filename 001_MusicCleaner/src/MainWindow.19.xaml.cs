@@ -422,7 +422,7 @@ public partial class MainWindow : Window
         return records.Sum(record => GetTrackRepairStatistics(record, record.FilePath).TotalActionCount);
     }
     /// <summary>
-    /// When contamination or known-artist repair is under manual review, every visible action that
+    /// When the song-info fix or refresh is under manual review, every visible action that
     /// is under manual review is removed, not just those two.
     /// </summary>
     private int GetSelectedTrackVisibleProblemCount(MusicCleaner.Core.Models.MusicFileRecord record, string? filePath = null)
@@ -431,8 +431,8 @@ public partial class MainWindow : Window
         var resolvedFilePath = filePath ?? record.FilePath;
         // The filter runs only when one of these two actions is under manual review; otherwise
         // other manual-review actions still count as visible.
-        if (HasManualReviewRepairAction(resolvedFilePath, RepairActionType.RepairLikelyTaggingContamination) ||
-            HasManualReviewRepairAction(resolvedFilePath, RepairActionType.RepairKnownArtistConnection))
+        if (HasManualReviewRepairAction(resolvedFilePath, RepairActionType.FixId3Info) ||
+            HasManualReviewRepairAction(resolvedFilePath, RepairActionType.RefreshSongInfo))
         {
             visibleActionTypes = visibleActionTypes
                 .Where(action => !HasManualReviewRepairAction(resolvedFilePath, action))
@@ -481,7 +481,7 @@ public partial class MainWindow : Window
     /// </summary>
     private bool HasRefreshableSelection(IReadOnlyList<MusicCleaner.Core.Models.MusicFileRecord> records)
     {
-        return records.Any(record => !HasManualOnlineCooldown(record.FilePath, RepairActionType.FetchMetadata));
+        return records.Any(record => !HasManualOnlineCooldown(record.FilePath, RepairActionType.RefreshSongInfo));
     }
 
     /// <summary>
@@ -511,10 +511,8 @@ public partial class MainWindow : Window
     {
         return actionType switch
         {
-            RepairActionType.FetchMetadata => true,
-            RepairActionType.RepairTitle => true,
-            RepairActionType.RepairArtist => true,
-            RepairActionType.FillMissingAlbum => true,
+            RepairActionType.RefreshSongInfo => true,
+            RepairActionType.FixId3Info => true,
             _ => false
         };
     }

@@ -300,39 +300,39 @@ public partial class MainWindow : Window
     {
         return item.Status switch
         {
-            RepairExecutionStatus.Modified => actionType switch
+            RepairExecutionStatus.Succeeded => actionType switch
             {
-                RepairActionType.FixId3 => LanguageCatalog.Get("result.summary.success.id3"),
-                RepairActionType.RefreshId3 => LanguageCatalog.Get("result.summary.success.refresh"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.success.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.success.refresh"),
                 RepairActionType.FixLyrics => LanguageCatalog.Get("result.summary.success.lyrics"),
-                RepairActionType.FixCover => LanguageCatalog.Get("result.summary.success.cover"),
-                RepairActionType.FixVolume => LanguageCatalog.Get("result.summary.success.volume"),
-                RepairActionType.FixFileName => LanguageCatalog.Get("result.summary.success.filename"),
-                RepairActionType.FixFolder => LanguageCatalog.Get("result.summary.success.folder"),
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.summary.success.cover"),
+                RepairActionType.NormalizeVolume => LanguageCatalog.Get("result.summary.success.volume"),
+                RepairActionType.RenameFiles => LanguageCatalog.Get("result.summary.success.filename"),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Get("result.summary.success.folder"),
                 _ => LanguageCatalog.Get("result.summary.success.default")
             },
             RepairExecutionStatus.Skipped => actionType switch
             {
-                RepairActionType.FixId3 when RepairActionPresentation.IsManualReviewSkippedResult(actionType, item)
+                RepairActionType.FixId3Info when RepairActionPresentation.IsManualReviewSkippedResult(actionType, item)
                     => item.Message,
-                RepairActionType.FixId3 => LanguageCatalog.Get("result.summary.skip.id3"),
-                RepairActionType.RefreshId3 => LanguageCatalog.Get("result.summary.skip.refresh"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.skip.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.skip.refresh"),
                 RepairActionType.FixLyrics => item.Message,
-                RepairActionType.FixCover => item.Message,
-                RepairActionType.FixVolume => item.Message,
-                RepairActionType.FixFileName => LanguageCatalog.Get("result.summary.skip.filename"),
-                RepairActionType.FixFolder => LanguageCatalog.Get("result.summary.skip.folder"),
+                RepairActionType.UpgradeCoverArt => item.Message,
+                RepairActionType.NormalizeVolume => item.Message,
+                RepairActionType.RenameFiles => LanguageCatalog.Get("result.summary.skip.filename"),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Get("result.summary.skip.folder"),
                 _ => LanguageCatalog.Get("result.status.skipped")
             },
             RepairExecutionStatus.Failed => actionType switch
             {
-                RepairActionType.FixId3 => LanguageCatalog.Get("result.summary.failed.id3"),
-                RepairActionType.RefreshId3 => LanguageCatalog.Get("result.summary.failed.refresh"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.failed.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.failed.refresh"),
                 RepairActionType.FixLyrics => LanguageCatalog.Get("result.summary.failed.lyrics"),
-                RepairActionType.FixCover => LanguageCatalog.Get("result.summary.failed.cover"),
-                RepairActionType.FixVolume => LanguageCatalog.Get("result.summary.failed.volume"),
-                RepairActionType.FixFileName => item.Message,
-                RepairActionType.FixFolder => item.Message,
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.summary.failed.cover"),
+                RepairActionType.NormalizeVolume => LanguageCatalog.Get("result.summary.failed.volume"),
+                RepairActionType.RenameFiles => item.Message,
+                RepairActionType.OrganizeLibrary => item.Message,
                 _ => LanguageCatalog.Get("result.summary.failed.default")
             },
             _ => item.Message
@@ -341,17 +341,17 @@ public partial class MainWindow : Window
 
     private static string GetRepairDetails(RepairActionType actionType, RepairExecutionItemResult item)
     {
-        if (item.Status == RepairExecutionStatus.Modified)
+        if (item.Status == RepairExecutionStatus.Succeeded)
         {
             return actionType switch
             {
-                RepairActionType.FixId3 => item.DetailMessage ?? item.Message,
-                RepairActionType.RefreshId3 => item.DetailMessage ?? item.Message,
+                RepairActionType.FixId3Info => item.DetailMessage ?? item.Message,
+                RepairActionType.RefreshSongInfo => item.DetailMessage ?? item.Message,
                 RepairActionType.FixLyrics => LanguageCatalog.Get("result.detail.success.lyrics"),
-                RepairActionType.FixCover => LanguageCatalog.Get("result.detail.success.cover"),
-                RepairActionType.FixVolume => item.DetailMessage ?? item.Message,
-                RepairActionType.FixFileName => string.Empty,
-                RepairActionType.FixFolder => string.Empty,
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.detail.success.cover"),
+                RepairActionType.NormalizeVolume => item.DetailMessage ?? item.Message,
+                RepairActionType.RenameFiles => string.Empty,
+                RepairActionType.OrganizeLibrary => string.Empty,
                 _ => item.DetailMessage ?? item.Message
             };
         }
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
         // For file name and folder failures the summary already holds Message, so the details use
         // only DetailMessage and fall back to empty rather than repeating it.
         if (item.Status == RepairExecutionStatus.Failed
-            && actionType is RepairActionType.FixFileName or RepairActionType.FixFolder)
+            && actionType is RepairActionType.RenameFiles or RepairActionType.OrganizeLibrary)
         {
             return item.DetailMessage ?? string.Empty;
         }
@@ -422,7 +422,7 @@ public partial class MainWindow : Window
             _scanCancellation = new CancellationTokenSource();
             var cancellationToken = _scanCancellation.Token;
 
-            ShowStep(AppStep.ReadyToScan);
+            ShowStep(AppStep.Scan);
             SetBusyState(
                 true,
                 LanguageCatalog.Get("scan.auto.status.searching_pc"),

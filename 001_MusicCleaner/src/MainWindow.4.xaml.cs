@@ -100,7 +100,7 @@ public partial class MainWindow : Window
             _lastActionCanUndo = false;
             _lastActionKind = LastActionKind.SingleAction;
             UpdateLastActionUi();
-            ShowStep(AppStep.Complete);
+            ShowStep(AppStep.Results);
 
             if (result.FailureCount == 0)
             {
@@ -187,12 +187,12 @@ public partial class MainWindow : Window
 
     private async void FixSelectedTrackId3MenuItem_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.FixSongInfo, GetSelectedLibraryRecords());
+        await ApplyRepairAsync(RepairActionType.FixId3Info, GetSelectedLibraryRecords());
     }
 
     private async void RefreshSelectedTrackOnlineMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.RefreshSongInfoOnline, GetSelectedLibraryRecords());
+        await ApplyRepairAsync(RepairActionType.RefreshSongInfo, GetSelectedLibraryRecords());
     }
 
     private async void FixSelectedTrackLyricsMenuItem_Click(object sender, RoutedEventArgs e)
@@ -202,12 +202,12 @@ public partial class MainWindow : Window
 
     private async void FixSelectedTrackCoverMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.FixCover, GetSelectedLibraryRecords());
+        await ApplyRepairAsync(RepairActionType.UpgradeCoverArt, GetSelectedLibraryRecords());
     }
 
     private async void FixSelectedTrackVolumeMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.FixPlaybackVolume, GetSelectedLibraryRecords());
+        await ApplyRepairAsync(RepairActionType.NormalizeVolume, GetSelectedLibraryRecords());
     }
 
     private void OpenSelectedTrackFolderMenuItem_Click(object sender, RoutedEventArgs e)
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
             hasSelection ? "context.menu.disabled.no_filename_changes" : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             PreviewSelectedOrganizeMenuItem,
-            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.OrganizeFiles)),
+            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.OrganizeLibrary)),
             hasSelection ? "context.menu.disabled.no_folder_changes" : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             OpenSelectedTrackFolderMenuItem,
@@ -457,9 +457,9 @@ public partial class MainWindow : Window
             "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             FixSelectedTrackId3MenuItem,
-            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.FixSongInfo)),
+            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.FixId3Info)),
             hasSelection
-                ? GetOnlineDisabledToolTipKey(RepairActionType.FixSongInfo, selectedRecords, "context.menu.disabled.no_song_info_fix")
+                ? GetOnlineDisabledToolTipKey(RepairActionType.FixId3Info, selectedRecords, "context.menu.disabled.no_song_info_fix")
                 : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             FixSelectedTrackLyricsMenuItem,
@@ -469,19 +469,19 @@ public partial class MainWindow : Window
                 : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             FixSelectedTrackCoverMenuItem,
-            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.FixCover)),
+            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.UpgradeCoverArt)),
             hasSelection
-                ? GetOnlineDisabledToolTipKey(RepairActionType.FixCover, selectedRecords, "context.menu.disabled.no_cover_fix")
+                ? GetOnlineDisabledToolTipKey(RepairActionType.UpgradeCoverArt, selectedRecords, "context.menu.disabled.no_cover_fix")
                 : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             FixSelectedTrackVolumeMenuItem,
-            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.FixPlaybackVolume)),
+            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.NormalizeVolume)),
             hasSelection ? "context.menu.disabled.no_volume_fix" : "context.menu.disabled.select_tracks");
         // Refresh uses its own eligibility check, not CanOfferContextMenuAction.
         SetContextMenuItemState(
             RefreshSelectedTrackOnlineMenuItem,
             hasSelection && HasRefreshableSelection(selectedRecords),
-            hasSelection ? GetOnlineDisabledToolTipKey(RepairActionType.RefreshSongInfoOnline, selectedRecords, "context.menu.disabled.already_refreshed") : "context.menu.disabled.select_tracks");
+            hasSelection ? GetOnlineDisabledToolTipKey(RepairActionType.RefreshSongInfo, selectedRecords, "context.menu.disabled.already_refreshed") : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             RemoveSelectedTracksFromLibraryMenuItem,
             hasSelection,
@@ -503,9 +503,9 @@ public partial class MainWindow : Window
         {
             return actionType switch
             {
-                RepairActionType.FixSongInfo or RepairActionType.RefreshSongInfoOnline => "context.menu.disabled.cooldown.song_info_recent",
+                RepairActionType.FixId3Info or RepairActionType.RefreshSongInfo => "context.menu.disabled.cooldown.song_info_recent",
                 RepairActionType.FixLyrics => "context.menu.disabled.cooldown.lyrics_recent",
-                RepairActionType.FixCover => "context.menu.disabled.cooldown.cover_recent",
+                RepairActionType.UpgradeCoverArt => "context.menu.disabled.cooldown.cover_recent",
                 _ => fallbackKey
             };
         }

@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                     (record, ex) => LanguageCatalog.Format("batch_id3.result.failure_item", record.FileName, ex.Message)));
 
             await RefreshEditedLibraryRecordsAsync(result.UpdatedPaths, originalSelectionPaths, selectionRestoreContext);
-            ShowStep(MusicCleaner.Core.Workflow.AppStep.Library);
+            ShowStep(MusicCleaner.Core.Workflow.AppStep.Scan);
 
             if (result.Failures.Count == 0)
             {
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                     (record, ex) => LanguageCatalog.Format("find_replace.result.failure_item", record.FileName, ex.Message)));
 
             await RefreshEditedLibraryRecordsAsync(result.UpdatedPaths, originalSelectionPaths, selectionRestoreContext);
-            ShowStep(MusicCleaner.Core.Workflow.AppStep.Library);
+            ShowStep(MusicCleaner.Core.Workflow.AppStep.Scan);
 
             if (result.Failures.Count == 0)
             {
@@ -626,12 +626,11 @@ public partial class MainWindow : Window
 
         foreach (var action in new[]
                  {
-                     RepairActionType.RecalculateLength,
-                     RepairActionType.WriteId3FromTrackTitle,
-                     RepairActionType.WriteId3FromFilename,
-                     RepairActionType.RetagCover,
-                     RepairActionType.Rename,
-                     RepairActionType.ConvertWavToFlac
+                     RepairActionType.NormalizeVolume,
+                     RepairActionType.FixId3Info,
+                     RepairActionType.UpgradeCoverArt,
+                     RepairActionType.RenameFiles,
+                     RepairActionType.OrganizeLibrary
                  })
         {
             if (GetRepairCandidateCount(action, records) > 0)
@@ -640,8 +639,8 @@ public partial class MainWindow : Window
             }
         }
 
-        // With no candidates for any action, RecalculateLength is returned as the default.
-        return RepairActionType.RecalculateLength;
+        // With no candidates for any action, NormalizeVolume is returned as the default.
+        return RepairActionType.NormalizeVolume;
     }
 
     private void SetLibraryItems(IReadOnlyList<IssueRow> items, string title, bool showTitle)

@@ -165,13 +165,13 @@ public partial class MainWindow : Window
             AllTracksFilterButton.ClearValue(ForegroundProperty);
         }
 
-        UpdateIssueFilterButtonState(MissingSongInfoCard, IssueCategory.SongInformation);
-        UpdateIssueFilterButtonState(MissingLyricsCard, IssueCategory.Lyrics);
-        UpdateIssueFilterButtonState(MissingCoverArtCard, IssueCategory.CoverArt);
-        UpdateIssueFilterButtonState(LowQualityCoverArtCard, IssueCategory.CoverQuality);
-        UpdateIssueFilterButtonState(FilenameIssuesCard, IssueCategory.Filename);
-        UpdateIssueFilterButtonState(VolumeNotUnifiedCard, IssueCategory.Metadata);
-        UpdateIssueFilterButtonState(DirectoryIssuesCard, IssueCategory.Directory);
+        UpdateIssueFilterButtonState(MissingSongInfoCard, IssueCategory.MissingSongInfo);
+        UpdateIssueFilterButtonState(MissingLyricsCard, IssueCategory.MissingLyrics);
+        UpdateIssueFilterButtonState(MissingCoverArtCard, IssueCategory.MissingCoverArt);
+        UpdateIssueFilterButtonState(LowQualityCoverArtCard, IssueCategory.LowQualityCoverArt);
+        UpdateIssueFilterButtonState(FilenameIssuesCard, IssueCategory.FilenameIssues);
+        UpdateIssueFilterButtonState(VolumeNotUnifiedCard, IssueCategory.VolumeNotUnified);
+        UpdateIssueFilterButtonState(DirectoryIssuesCard, IssueCategory.DirectoryIssues);
     }
 
     private void UpdateIssueFilterButtonState(System.Windows.Controls.Button button, IssueCategory category)

@@ -222,13 +222,13 @@ public partial class MainWindow : Window
         foreach (var token in tokens)
         {
             IssueCategory? category =
-                token == LanguageCatalog.Get("issue.info") ? IssueCategory.CompleteMetadata :
-                token == LanguageCatalog.Get("issue.lyrics") ? IssueCategory.IncompleteLyrics :
-                token == LanguageCatalog.Get("issue.cover") ? IssueCategory.MissingCover :
-                token == LanguageCatalog.Get("issue.cover_low") ? IssueCategory.LowQualityCover :
-                token == LanguageCatalog.Get("issue.filename") ? IssueCategory.FilenameIssue :
-                token == LanguageCatalog.Get("issue.folder") ? IssueCategory.FolderPlacement :
-                token == LanguageCatalog.Get("issue.volume") ? IssueCategory.AudioVolume :
+                token == LanguageCatalog.Get("issue.info") ? IssueCategory.MissingSongInfo :
+                token == LanguageCatalog.Get("issue.lyrics") ? IssueCategory.MissingLyrics :
+                token == LanguageCatalog.Get("issue.cover") ? IssueCategory.MissingCoverArt :
+                token == LanguageCatalog.Get("issue.cover_low") ? IssueCategory.LowQualityCoverArt :
+                token == LanguageCatalog.Get("issue.filename") ? IssueCategory.FilenameIssues :
+                token == LanguageCatalog.Get("issue.folder") ? IssueCategory.DirectoryIssues :
+                token == LanguageCatalog.Get("issue.volume") ? IssueCategory.VolumeNotUnified :
                 null;
 
             if (category is null)
@@ -268,12 +268,12 @@ public partial class MainWindow : Window
 
         return LanguageCatalog.Format(
             "results.summary.main",
-            GetIssueCount(IssueCategory.CompleteMetadata),
-            GetIssueCount(IssueCategory.IncompleteLyrics),
-            GetIssueCount(IssueCategory.MissingCover) + GetIssueCount(IssueCategory.LowQualityCover),
-            GetIssueCount(IssueCategory.FilenameIssue),
-            GetIssueCount(IssueCategory.FolderPlacement),
-            GetIssueCount(IssueCategory.AudioVolume));
+            GetIssueCount(IssueCategory.MissingSongInfo),
+            GetIssueCount(IssueCategory.MissingLyrics),
+            GetIssueCount(IssueCategory.MissingCoverArt) + GetIssueCount(IssueCategory.LowQualityCoverArt),
+            GetIssueCount(IssueCategory.FilenameIssues),
+            GetIssueCount(IssueCategory.DirectoryIssues),
+            GetIssueCount(IssueCategory.VolumeNotUnified));
     }
     private void IssueDetailsGrid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {

@@ -523,9 +523,9 @@ public partial class MainWindow
             counts,
             maxVisibleItems: 4,
             [
-                new BreakdownItem(RepairActionType.WriteBasicTags, "queue.card.breakdown.song_info"),
-                new BreakdownItem(RepairActionType.FetchLyrics, "queue.card.breakdown.lyrics"),
-                new BreakdownItem(RepairActionType.ReplaceCover, "queue.card.breakdown.cover"),
+                new BreakdownItem(RepairActionType.FixId3Info, "queue.card.breakdown.song_info"),
+                new BreakdownItem(RepairActionType.FixLyrics, "queue.card.breakdown.lyrics"),
+                new BreakdownItem(RepairActionType.UpgradeCoverArt, "queue.card.breakdown.cover"),
                 new BreakdownItem(RepairActionType.NormalizeVolume, "queue.card.breakdown.volume")
             ]);
     }
@@ -539,8 +539,8 @@ public partial class MainWindow
 
         // The cleanup lines are counted per issue category rather than taken from the snapshot, so
         // their sum does not have to equal the cleanup total in the header.
-        var filenameReview = CountTracksWithIssueCategory(IssueCategory.FilenameReview);
-        var folderReview = CountTracksWithIssueCategory(IssueCategory.FolderReview);
+        var filenameReview = CountTracksWithIssueCategory(IssueCategory.FilenameIssues);
+        var folderReview = CountTracksWithIssueCategory(IssueCategory.DirectoryIssues);
         if (filenameReview > 0)
         {
             lines.Add(LanguageCatalog.Format("queue.card.breakdown.filename", filenameReview));

@@ -84,8 +84,8 @@ namespace MusicCleaner
         private static IReadOnlyList<RepairActionType> GetSummaryQueueActions(bool includeOrganization)
         {
             return includeOrganization
-                ? [RepairActionType.Rename, RepairActionType.Organize]
-                : [RepairActionType.SongInfo, RepairActionType.Genre, RepairActionType.Lyrics, RepairActionType.Cover, RepairActionType.Volume];
+                ? [RepairActionType.RenameFiles, RepairActionType.OrganizeLibrary]
+                : [RepairActionType.FixId3Info, RepairActionType.RefreshSongInfo, RepairActionType.FixLyrics, RepairActionType.UpgradeCoverArt, RepairActionType.NormalizeVolume];
         }
 
         /// <summary>
@@ -277,13 +277,13 @@ namespace MusicCleaner
         {
             return category switch
             {
-                IssueCategory.MissingId3 => RepairActionPresentation.GetActionDisplayName(RepairActionType.SongInfo),
-                IssueCategory.MissingGenre => RepairActionPresentation.GetActionDisplayName(RepairActionType.Genre),
-                IssueCategory.MissingLyricsTag => RepairActionPresentation.GetActionDisplayName(RepairActionType.Lyrics),
-                IssueCategory.MissingCover or IssueCategory.LowResolutionCover => RepairActionPresentation.GetActionDisplayName(RepairActionType.Cover),
-                IssueCategory.PoorFileName => RepairActionPresentation.GetActionDisplayName(RepairActionType.Rename),
-                IssueCategory.PoorFolderOrganization => RepairActionPresentation.GetActionDisplayName(RepairActionType.Organize),
-                IssueCategory.MissingVolumeTag => RepairActionPresentation.GetActionDisplayName(RepairActionType.Volume),
+                IssueCategory.MissingSongInfo => RepairActionPresentation.GetActionDisplayName(RepairActionType.FixId3Info),
+                IssueCategory.LowConfidenceSongInfo => RepairActionPresentation.GetActionDisplayName(RepairActionType.RefreshSongInfo),
+                IssueCategory.MissingLyrics => RepairActionPresentation.GetActionDisplayName(RepairActionType.FixLyrics),
+                IssueCategory.MissingCoverArt or IssueCategory.LowQualityCoverArt => RepairActionPresentation.GetActionDisplayName(RepairActionType.UpgradeCoverArt),
+                IssueCategory.FilenameIssues => RepairActionPresentation.GetActionDisplayName(RepairActionType.RenameFiles),
+                IssueCategory.DirectoryIssues => RepairActionPresentation.GetActionDisplayName(RepairActionType.OrganizeLibrary),
+                IssueCategory.VolumeNotUnified => RepairActionPresentation.GetActionDisplayName(RepairActionType.NormalizeVolume),
                 _ => LanguageCatalog.Get("selected.issue_action.default")
             };
         }
@@ -392,12 +392,12 @@ namespace MusicCleaner
         {
             return actionType switch
             {
-                RepairActionType.SongInfo => GetSongInfoActionDescription(record),
-                RepairActionType.Lyrics => GetLyricsActionDescription(record),
-                RepairActionType.Cover => GetCoverActionDescription(record),
-                RepairActionType.Volume => GetVolumeActionDescription(record),
-                RepairActionType.Rename => GetRenameActionDescription(record),
-                RepairActionType.Organize => GetOrganizeActionDescription(record),
+                RepairActionType.FixId3Info => GetSongInfoActionDescription(record),
+                RepairActionType.FixLyrics => GetLyricsActionDescription(record),
+                RepairActionType.UpgradeCoverArt => GetCoverActionDescription(record),
+                RepairActionType.NormalizeVolume => GetVolumeActionDescription(record),
+                RepairActionType.RenameFiles => GetRenameActionDescription(record),
+                RepairActionType.OrganizeLibrary => GetOrganizeActionDescription(record),
                 _ => LanguageCatalog.Get("action.description.default")
             };
         }
@@ -410,10 +410,10 @@ namespace MusicCleaner
         {
             return actionType switch
             {
-                RepairActionType.Lyrics => LanguageCatalog.Get("selected.issue_action.blocked.song_info_first"),
-                RepairActionType.Cover => LanguageCatalog.Get("selected.issue_action.blocked.song_info_first"),
-                RepairActionType.Rename => GetRenameActionBlockedDescription(record),
-                RepairActionType.Organize => LanguageCatalog.Get("selected.issue_action.blocked.song_info_first"),
+                RepairActionType.FixLyrics => LanguageCatalog.Get("selected.issue_action.blocked.song_info_first"),
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("selected.issue_action.blocked.song_info_first"),
+                RepairActionType.RenameFiles => GetRenameActionBlockedDescription(record),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Get("selected.issue_action.blocked.song_info_first"),
                 _ => LanguageCatalog.Get("selected.issue_action.blocked.default")
             };
         }
@@ -422,8 +422,8 @@ namespace MusicCleaner
         {
             return actionType switch
             {
-                RepairActionType.Rename => LanguageCatalog.Format("action.description.filename.rule_inline", _renameTemplate),
-                RepairActionType.Organize => LanguageCatalog.Format("action.description.folder.rule_inline", _folderOrganizationSettings.Template),
+                RepairActionType.RenameFiles => LanguageCatalog.Format("action.description.filename.rule_inline", _renameTemplate),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Format("action.description.folder.rule_inline", _folderOrganizationSettings.Template),
                 _ => null
             };
         }

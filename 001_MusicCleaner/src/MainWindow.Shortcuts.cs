@@ -185,7 +185,7 @@ public partial class MainWindow
             // After the refresh, the file edited last is selected. This replaces the selection
             // that was restored from the original paths.
             SelectLibraryRowByPath(window.LastEditedFilePath);
-            ShowStep(Core.Workflow.AppStep.Library);
+            ShowStep(Core.Workflow.AppStep.Scan);
         }
     }
 
@@ -356,7 +356,7 @@ public partial class MainWindow
                 progress);
             // Only the paths that succeeded are refreshed. Files that failed keep their old rows.
             await RefreshEditedLibraryRecordsAsync(result.UpdatedPaths, originalSelectionPaths, selectionRestoreContext);
-            ShowStep(Core.Workflow.AppStep.Library);
+            ShowStep(Core.Workflow.AppStep.Scan);
 
             if (result.Failures.Count == 0)
             {
@@ -436,7 +436,7 @@ public partial class MainWindow
             return;
         }
 
-        ShowPreview(Core.Models.RepairActionType.RenameUsingTagFormat, selectedRecords);
+        ShowPreview(Core.Models.RepairActionType.RenameFiles, selectedRecords);
     }
 
     private void PreviewSelectedOrganizeMenuItem_Click(object sender, RoutedEventArgs e)
@@ -447,7 +447,7 @@ public partial class MainWindow
             return;
         }
 
-        ShowPreview(Core.Models.RepairActionType.OrganizeUsingMetadata, selectedRecords);
+        ShowPreview(Core.Models.RepairActionType.OrganizeLibrary, selectedRecords);
     }
 
     private async void ExportCompatibleCopiesMenuItem_Click(object sender, RoutedEventArgs e)

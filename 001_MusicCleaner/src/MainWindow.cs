@@ -29,13 +29,13 @@ public partial class MainWindow : Window
     {
         return actionType switch
         {
-            RepairActionType.WriteMetadata => new HashSet<IssueCategory> { IssueCategory.Metadata },
-            RepairActionType.RefreshMetadata => new HashSet<IssueCategory> { IssueCategory.Metadata, IssueCategory.IncompleteMetadata },
-            RepairActionType.MissingLyrics => new HashSet<IssueCategory> { IssueCategory.MissingLyrics },
-            RepairActionType.MissingCover => new HashSet<IssueCategory> { IssueCategory.MissingCover, IssueCategory.LowResolutionCover },
-            RepairActionType.VolumeNormalization => new HashSet<IssueCategory> { IssueCategory.ReplayGainMissing },
-            RepairActionType.Filename => new HashSet<IssueCategory> { IssueCategory.InvalidFileName },
-            RepairActionType.FolderName => new HashSet<IssueCategory> { IssueCategory.MessyFolderStructure },
+            RepairActionType.FixId3Info => new HashSet<IssueCategory> { IssueCategory.MissingSongInfo },
+            RepairActionType.RefreshSongInfo => new HashSet<IssueCategory> { IssueCategory.MissingSongInfo, IssueCategory.LowConfidenceSongInfo },
+            RepairActionType.FixLyrics => new HashSet<IssueCategory> { IssueCategory.MissingLyrics },
+            RepairActionType.UpgradeCoverArt => new HashSet<IssueCategory> { IssueCategory.MissingCoverArt, IssueCategory.LowQualityCoverArt },
+            RepairActionType.NormalizeVolume => new HashSet<IssueCategory> { IssueCategory.VolumeNotUnified },
+            RepairActionType.RenameFiles => new HashSet<IssueCategory> { IssueCategory.FilenameIssues },
+            RepairActionType.OrganizeLibrary => new HashSet<IssueCategory> { IssueCategory.DirectoryIssues },
             _ => new HashSet<IssueCategory>(),
         };
     }
@@ -95,16 +95,16 @@ public partial class MainWindow : Window
     {
         return actionType switch
         {
-            RepairActionType.WriteMetadata => LanguageCatalog.Get("selected.panel.completed.detail.id3"),
-            RepairActionType.RefreshMetadata => LanguageCatalog.Get("selected.panel.completed.detail.id3"),
-            RepairActionType.MissingLyrics => LanguageCatalog.Get("selected.panel.completed.detail.lyrics"),
-            RepairActionType.MissingCover => LanguageCatalog.Get("selected.panel.completed.detail.cover"),
-            RepairActionType.VolumeNormalization => LanguageCatalog.Get("selected.panel.completed.detail.volume"),
-            RepairActionType.Filename => string.Join(
+            RepairActionType.FixId3Info => LanguageCatalog.Get("selected.panel.completed.detail.id3"),
+            RepairActionType.RefreshSongInfo => LanguageCatalog.Get("selected.panel.completed.detail.id3"),
+            RepairActionType.FixLyrics => LanguageCatalog.Get("selected.panel.completed.detail.lyrics"),
+            RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("selected.panel.completed.detail.cover"),
+            RepairActionType.NormalizeVolume => LanguageCatalog.Get("selected.panel.completed.detail.volume"),
+            RepairActionType.RenameFiles => string.Join(
                 Environment.NewLine,
                 LanguageCatalog.Get("selected.panel.completed.detail.filename"),
                 LanguageCatalog.Format("selected.panel.completed.detail.filename_name", Path.GetFileName(resolvedPath))),
-            RepairActionType.FolderName => string.Join(
+            RepairActionType.OrganizeLibrary => string.Join(
                 Environment.NewLine,
                 LanguageCatalog.Get("selected.panel.completed.detail.folder"),
                 LanguageCatalog.Format("selected.panel.completed.detail.location", resolvedPath)),
@@ -120,9 +120,9 @@ public partial class MainWindow : Window
             // The generic "no safe changes" text from the ID3 repair is replaced with a
             // panel-specific message. The match is exact and ordinal against the current
             // language's string, so a change in translation stops the replacement.
-            return actionType is RepairActionType.WriteMetadata or RepairActionType.RefreshMetadata &&
+            return actionType is RepairActionType.FixId3Info or RepairActionType.RefreshSongInfo &&
                    string.Equals(detail, LanguageCatalog.Get("repair.id3.no_safe_changes"), StringComparison.Ordinal)
-                ? (actionType == RepairActionType.RefreshMetadata
+                ? (actionType == RepairActionType.RefreshSongInfo
                     ? LanguageCatalog.Get("selected.panel.unresolved.detail.refresh")
                     : LanguageCatalog.Get("selected.panel.unresolved.detail.id3"))
                 : detail;
@@ -130,10 +130,10 @@ public partial class MainWindow : Window
 
         return actionType switch
         {
-            RepairActionType.WriteMetadata => LanguageCatalog.Get("selected.panel.unresolved.detail.id3"),
-            RepairActionType.RefreshMetadata => LanguageCatalog.Get("selected.panel.unresolved.detail.refresh"),
-            RepairActionType.MissingLyrics => LanguageCatalog.Get("selected.panel.unresolved.detail.lyrics"),
-            RepairActionType.MissingCover => LanguageCatalog.Get("selected.panel.unresolved.detail.cover"),
+            RepairActionType.FixId3Info => LanguageCatalog.Get("selected.panel.unresolved.detail.id3"),
+            RepairActionType.RefreshSongInfo => LanguageCatalog.Get("selected.panel.unresolved.detail.refresh"),
+            RepairActionType.FixLyrics => LanguageCatalog.Get("selected.panel.unresolved.detail.lyrics"),
+            RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("selected.panel.unresolved.detail.cover"),
             _ => LanguageCatalog.Get("selected.panel.unresolved.detail.default"),
         };
     }
@@ -142,13 +142,13 @@ public partial class MainWindow : Window
     {
         return actionType switch
         {
-            RepairActionType.WriteMetadata => LanguageCatalog.Get("progress.id3.done"),
-            RepairActionType.RefreshMetadata => LanguageCatalog.Get("progress.refresh.done"),
-            RepairActionType.MissingLyrics => LanguageCatalog.Get("progress.lyrics.done"),
-            RepairActionType.MissingCover => LanguageCatalog.Get("progress.cover.done"),
-            RepairActionType.VolumeNormalization => LanguageCatalog.Get("progress.volume.done"),
-            RepairActionType.Filename => LanguageCatalog.Get("progress.filename.done"),
-            RepairActionType.FolderName => LanguageCatalog.Get("progress.folder.done"),
+            RepairActionType.FixId3Info => LanguageCatalog.Get("progress.id3.done"),
+            RepairActionType.RefreshSongInfo => LanguageCatalog.Get("progress.refresh.done"),
+            RepairActionType.FixLyrics => LanguageCatalog.Get("progress.lyrics.done"),
+            RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("progress.cover.done"),
+            RepairActionType.NormalizeVolume => LanguageCatalog.Get("progress.volume.done"),
+            RepairActionType.RenameFiles => LanguageCatalog.Get("progress.filename.done"),
+            RepairActionType.OrganizeLibrary => LanguageCatalog.Get("progress.folder.done"),
             _ => LanguageCatalog.Get("result.status.updated"),
         };
     }
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
         // the old row order is gone.
         RememberVisibleLibraryPositions();
         await RunScanAsync(showSuccessBanner: false, restoreLibrary: true, forceRescan: false);
-        ShowStep(AppStep.Library);
+        ShowStep(AppStep.Scan);
 
         // Preferred paths put each item's new location first (target path, else original path),
         // then the original path, then the user's prior selection. After a rename or move the row
@@ -388,23 +388,23 @@ public partial class MainWindow : Window
 
     private static bool UsesOnlineLookup(RepairActionType actionType)
     {
-        return actionType is RepairActionType.WriteMetadata
-            or RepairActionType.RefreshMetadata
-            or RepairActionType.MissingLyrics
-            or RepairActionType.MissingCover;
+        return actionType is RepairActionType.FixId3Info
+            or RepairActionType.RefreshSongInfo
+            or RepairActionType.FixLyrics
+            or RepairActionType.UpgradeCoverArt;
     }
 
     private static string GetRepairProgressDetail(RepairActionType actionType, bool quickRepair)
     {
         var key = actionType switch
         {
-            RepairActionType.WriteMetadata => quickRepair ? "quick_repair.progress.detail.id3" : "cleanup.progress.detail.id3",
-            RepairActionType.RefreshMetadata => quickRepair ? "quick_repair.progress.detail.refresh" : "cleanup.progress.detail.refresh",
-            RepairActionType.MissingLyrics => quickRepair ? "quick_repair.progress.detail.lyrics" : "cleanup.progress.detail.lyrics",
-            RepairActionType.MissingCover => quickRepair ? "quick_repair.progress.detail.cover" : "cleanup.progress.detail.cover",
-            RepairActionType.VolumeNormalization => quickRepair ? "quick_repair.progress.detail.volume" : "cleanup.progress.detail.volume",
-            RepairActionType.Filename => quickRepair ? "quick_repair.progress.detail.filename" : "cleanup.progress.detail.filename",
-            RepairActionType.FolderName => quickRepair ? "quick_repair.progress.detail.folder" : "cleanup.progress.detail.folder",
+            RepairActionType.FixId3Info => quickRepair ? "quick_repair.progress.detail.id3" : "cleanup.progress.detail.id3",
+            RepairActionType.RefreshSongInfo => quickRepair ? "quick_repair.progress.detail.refresh" : "cleanup.progress.detail.refresh",
+            RepairActionType.FixLyrics => quickRepair ? "quick_repair.progress.detail.lyrics" : "cleanup.progress.detail.lyrics",
+            RepairActionType.UpgradeCoverArt => quickRepair ? "quick_repair.progress.detail.cover" : "cleanup.progress.detail.cover",
+            RepairActionType.NormalizeVolume => quickRepair ? "quick_repair.progress.detail.volume" : "cleanup.progress.detail.volume",
+            RepairActionType.RenameFiles => quickRepair ? "quick_repair.progress.detail.filename" : "cleanup.progress.detail.filename",
+            RepairActionType.OrganizeLibrary => quickRepair ? "quick_repair.progress.detail.folder" : "cleanup.progress.detail.folder",
             _ => null,
         };
 
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
 
     private void BeginRepairSessionUi(string busyText, string progressTitle, string progressDetail, int totalWork)
     {
-        ShowStep(AppStep.Library);
+        ShowStep(AppStep.Scan);
         HideStatusBanner();
         // enableCancel is false here because cancelling goes through CancelCleanupButton, which is
         // enabled below.

@@ -91,13 +91,13 @@ namespace MusicCleaner {
             switch (info.Status) {
                 case RepairExecutionStatus.Succeeded:
                     return info.ActionType switch {
-                        RepairActionType.FixTags => LanguageCatalog.Get("progress.id3.done"),
-                        RepairActionType.RefreshMetadata => LanguageCatalog.Get("progress.refresh.done"),
-                        RepairActionType.AddLyrics => LanguageCatalog.Get("progress.lyrics.done"),
-                        RepairActionType.AddCover => LanguageCatalog.Get("progress.cover.done"),
+                        RepairActionType.FixId3Info => LanguageCatalog.Get("progress.id3.done"),
+                        RepairActionType.RefreshSongInfo => LanguageCatalog.Get("progress.refresh.done"),
+                        RepairActionType.FixLyrics => LanguageCatalog.Get("progress.lyrics.done"),
+                        RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("progress.cover.done"),
                         RepairActionType.NormalizeVolume => LanguageCatalog.Get("progress.volume.done"),
-                        RepairActionType.RenameFile => LanguageCatalog.Get("progress.filename.done"),
-                        RepairActionType.OrganizeFolder => LanguageCatalog.Get("progress.folder.done"),
+                        RepairActionType.RenameFiles => LanguageCatalog.Get("progress.filename.done"),
+                        RepairActionType.OrganizeLibrary => LanguageCatalog.Get("progress.folder.done"),
                         _ => LanguageCatalog.Get("result.status.updated")
                     };
                 case RepairExecutionStatus.Skipped:

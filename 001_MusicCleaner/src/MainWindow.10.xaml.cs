@@ -104,7 +104,7 @@ public partial class MainWindow : Window
 
         if (_selectionBuiltFromAutoScan && _selectedFiles.Count > 0)
         {
-            var source = ImportPathUtilities.BuildSourceSummary(_selectedFiles, maxEntries: 3);
+            var source = ImportPathUtilities.BuildSourceSummary(_selectedFiles, maxGroups: 3);
             return LanguageCatalog.Format("selection.summary.auto_scan_with_sources", _selectedFiles.Count, source.DisplayText);
         }
 
@@ -219,7 +219,7 @@ public partial class MainWindow : Window
         // Clearing also wipes the saved last-library session, so the cleared selection is not
         // restored later.
         _lastLibrarySessionStore.Clear();
-        ResetScanPreviewState(clearSelectionSnapshot: true);
+        ResetScanPreviewState(clearRepairDisplayState: true);
         RebuildScanMetrics();
         UpdateRepairAvailability();
         UpdateQuickRepairCallToAction();

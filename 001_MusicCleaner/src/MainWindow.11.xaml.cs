@@ -46,13 +46,13 @@ public partial class MainWindow : Window
         string? renameTemplate = null;
         // Template validation runs only when a rename is requested. A failed validation returns
         // before anything is logged or any UI session starts.
-        if (actions.Contains(RepairActionType.RenameFiles) && !TryGetValidatedRenameTemplate(saveNormalized: true, out renameTemplate))
+        if (actions.Contains(RepairActionType.RenameFiles) && !TryGetValidatedRenameTemplate(showMessage: true, out renameTemplate))
         {
             return;
         }
 
         if (actions.Contains(RepairActionType.OrganizeLibrary) &&
-            !TryGetValidatedFolderOrganizationSettings(saveNormalized: true, out folderOrganizationSettings))
+            !TryGetValidatedFolderOrganizationSettings(showMessage: true, out folderOrganizationSettings))
         {
             return;
         }
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
                 // generic text for that action.
                 var detail = !info.IsFinal && !string.IsNullOrWhiteSpace(info.StageDetail)
                     ? info.StageDetail
-                    : GetRepairProgressDetail(info.ActionType, showOnlineHelp: true);
+                    : GetRepairProgressDetail(info.ActionType, quickRepair: true);
                 QueueCleanupProgressRefresh(
                     LanguageCatalog.Get("quick_repair.progress.running"),
                     detail,
@@ -223,8 +223,6 @@ public partial class MainWindow : Window
                 UpdateLiveTrackStatus(info.FilePath, info.Status, liveSummary);
             });
 
-            // For a selection run, skip backups for final review are suppressed. A full-library
-            // run keeps them.
             var sessionResult = await _repairService.ExecuteQuickRepairAsync(
                 workingRecords,
                 actions,
@@ -232,8 +230,7 @@ public partial class MainWindow : Window
                 renameTemplate ?? "{artist} - {title}",
                 finalNormalizedQuality,
                 progress,
-                cancellationToken,
-                suppressFinalReviewSkipBackup: targetRecords is not null);
+                cancellationToken);
 
             if (!string.IsNullOrWhiteSpace(sessionResult.BackupSessionId))
             {
@@ -362,12 +359,12 @@ public partial class MainWindow : Window
                 finalTitle,
                 finalSummary,
                 allRows,
-                canRollback: totalSucceeded > 0,
-                canRestoreBackup: hasRestoreBackup,
-                lastActionKind: LastActionKind.QuickRepair,
+                canUndo: totalSucceeded > 0,
+                hasRestoreBackup: hasRestoreBackup,
+                actionKind: LastActionKind.QuickRepair,
                 activityName: LanguageCatalog.Get("quick_repair.complete.activity_name"),
                 allRepairSessionItems,
-                selectedPathsAfterSuccess: preserveCurrentSelection ? originalSelectionPaths : null,
+                originalSelectionPaths: preserveCurrentSelection ? originalSelectionPaths : null,
                 selectionRestoreContext: preserveCurrentSelection ? selectionRestoreContext : null);
         }
         catch (Exception exception)

@@ -650,7 +650,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // forceOverwrite is false so the review flow only fills missing data, and reviewSource
+        // Quick repair never forces, so the review flow only fills missing data; triggerSource
         // tells which summary dialog started the run.
         await RunQuickRepairAsync(
             selectedRecords,
@@ -658,7 +658,6 @@ public partial class MainWindow : Window
                 ? "review_tracks.cleanup.title"
                 : "review_tracks.repairs.title"),
             queueActions,
-            forceOverwrite: false,
-            reviewSource: includeOrganization ? "summary-cleanup-dialog" : "summary-repairs-dialog");
+            triggerSource: includeOrganization ? "summary-cleanup-dialog" : "summary-repairs-dialog");
     }
 }

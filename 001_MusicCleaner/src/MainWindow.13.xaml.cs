@@ -432,7 +432,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var preview = BuildRepairPreview(actionType, snapshot);
+        var preview = BuildRepairPreview(actionType, snapshot, showRenameTemplateErrors: true);
 
         if (preview is null)
         {
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var window = new PreviewWindow(preview, selectable: true)
+        var window = new PreviewWindow(preview, allowApply: true)
         {
             Owner = this
         };

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         // The template is only validated for RenameFiles. For every other action it stays null
         // when passed to the preview and the repair service.
         if (actionType == RepairActionType.RenameFiles &&
-            !TryGetValidatedRenameTemplate(showDialog: true, out renameTemplate))
+            !TryGetValidatedRenameTemplate(showMessage: true, out renameTemplate))
         {
             return;
         }
@@ -124,8 +124,8 @@ public partial class MainWindow : Window
             var preview = BuildRepairPreview(
                 actionType,
                 sourceRecords,
-                includeAllCleanable: false,
-                renameTemplate: renameTemplate);
+                showRenameTemplateErrors: true,
+                renameTemplateOverride: renameTemplate);
             // A null preview means the builder already dealt with the user, so the method stops
             // without showing another message.
             if (preview is null)
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
                 // Final reports fall back to the idle detail for the action.
                 var stageDetail = !progressInfo.IsFinal && !string.IsNullOrWhiteSpace(progressInfo.StageDetail)
                     ? progressInfo.StageDetail
-                    : GetRepairProgressDetail(progressInfo.ActionType, isRunning: false);
+                    : GetRepairProgressDetail(progressInfo.ActionType, quickRepair: false);
                 QueueCleanupProgressRefresh(
                     LanguageCatalog.Format("cleanup.progress.running_action", RepairActionPresentation.GetQuickRepairActionLabel(actionType).ToLowerInvariant()),
                     stageDetail,

@@ -159,7 +159,7 @@ public partial class MainWindow
                 unresolvedActions,
                 unresolvedIssueCategories,
                 BuildUnresolvedIssueMessage(unresolvedRepairLabels),
-                IsUnresolved: true);
+                RequiresManualReview: true);
             repairDisplayStatesChanged = true;
             _liveTrackStatuses[unresolvedPath] = new LibraryLiveTrackStatus(
                 LanguageCatalog.Get("selected.panel.unresolved.live_status"),

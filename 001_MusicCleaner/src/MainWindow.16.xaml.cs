@@ -45,20 +45,20 @@ public partial class MainWindow : Window
                 ? LanguageCatalog.Get("queue.card.action.duplicates_disabled")
                 : LanguageCatalog.Get("queue.card.action.duplicates_complete");
             UpdateQueueActionCardStyle(
-                active: _scanResult != null,
-                card: LibraryDuplicateReviewCardBorder,
-                titleText: LibraryDuplicateReviewTitleText,
-                countText: LibraryDuplicateReviewCountText,
-                hintText: LibraryDuplicateReviewHintText,
-                actionText: LibraryDuplicateReviewActionText,
+                isComplete: _scanResult != null,
+                border: LibraryDuplicateReviewCardBorder,
+                label: LibraryDuplicateReviewTitleText,
+                pill: LibraryDuplicateReviewCountText,
+                detail: LibraryDuplicateReviewHintText,
+                action: LibraryDuplicateReviewActionText,
                 iconBorder: LibraryDuplicateReviewIconBorder,
-                arrowText: LibraryDuplicateReviewArrowText,
-                idleBorderColor: Color.FromRgb(251, 249, 244),
-                activeBorderColor: Color.FromRgb(230, 224, 210),
-                idleCountColor: Color.FromRgb(122, 116, 102),
-                activeCountColor: Color.FromRgb(74, 80, 78),
-                hintColor: Color.FromRgb(124, 122, 114),
-                boxColor: Color.FromRgb(241, 238, 230));
+                iconText: LibraryDuplicateReviewArrowText,
+                defaultBackground: Color.FromRgb(251, 249, 244),
+                defaultBorder: Color.FromRgb(230, 224, 210),
+                defaultLabel: Color.FromRgb(122, 116, 102),
+                defaultPrimary: Color.FromRgb(74, 80, 78),
+                defaultSecondary: Color.FromRgb(124, 122, 114),
+                defaultIconBackground: Color.FromRgb(241, 238, 230));
             return;
         }
 
@@ -69,20 +69,20 @@ public partial class MainWindow : Window
         // With groups present the card is styled as inactive, unlike the finished-scan empty
         // state, which is styled as active.
         UpdateQueueActionCardStyle(
-            active: false,
-            card: LibraryDuplicateReviewCardBorder,
-            titleText: LibraryDuplicateReviewTitleText,
-            countText: LibraryDuplicateReviewCountText,
-            hintText: LibraryDuplicateReviewHintText,
-            actionText: LibraryDuplicateReviewActionText,
+            isComplete: false,
+            border: LibraryDuplicateReviewCardBorder,
+            label: LibraryDuplicateReviewTitleText,
+            pill: LibraryDuplicateReviewCountText,
+            detail: LibraryDuplicateReviewHintText,
+            action: LibraryDuplicateReviewActionText,
             iconBorder: LibraryDuplicateReviewIconBorder,
-            arrowText: LibraryDuplicateReviewArrowText,
-            idleBorderColor: Color.FromRgb(251, 249, 244),
-            activeBorderColor: Color.FromRgb(230, 224, 210),
-            idleCountColor: Color.FromRgb(122, 116, 102),
-            activeCountColor: Color.FromRgb(74, 80, 78),
-            hintColor: Color.FromRgb(124, 122, 114),
-            boxColor: Color.FromRgb(241, 238, 230));
+            iconText: LibraryDuplicateReviewArrowText,
+            defaultBackground: Color.FromRgb(251, 249, 244),
+            defaultBorder: Color.FromRgb(230, 224, 210),
+            defaultLabel: Color.FromRgb(122, 116, 102),
+            defaultPrimary: Color.FromRgb(74, 80, 78),
+            defaultSecondary: Color.FromRgb(124, 122, 114),
+            defaultIconBackground: Color.FromRgb(241, 238, 230));
     }
 
     private string BuildDuplicateReviewHintText()
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
                 RepairActionPresentation.GetQuickRepairActionDescription(action),
                 GetQuickRepairPlannedActionCount(action, records),
                 IsOrganizationAction(action),
-                IncludeInQuickRepair: true))
+                isSelected: true))
             .Where(row => row.Count > 0)
             .ToList();
     }

@@ -454,11 +454,11 @@ public partial class MainWindow : Window
             LanguageCatalog.Get("library.restore.non_library_sources.action"),
             null,
             () => RunScanAsync(
-                showReport: true,
-                forceFileTask: true,
-                runFullLibraryPipeline: true,
-                mode: "RefreshLibrary",
-                forceFullRescan: true));
+                showStepAfterScan: true,
+                showCompletionBanner: true,
+                showProgressUi: true,
+                progressMode: "RefreshLibrary",
+                preserveLibraryView: false));
     }
 
     /// <summary>
@@ -620,11 +620,11 @@ public partial class MainWindow : Window
         }
 
         await RunScanAsync(
-            showReport: false,
-            forceFileTask: false,
-            runFullLibraryPipeline: true,
-            mode: "RefreshLibrary",
-            forceFullRescan: true);
+            showStepAfterScan: false,
+            showCompletionBanner: false,
+            showProgressUi: true,
+            progressMode: "RefreshLibrary",
+            preserveLibraryView: false);
         ShowStep(AppStep.Scan);
         ShowStatusBanner(
             LanguageCatalog.Get("library.refresh.banner.title"),

@@ -437,7 +437,7 @@ public partial class MainWindow : Window
             // the long Task.Run starts.
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
 
-            var discoveryProgress = CreateThrottledScanProgressReporter(showImportCounts: true);
+            var discoveryProgress = CreateThrottledScanProgressReporter(showProgressUi: true);
             _selectedFiles = await Task.Run(() =>
             {
                 var results = new List<string>();
@@ -617,11 +617,11 @@ public partial class MainWindow : Window
         }
 
         await RunScanAsync(
-            appendToActiveLibrary: true,
-            useSelectionBanner: true,
-            allowManualFilePromptAfterPartial: true,
+            showStepAfterScan: true,
+            showCompletionBanner: true,
+            showProgressUi: true,
             "AutoScan",
-            useActiveLibraryImportTarget: true);
+            reuseBusyState: true);
     }
 
     private async void ImportFolderButton_Click(object sender, RoutedEventArgs e)
@@ -667,7 +667,7 @@ public partial class MainWindow : Window
                     discoveredFiles.Count
                 });
             // Only the files added by this import are passed on to be scanned.
-            var incomingFiles = AppendImportedSources([folderPath], discoveredFiles);
+            var incomingFiles = AppendImportedSources([folderPath], discoveredFiles, []);
             await RunScanForImportedFilesAsync(
                 incomingFiles,
                 "FolderImport");
@@ -733,7 +733,7 @@ public partial class MainWindow : Window
             ScanProgressPanel.BringIntoView();
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
 
-            var progress = CreateThrottledScanProgressReporter(showImportCounts: true);
+            var progress = CreateThrottledScanProgressReporter(showProgressUi: true);
             var discoveredFiles = await Task.Run(
                 () => DiscoverImportedFolderFiles(folderPaths, progress, cancellationToken),
                 cancellationToken);

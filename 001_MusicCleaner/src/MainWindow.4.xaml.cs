@@ -182,7 +182,7 @@ public partial class MainWindow : Window
                 .ToList();
         }
 
-        await RunScanAsync(resetSelection: true, allowAutoView: false);
+        await RunScanAsync(preserveLibraryView: false, showStepAfterScan: false);
     }
 
     private async void FixSelectedTrackId3MenuItem_Click(object sender, RoutedEventArgs e)
@@ -261,7 +261,8 @@ public partial class MainWindow : Window
                 LanguageCatalog.Get("library.remove.result.status.removed"),
                 LanguageCatalog.Get("library.remove.result.summary.removed"),
                 record.FilePath,
-                record.FilePath))
+                record.FilePath,
+                string.Empty))
             .ToList();
 
         _lastActionRows = rows;
@@ -367,7 +368,8 @@ public partial class MainWindow : Window
                         LanguageCatalog.Get("result.status.failed"),
                         LanguageCatalog.Get("library.recycle.result.summary.missing"),
                         record.FilePath,
-                        record.FilePath));
+                        record.FilePath,
+                        string.Empty));
                     continue;
                 }
 
@@ -383,7 +385,8 @@ public partial class MainWindow : Window
                     LanguageCatalog.Get("duplicates.result.status.deleted"),
                     LanguageCatalog.Get("library.recycle.result.summary.deleted"),
                     record.FilePath,
-                    record.FilePath));
+                    record.FilePath,
+                    string.Empty));
             }
             catch (Exception ex)
             {
@@ -392,7 +395,8 @@ public partial class MainWindow : Window
                     LanguageCatalog.Get("result.status.failed"),
                     LanguageCatalog.Format("library.recycle.result.summary.failed", ex.Message),
                     record.FilePath,
-                    record.FilePath));
+                    record.FilePath,
+                    string.Empty));
             }
         }
 

@@ -92,7 +92,7 @@ public partial class MainWindow
         // The player is stopped before the modal editor opens, so preview audio doesn't keep
         // playing under the dialog. The path is kept, so a later toggle on the same track restarts
         // it from the beginning and doesn't reopen it.
-        StopSelectedTrackPreview(clearPath: false);
+        StopSelectedTrackPreview(resetUi: false, clearSource: false);
         await OpenSelectedTrackEditorAsync();
     }
 
@@ -133,7 +133,7 @@ public partial class MainWindow
 
         if (!string.Equals(_selectedTrackPreviewPath, record.FilePath, StringComparison.OrdinalIgnoreCase))
         {
-            StopSelectedTrackPreview(clearPath: false, clearAutoPlayRequest: true);
+            StopSelectedTrackPreview(resetUi: false, clearSource: false);
             _selectedTrackPreviewPath = record.FilePath;
             // Open only starts loading the file. Playback is left to whatever handles the
             // media-opened event, which this flag signals.
@@ -146,7 +146,7 @@ public partial class MainWindow
         // true after playback stopped.
         if (_selectedTrackPlayer.CanPause && _audioPreviewTimer.IsEnabled)
         {
-            StopSelectedTrackPreview(clearPath: false);
+            StopSelectedTrackPreview(resetUi: false, clearSource: false);
             _selectedTrackPlayer.Position = TimeSpan.Zero;
             return;
         }

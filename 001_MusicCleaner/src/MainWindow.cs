@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         // Visible positions must be captured before the rescan rebuilds _libraryItems; afterwards
         // the old row order is gone.
         RememberVisibleLibraryPositions();
-        await RunScanAsync(showSuccessBanner: false, restoreLibrary: true, forceRescan: false);
+        await RunScanAsync(showCompletionBanner: false, preserveLibraryView: true);
         ShowStep(AppStep.Scan);
 
         // Preferred paths put each item's new location first (target path, else original path),
@@ -254,8 +254,8 @@ public partial class MainWindow : Window
         return new LibrarySelectionRestoreContext(
             selectedPaths,
             anchorPath,
-            TargetLibraryIndex: anchorIndex,
-            MinimumScrollOffset: anchorScrollOffset);
+            AnchorVisibleIndex: anchorIndex,
+            AnchorOffsetFromTop: anchorScrollOffset);
     }
 
     private List<string> GetSelectedLibraryRowPaths()
@@ -510,8 +510,8 @@ public partial class MainWindow : Window
         LastActionKind actionKind,
         string activityName,
         IReadOnlyList<RepairSessionItem> repairSessionItems,
-        IReadOnlyList<string> originalSelectionPaths,
-        LibrarySelectionRestoreContext selectionRestoreContext)
+        IReadOnlyList<string>? originalSelectionPaths,
+        LibrarySelectionRestoreContext? selectionRestoreContext)
     {
         // Undo is offered only if the action allows it and a restore backup exists.
         UpdateLastRepairActionState(title, summary, rows, canUndo && hasRestoreBackup, actionKind);

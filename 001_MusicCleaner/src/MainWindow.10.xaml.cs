@@ -12,7 +12,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
-using MusicCleaner.Infrastructure.Services;
 using MusicCleaner.Localization;
 using Microsoft.Win32;
 

@@ -5,13 +5,9 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using MusicCleaner.Core.Models;
-using MusicCleaner.Core.Interfaces;
 using MusicCleaner.Core.Workflow;
 using MusicCleaner.Infrastructure.Library;
-using MusicCleaner.Infrastructure.Persistence;
 using MusicCleaner.Infrastructure.Repairs;
-using MusicCleaner.Infrastructure.Reporting;
-using MusicCleaner.Infrastructure.Scanners;
 
 using MusicCleaner.Localization;
 namespace MusicCleaner;

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
-using MusicCleaner.Infrastructure.RecordStorage;
 using MusicCleaner.Localization;
 using System.Collections.Concurrent;
 using System;
@@ -14,8 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using MusicCleaner.ViewControls;
-using MusicCleaner.Services;
 
 namespace MusicCleaner;
 

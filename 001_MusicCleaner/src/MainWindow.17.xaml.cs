@@ -3,15 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
-using MusicCleaner.Core.Text;
-using MusicCleaner.Core.Tagging;
 using MusicCleaner.Core.Workflow;
-using MusicCleaner.Infrastructure.Discogs;
-using MusicCleaner.Infrastructure.Persistence;
-using MusicCleaner.Infrastructure.Playback;
-using MusicCleaner.Infrastructure.Processing;
 using MusicCleaner.Infrastructure.Scanning;
-using MusicCleaner.Infrastructure.Tagging;
 using Microsoft.Win32;
 using System.Text.Json;
 using System.Collections.Concurrent;
@@ -19,12 +12,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using MusicCleaner.Localization;
-using MusicCleaner.Rendering;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
-using WpfApplication = System.Windows.Application;
-using SystemColor = System.Windows.Media.Color;
-using PIO = MusicCleaner.Infrastructure.PathIo;
 
 namespace MusicCleaner;
 

@@ -8,9 +8,7 @@ using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
 using MusicCleaner.Core.Workflow;
 using MusicCleaner.Infrastructure.Library;
-using MusicCleaner.Infrastructure.Services;
 using MusicCleaner.Localization;
-using MessageBox = System.Windows.MessageBox;
 
 namespace MusicCleaner;
 

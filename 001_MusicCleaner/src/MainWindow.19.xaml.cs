@@ -11,7 +11,6 @@ using MusicCleaner.Localization;
 using MusicCleaner.Core.Models;
 using Microsoft.VisualBasic;
 using MusicCleaner.Core.Services;
-using WpfMenuItem = System.Windows.Controls.MenuItem;
 
 namespace MusicCleaner;
 

@@ -2,15 +2,12 @@ using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
-using MusicCleaner.Infrastructure.Diagnostics;
 using MusicCleaner.Infrastructure.Scanning;
-using MusicCleaner.ViewModels;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using MusicCleaner.Localization;
-using MusicCleaner.Services;
 
 namespace MusicCleaner;
 

@@ -7,21 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.VisualBasic.FileIO;
-using MusicCleaner.Core.Export;
-using MusicCleaner.Core.Lyrics;
-using MusicCleaner.Core.Logging;
-using MusicCleaner.Core.Matching;
 using MusicCleaner.Core.Models;
-using MusicCleaner.Core.Repair;
 using MusicCleaner.Core.Scanning;
 using MusicCleaner.Core.Workflow;
 using MusicCleaner.Infrastructure.Exports;
 using MusicCleaner.Infrastructure.Library;
-using MusicCleaner.Infrastructure.Repair;
-using MusicCleaner.Infrastructure.Services;
-using MusicCleaner.Infrastructure.Tagging;
 using MusicCleaner.Localization;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 
 namespace MusicCleaner;
 

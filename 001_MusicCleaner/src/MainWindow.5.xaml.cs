@@ -11,11 +11,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using WpfShapes = System.Windows.Shapes;
-using MusicCleaner.Infrastructure.AudioMatching;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Localization;
-using static MusicCleaner.WorkflowStateService;
 
 namespace MusicCleaner;
 

@@ -5,17 +5,8 @@ using System.Windows;
 using System.Windows.Media;
 using Microsoft.Win32;
 using MusicCleaner.Localization;
-using MusicCleaner.Models;
-using MusicCleaner.Services;
-using MusicCleaner.Services.Support;
 using MusicCleaner.Core.Models;
-using MusicCleaner.Infrastructure.Audio;
-using MusicCleaner.Infrastructure.Cleanup;
 using MusicCleaner.Infrastructure.Licensing;
-using MusicCleaner.Infrastructure.Playback;
-using MusicCleaner.Infrastructure.Safety;
-using MusicCleaner.Infrastructure.Scanning;
-using MusicCleaner.Infrastructure.Tagging;
 using System.Text.Json;
 
 namespace MusicCleaner;

@@ -1,9 +1,6 @@
 using Microsoft.Win32;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
-using MusicCleaner.Diagnostics;
-using MusicCleaner.Dialogs;
-using MusicCleaner.Infrastructure.Services;
 using MusicCleaner.Localization;
 using System.Windows;
 using System.Windows.Controls;

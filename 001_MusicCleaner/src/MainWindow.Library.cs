@@ -9,9 +9,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
-using MusicCleaner.Infrastructure.Services;
 using MusicCleaner.Localization;
-using MusicCleaner.ViewModels;
 
 namespace MusicCleaner;
 

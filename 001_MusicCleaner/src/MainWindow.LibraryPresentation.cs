@@ -6,9 +6,6 @@ using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Parsing;
 using MusicCleaner.Core.Services;
 using MusicCleaner.Localization;
-using MusicCleaner.Progress;
-using WpfApplication = System.Windows.Application;
-using Orientation = System.Windows.Controls.Orientation;
 
 namespace MusicCleaner
 {

@@ -3,19 +3,11 @@ using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
-using MusicCleaner.Core.Audio;
-using MusicCleaner.Core.Analysis;
 using MusicCleaner.Core.Models;
-using MusicCleaner.Core.Normalization;
-using MusicCleaner.Core.Repair;
 using MusicCleaner.Core.Scanning;
-using MusicCleaner.Core.Tagging;
 using MusicCleaner.Core.Workflow;
 using MusicCleaner.Localization;
 using MusicCleaner.Infrastructure.Library;
-using MusicCleaner.Infrastructure.Online;
-using MusicCleaner.Presentation.Assets;
-using MusicCleaner.Presentation.Library;
 
 namespace MusicCleaner;
 

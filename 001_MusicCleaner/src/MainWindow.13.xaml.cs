@@ -179,7 +179,7 @@ public partial class MainWindow : Window
     /// turned off when the caller has already checked that groups exist.
     /// </summary>
     private async Task RunDuplicateReviewAsync(
-        IReadOnlyList<DuplicateReviewGroup>? groupsOverride = null,
+        IReadOnlyList<DuplicateMatchGroup>? groupsOverride = null,
         bool showEmptyMessage = true)
     {
         var operationId = DiagnosticsLog.CreateOperationId();

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Parsing;
+using MusicCleaner.Core.Services;
 using MusicCleaner.Localization;
 
 namespace MusicCleaner;
@@ -221,7 +222,7 @@ public partial class MainWindow : Window
         // stays 0 and the review button is disabled.
         if (_importCheckSettings.CheckDuplicateSongs)
         {
-            _duplicateReviewGroupsCache = DuplicateReviewService.BuildGroups(records);
+            _duplicateReviewGroupsCache = DuplicateDetectionService.FindDuplicateGroups(records);
             _duplicateReviewGroupCount = _duplicateReviewGroupsCache.Count;
         }
 
@@ -250,11 +251,11 @@ public partial class MainWindow : Window
         _duplicateReviewGroupsCache = null;
     }
 
-    private IReadOnlyList<DuplicateReviewGroup> GetDuplicateReviewGroups(IReadOnlyList<MusicFileRecord> records)
+    private IReadOnlyList<DuplicateMatchGroup> GetDuplicateReviewGroups(IReadOnlyList<MusicFileRecord> records)
     {
         if (!_importCheckSettings.CheckDuplicateSongs || records.Count == 0)
         {
-            return Array.Empty<DuplicateReviewGroup>();
+            return Array.Empty<DuplicateMatchGroup>();
         }
 
         // The cache is reused only when the caller passes the same list instance as the scan
@@ -267,7 +268,7 @@ public partial class MainWindow : Window
             return _duplicateReviewGroupsCache;
         }
 
-        return DuplicateReviewService.BuildGroups(records);
+        return DuplicateDetectionService.FindDuplicateGroups(records);
     }
 
     private IReadOnlyList<MusicFileRecord> GetCurrentLibrarySourceRecords()

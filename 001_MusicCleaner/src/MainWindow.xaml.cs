@@ -165,7 +165,7 @@ public partial class MainWindow : Window
     /// scan result changes, or the UI will show stale counts.
     /// </summary>
     private LibraryRepairStatisticsSnapshot? _libraryRepairStatisticsCache;
-    private IReadOnlyList<DuplicateReviewGroup>? _duplicateReviewGroupsCache;
+    private IReadOnlyList<DuplicateMatchGroup>? _duplicateReviewGroupsCache;
     private bool _issueDetailsContextMenuOpen;
     private bool _suppressLibraryDragUntilMouseUp;
     private bool _selectedTrackPreviewAutoPlayRequested;

@@ -238,7 +238,7 @@ public partial class MainWindow : Window
 
         try
         {
-            SetBusyState(true, LanguageCatalog.Get("duplicates.busy.deleting"), reduceMotion: true);
+            SetBusyState(true, LanguageCatalog.Get("duplicates.busy.deleting"), showProgressPanel: false);
             var result = await DuplicateReviewService.DeleteSelectedAsync(selectedItems);
             // Deleted rows are recognised by comparing their status with the localized "deleted"
             // text, so this depends on DeleteSelectedAsync writing exactly that catalog string.
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            SetBusyState(false, null, reduceMotion: true);
+            SetBusyState(false, null, showProgressPanel: false);
         }
     }
 
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
 
         try
         {
-            SetBusyState(true, LanguageCatalog.Get("busy.restore.latest"), reduceMotion: true);
+            SetBusyState(true, LanguageCatalog.Get("busy.restore.latest"), showProgressPanel: false);
             var result = await _repairService.RestoreLatestBackupAsync();
             // Zero restored and zero failed means there was no backup to apply. The last-action
             // state is left unchanged in that case.
@@ -411,7 +411,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            SetBusyState(false, null, reduceMotion: true);
+            SetBusyState(false, null, showProgressPanel: false);
         }
     }
 

@@ -36,10 +36,10 @@ public partial class MainWindow : Window
 
         SetBusyState(
             isBusy: true,
-            operationText: LanguageCatalog.Format("cue.split.busy", plan.Tracks.Count),
-            allowCancel: false,
-            showOverlay: true,
-            showProgress: false);
+            busyText: LanguageCatalog.Format("cue.split.busy", plan.Tracks.Count),
+            showCancelButton: false,
+            showProgressPanel: true,
+            enableScanButton: false);
 
         try
         {
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
         {
             // Runs on every exit path, including the early return after full success and any
             // exception from the split or the rescan.
-            SetBusyState(false, showProgress: false);
+            SetBusyState(false, showProgressPanel: false);
         }
     }
 
@@ -295,9 +295,9 @@ public partial class MainWindow : Window
             SetBusyState(
                 true,
                 LanguageCatalog.Get("library.recycle.busy"),
-                allowCancel: true,
-                showOverlay: false,
-                showProgress: false);
+                showCancelButton: true,
+                showProgressPanel: false,
+                enableScanButton: false);
 
             var rows = await Task.Run(() => MoveLibraryRecordsToRecycleBin(records));
             // Rows are matched by comparing their localized status text with the "deleted" string,
@@ -334,7 +334,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            SetBusyState(false, showProgress: false);
+            SetBusyState(false, showProgressPanel: false);
         }
     }
 
@@ -535,7 +535,7 @@ public partial class MainWindow : Window
 
         // The preview can read many files, so it is built off the UI thread; the busy state is
         // cleared before any dialog opens.
-        SetBusyState(true, LanguageCatalog.Format("find_replace.busy.preview", records.Count), allowCancel: false, showOverlay: true);
+        SetBusyState(true, LanguageCatalog.Format("find_replace.busy.preview", records.Count), showCancelButton: false, showProgressPanel: true);
         FindReplacePreviewResult preview;
         try
         {

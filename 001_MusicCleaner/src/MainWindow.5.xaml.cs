@@ -38,9 +38,9 @@ public partial class MainWindow : Window
 
         SetBusyState(
             isBusy: true,
-            message: LanguageCatalog.Format("batch_id3.busy", records.Count),
-            overlay: false,
-            allowCancel: true);
+            busyText: LanguageCatalog.Format("batch_id3.busy", records.Count),
+            showProgressPanel: false,
+            showCancelButton: true);
 
         try
         {
@@ -105,9 +105,9 @@ public partial class MainWindow : Window
     {
         SetBusyState(
             isBusy: true,
-            message: LanguageCatalog.Format("find_replace.busy.apply", records.Count),
-            overlay: false,
-            allowCancel: true);
+            busyText: LanguageCatalog.Format("find_replace.busy.apply", records.Count),
+            showProgressPanel: false,
+            showCancelButton: true);
 
         try
         {

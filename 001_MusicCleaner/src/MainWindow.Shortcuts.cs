@@ -334,7 +334,7 @@ public partial class MainWindow
             TrackNumberSequenceStart = sequenceWindow.StartNumber
         };
         var busyDetail = LanguageCatalog.Format("track_sequence.busy", selectedRecords.Count);
-        SetBusyState(true, busyDetail, showCancel: false, isIndeterminate: true);
+        SetBusyState(true, busyDetail, showCancelButton: false, showProgressPanel: true);
         try
         {
             // This is captured after the busy state is set but before any file is written, because
@@ -497,8 +497,8 @@ public partial class MainWindow
         SetBusyState(
             true,
             LanguageCatalog.Format("compatible_export.busy", records.Count),
-            showCancel: false,
-            isIndeterminate: true);
+            showCancelButton: false,
+            showProgressPanel: true);
         try
         {
             var request = new Infrastructure.Exports.CompatibleExportRequest(records, exportWindow.SelectedProfile, exportWindow.OutputFolder);
@@ -526,7 +526,7 @@ public partial class MainWindow
                     result.SuccessCount > 0 ? exportWindow.OutputFolder : null);
                 // Each failure is described by the most specific text available: the reason, then
                 // the target path, then the source path. At most eight are shown.
-                var failures = result.Items.Where(item => !item.Success).Select(item => item.FailureReason ?? item.TargetPath ?? item.SourcePath).Take(8);
+                var failures = result.Items.Where(item => !item.Success).Select(item => !string.IsNullOrWhiteSpace(item.Message) ? item.Message : !string.IsNullOrWhiteSpace(item.OutputPath) ? item.OutputPath : item.SourcePath).Take(8);
                 AppMessageBox.Show(
                     this,
                     LanguageCatalog.Format("compatible_export.result.partial.dialog", result.SuccessCount, result.FailureCount, string.Join(Environment.NewLine, failures)),

@@ -425,7 +425,7 @@ public partial class MainWindow : Window
         HideStatusBanner();
         // enableCancel is false here because cancelling goes through CancelCleanupButton, which is
         // enabled below.
-        SetBusyState(busy: true, progressText: busyText, enableCancel: false, showPercent: false, useIndeterminateProgress: false);
+        SetBusyState(isBusy: true, busyText: busyText, showCancelButton: false, showProgressPanel: false, enableScanButton: false);
         // Disposes any previous token source before replacing it, so a new session never shares a
         // token with an earlier one.
         _repairCancellation?.Dispose();

@@ -33,7 +33,7 @@ namespace MusicCleaner {
     /// <summary>
     /// MainWindow
     /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class MainWindow : System.Windows.Window {
         
         private DateTime _ignoreImportClicksUntilUtc = DateTime.MinValue;
         private readonly Brush _activeStepBrush = new SolidColorBrush(Color.FromRgb(36, 38, 42));
@@ -115,6 +115,12 @@ namespace MusicCleaner {
             }
             return null;
         }
+        
+        /// <summary>
+        /// Set once the markup is loaded. The XAML compiler generates this field together with
+        /// InitializeComponent; both go from this file when MainWindow.xaml is compiled.
+        /// </summary>
+        private bool _contentLoaded;
         
         /// <summary>
         /// InitializeComponent

@@ -560,8 +560,6 @@ public partial class MainWindow : Window
         Loaded += MainWindow_Loaded;
         Closing += MainWindow_Closing;
         Closed += MainWindow_Closed;
-        StateChanged += (_, _) => UpdateWindowControlButtons();
-        SizeChanged += (_, _) => RefreshResponsiveLayoutAfterCurrentRender();
         ApplyAdaptiveStartupBounds();
         // Services are created before the timers, so any tick handler that uses them finds them
         // already assigned.

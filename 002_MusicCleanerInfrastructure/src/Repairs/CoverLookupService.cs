@@ -579,7 +579,7 @@ internal sealed class CoverLookupService
 
     private static HttpClient CreateHttpClient()
     {
-        var client = new HttpClient
+        var client = new HttpClient(new OnlineLookupRedirectHandler())
         {
             Timeout = TimeSpan.FromSeconds(12)
         };

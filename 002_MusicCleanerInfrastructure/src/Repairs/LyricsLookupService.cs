@@ -742,7 +742,7 @@ internal sealed class LyricsLookupService
 
     private static HttpClient CreateHttpClient()
     {
-        var client = new HttpClient
+        var client = new HttpClient(new OnlineLookupRedirectHandler())
         {
             Timeout = TimeSpan.FromSeconds(12)
         };

@@ -465,7 +465,7 @@ internal sealed class MetadataLookupService
 
     private static HttpClient CreateHttpClient()
     {
-        HttpClient client = new()
+        HttpClient client = new(new OnlineLookupRedirectHandler())
         {
             Timeout = TimeSpan.FromSeconds(12)
         };

@@ -12,5 +12,6 @@ internal enum OnlineLookupProvider
     CoverImage,
     Lrclib,
     Netease,
-    Generic
+    Generic,
+    AcoustId
 }

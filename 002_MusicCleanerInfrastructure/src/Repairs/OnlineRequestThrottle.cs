@@ -27,7 +27,9 @@ internal static class OnlineRequestThrottle
             [OnlineLookupProvider.CoverImage] = new(TimeSpan.FromMilliseconds(500)),
             [OnlineLookupProvider.Lrclib] = new(TimeSpan.FromMilliseconds(500)),
             [OnlineLookupProvider.Netease] = new(TimeSpan.FromMilliseconds(1000)),
-            [OnlineLookupProvider.Generic] = new(TimeSpan.FromMilliseconds(1000))
+            [OnlineLookupProvider.Generic] = new(TimeSpan.FromMilliseconds(1000)),
+            // AcoustID allows three requests a second.
+            [OnlineLookupProvider.AcoustId] = new(TimeSpan.FromMilliseconds(334))
         };
 
     public static async Task<HttpResponseMessage> GetAsync(

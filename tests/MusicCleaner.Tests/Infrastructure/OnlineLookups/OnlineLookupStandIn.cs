@@ -1,0 +1,63 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using StandInServer;
+
+namespace MusicCleaner.Tests.Infrastructure.OnlineLookups;
+
+/// <summary>
+/// Starts the online lookup stand-in once per test run on a free loopback port, points
+/// MUSIC_CLEANER_ONLINE_BASE_URL at it, and keeps the path of every request it receives so a test
+/// can count them. Also makes the audio files the tests look up.
+/// </summary>
+internal static class OnlineLookupStandIn
+{
+    private static readonly Lazy<Task> Started = new(StartAsync);
+
+    public static ConcurrentQueue<string> Requests { get; } = new();
+
+    public static Task EnsureStartedAsync() => Started.Value;
+
+    /// <summary>
+    /// Renders the catalog recording's own audio source (or any other lavfi source) to an mp3
+    /// without tags.
+    /// </summary>
+    public static string RenderMp3(string directory, string fileName, string lavfiSource)
+    {
+        var path = Path.Combine(directory, fileName);
+        var startInfo = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, UseShellExecute = false };
+        foreach (var argument in new[] { "-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", lavfiSource, "-map_metadata", "-1", "-b:a", "128k", path })
+        {
+            startInfo.ArgumentList.Add(argument);
+        }
+
+        using var process = Process.Start(startInfo)!;
+        var error = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, error);
+        return path;
+    }
+
+    /// <summary>The lavfi source the stand-in catalog names as this recording's audio.</summary>
+    public static string CatalogAudio(string title)
+    {
+        using var document = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Catalog", "catalog.json")));
+        return document.RootElement.GetProperty("recordings").EnumerateArray()
+            .First(recording => recording.GetProperty("title").GetString() == title)
+            .GetProperty("audio").GetString()!;
+    }
+
+    private static async Task StartAsync()
+    {
+        var app = StandIn.Build(["--urls", "http://127.0.0.1:0"]);
+        app.Use(async (HttpContext context, RequestDelegate next) =>
+        {
+            Requests.Enqueue(context.Request.Path + context.Request.QueryString);
+            await next(context);
+        });
+        await app.StartAsync();
+        Environment.SetEnvironmentVariable("MUSIC_CLEANER_ONLINE_BASE_URL", app.Urls.First());
+    }
+}

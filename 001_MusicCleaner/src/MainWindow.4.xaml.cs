@@ -7,21 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.VisualBasic.FileIO;
-using MusicCleaner.Core.Export;
-using MusicCleaner.Core.Lyrics;
-using MusicCleaner.Core.Logging;
-using MusicCleaner.Core.Matching;
 using MusicCleaner.Core.Models;
-using MusicCleaner.Core.Repair;
 using MusicCleaner.Core.Scanning;
 using MusicCleaner.Core.Workflow;
 using MusicCleaner.Infrastructure.Exports;
 using MusicCleaner.Infrastructure.Library;
-using MusicCleaner.Infrastructure.Repair;
-using MusicCleaner.Infrastructure.Services;
-using MusicCleaner.Infrastructure.Tagging;
 using MusicCleaner.Localization;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 
 namespace MusicCleaner;
 
@@ -45,10 +36,10 @@ public partial class MainWindow : Window
 
         SetBusyState(
             isBusy: true,
-            operationText: LanguageCatalog.Format("cue.split.busy", plan.Tracks.Count),
-            allowCancel: false,
-            showOverlay: true,
-            showProgress: false);
+            busyText: LanguageCatalog.Format("cue.split.busy", plan.Tracks.Count),
+            showCancelButton: false,
+            showProgressPanel: true,
+            enableScanButton: false);
 
         try
         {
@@ -100,7 +91,7 @@ public partial class MainWindow : Window
             _lastActionCanUndo = false;
             _lastActionKind = LastActionKind.SingleAction;
             UpdateLastActionUi();
-            ShowStep(AppStep.Complete);
+            ShowStep(AppStep.Results);
 
             if (result.FailureCount == 0)
             {
@@ -137,7 +128,7 @@ public partial class MainWindow : Window
         {
             // Runs on every exit path, including the early return after full success and any
             // exception from the split or the rescan.
-            SetBusyState(false, showProgress: false);
+            SetBusyState(false, showProgressPanel: false);
         }
     }
 
@@ -182,17 +173,17 @@ public partial class MainWindow : Window
                 .ToList();
         }
 
-        await RunScanAsync(resetSelection: true, allowAutoView: false);
+        await RunScanAsync(preserveLibraryView: false, showStepAfterScan: false);
     }
 
     private async void FixSelectedTrackId3MenuItem_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.FixSongInfo, GetSelectedLibraryRecords());
+        await ApplyRepairAsync(RepairActionType.FixId3Info, GetSelectedLibraryRecords());
     }
 
     private async void RefreshSelectedTrackOnlineMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.RefreshSongInfoOnline, GetSelectedLibraryRecords());
+        await ApplyRepairAsync(RepairActionType.RefreshSongInfo, GetSelectedLibraryRecords());
     }
 
     private async void FixSelectedTrackLyricsMenuItem_Click(object sender, RoutedEventArgs e)
@@ -202,12 +193,12 @@ public partial class MainWindow : Window
 
     private async void FixSelectedTrackCoverMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.FixCover, GetSelectedLibraryRecords());
+        await ApplyRepairAsync(RepairActionType.UpgradeCoverArt, GetSelectedLibraryRecords());
     }
 
     private async void FixSelectedTrackVolumeMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        await ApplyRepairAsync(RepairActionType.FixPlaybackVolume, GetSelectedLibraryRecords());
+        await ApplyRepairAsync(RepairActionType.NormalizeVolume, GetSelectedLibraryRecords());
     }
 
     private void OpenSelectedTrackFolderMenuItem_Click(object sender, RoutedEventArgs e)
@@ -261,7 +252,8 @@ public partial class MainWindow : Window
                 LanguageCatalog.Get("library.remove.result.status.removed"),
                 LanguageCatalog.Get("library.remove.result.summary.removed"),
                 record.FilePath,
-                record.FilePath))
+                record.FilePath,
+                string.Empty))
             .ToList();
 
         _lastActionRows = rows;
@@ -303,9 +295,9 @@ public partial class MainWindow : Window
             SetBusyState(
                 true,
                 LanguageCatalog.Get("library.recycle.busy"),
-                allowCancel: true,
-                showOverlay: false,
-                showProgress: false);
+                showCancelButton: true,
+                showProgressPanel: false,
+                enableScanButton: false);
 
             var rows = await Task.Run(() => MoveLibraryRecordsToRecycleBin(records));
             // Rows are matched by comparing their localized status text with the "deleted" string,
@@ -342,7 +334,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            SetBusyState(false, showProgress: false);
+            SetBusyState(false, showProgressPanel: false);
         }
     }
 
@@ -367,7 +359,8 @@ public partial class MainWindow : Window
                         LanguageCatalog.Get("result.status.failed"),
                         LanguageCatalog.Get("library.recycle.result.summary.missing"),
                         record.FilePath,
-                        record.FilePath));
+                        record.FilePath,
+                        string.Empty));
                     continue;
                 }
 
@@ -383,7 +376,8 @@ public partial class MainWindow : Window
                     LanguageCatalog.Get("duplicates.result.status.deleted"),
                     LanguageCatalog.Get("library.recycle.result.summary.deleted"),
                     record.FilePath,
-                    record.FilePath));
+                    record.FilePath,
+                    string.Empty));
             }
             catch (Exception ex)
             {
@@ -392,7 +386,8 @@ public partial class MainWindow : Window
                     LanguageCatalog.Get("result.status.failed"),
                     LanguageCatalog.Format("library.recycle.result.summary.failed", ex.Message),
                     record.FilePath,
-                    record.FilePath));
+                    record.FilePath,
+                    string.Empty));
             }
         }
 
@@ -419,7 +414,7 @@ public partial class MainWindow : Window
             hasSelection ? "context.menu.disabled.no_filename_changes" : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             PreviewSelectedOrganizeMenuItem,
-            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.OrganizeFiles)),
+            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.OrganizeLibrary)),
             hasSelection ? "context.menu.disabled.no_folder_changes" : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             OpenSelectedTrackFolderMenuItem,
@@ -457,9 +452,9 @@ public partial class MainWindow : Window
             "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             FixSelectedTrackId3MenuItem,
-            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.FixSongInfo)),
+            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.FixId3Info)),
             hasSelection
-                ? GetOnlineDisabledToolTipKey(RepairActionType.FixSongInfo, selectedRecords, "context.menu.disabled.no_song_info_fix")
+                ? GetOnlineDisabledToolTipKey(RepairActionType.FixId3Info, selectedRecords, "context.menu.disabled.no_song_info_fix")
                 : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             FixSelectedTrackLyricsMenuItem,
@@ -469,19 +464,19 @@ public partial class MainWindow : Window
                 : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             FixSelectedTrackCoverMenuItem,
-            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.FixCover)),
+            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.UpgradeCoverArt)),
             hasSelection
-                ? GetOnlineDisabledToolTipKey(RepairActionType.FixCover, selectedRecords, "context.menu.disabled.no_cover_fix")
+                ? GetOnlineDisabledToolTipKey(RepairActionType.UpgradeCoverArt, selectedRecords, "context.menu.disabled.no_cover_fix")
                 : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             FixSelectedTrackVolumeMenuItem,
-            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.FixPlaybackVolume)),
+            hasSelection && selectedRecords.Any(record => CanOfferContextMenuAction(record, RepairActionType.NormalizeVolume)),
             hasSelection ? "context.menu.disabled.no_volume_fix" : "context.menu.disabled.select_tracks");
         // Refresh uses its own eligibility check, not CanOfferContextMenuAction.
         SetContextMenuItemState(
             RefreshSelectedTrackOnlineMenuItem,
             hasSelection && HasRefreshableSelection(selectedRecords),
-            hasSelection ? GetOnlineDisabledToolTipKey(RepairActionType.RefreshSongInfoOnline, selectedRecords, "context.menu.disabled.already_refreshed") : "context.menu.disabled.select_tracks");
+            hasSelection ? GetOnlineDisabledToolTipKey(RepairActionType.RefreshSongInfo, selectedRecords, "context.menu.disabled.already_refreshed") : "context.menu.disabled.select_tracks");
         SetContextMenuItemState(
             RemoveSelectedTracksFromLibraryMenuItem,
             hasSelection,
@@ -503,9 +498,9 @@ public partial class MainWindow : Window
         {
             return actionType switch
             {
-                RepairActionType.FixSongInfo or RepairActionType.RefreshSongInfoOnline => "context.menu.disabled.cooldown.song_info_recent",
+                RepairActionType.FixId3Info or RepairActionType.RefreshSongInfo => "context.menu.disabled.cooldown.song_info_recent",
                 RepairActionType.FixLyrics => "context.menu.disabled.cooldown.lyrics_recent",
-                RepairActionType.FixCover => "context.menu.disabled.cooldown.cover_recent",
+                RepairActionType.UpgradeCoverArt => "context.menu.disabled.cooldown.cover_recent",
                 _ => fallbackKey
             };
         }
@@ -540,7 +535,7 @@ public partial class MainWindow : Window
 
         // The preview can read many files, so it is built off the UI thread; the busy state is
         // cleared before any dialog opens.
-        SetBusyState(true, LanguageCatalog.Format("find_replace.busy.preview", records.Count), allowCancel: false, showOverlay: true);
+        SetBusyState(true, LanguageCatalog.Format("find_replace.busy.preview", records.Count), showCancelButton: false, showProgressPanel: true);
         FindReplacePreviewResult preview;
         try
         {

@@ -92,7 +92,7 @@ public partial class MainWindow
         // The player is stopped before the modal editor opens, so preview audio doesn't keep
         // playing under the dialog. The path is kept, so a later toggle on the same track restarts
         // it from the beginning and doesn't reopen it.
-        StopSelectedTrackPreview(clearPath: false);
+        StopSelectedTrackPreview(resetUi: false, clearSource: false);
         await OpenSelectedTrackEditorAsync();
     }
 
@@ -133,7 +133,7 @@ public partial class MainWindow
 
         if (!string.Equals(_selectedTrackPreviewPath, record.FilePath, StringComparison.OrdinalIgnoreCase))
         {
-            StopSelectedTrackPreview(clearPath: false, clearAutoPlayRequest: true);
+            StopSelectedTrackPreview(resetUi: false, clearSource: false);
             _selectedTrackPreviewPath = record.FilePath;
             // Open only starts loading the file. Playback is left to whatever handles the
             // media-opened event, which this flag signals.
@@ -146,7 +146,7 @@ public partial class MainWindow
         // true after playback stopped.
         if (_selectedTrackPlayer.CanPause && _audioPreviewTimer.IsEnabled)
         {
-            StopSelectedTrackPreview(clearPath: false);
+            StopSelectedTrackPreview(resetUi: false, clearSource: false);
             _selectedTrackPlayer.Position = TimeSpan.Zero;
             return;
         }
@@ -185,7 +185,7 @@ public partial class MainWindow
             // After the refresh, the file edited last is selected. This replaces the selection
             // that was restored from the original paths.
             SelectLibraryRowByPath(window.LastEditedFilePath);
-            ShowStep(Core.Workflow.AppStep.Library);
+            ShowStep(Core.Workflow.AppStep.Scan);
         }
     }
 
@@ -334,7 +334,7 @@ public partial class MainWindow
             TrackNumberSequenceStart = sequenceWindow.StartNumber
         };
         var busyDetail = LanguageCatalog.Format("track_sequence.busy", selectedRecords.Count);
-        SetBusyState(true, busyDetail, showCancel: false, isIndeterminate: true);
+        SetBusyState(true, busyDetail, showCancelButton: false, showProgressPanel: true);
         try
         {
             // This is captured after the busy state is set but before any file is written, because
@@ -356,7 +356,7 @@ public partial class MainWindow
                 progress);
             // Only the paths that succeeded are refreshed. Files that failed keep their old rows.
             await RefreshEditedLibraryRecordsAsync(result.UpdatedPaths, originalSelectionPaths, selectionRestoreContext);
-            ShowStep(Core.Workflow.AppStep.Library);
+            ShowStep(Core.Workflow.AppStep.Scan);
 
             if (result.Failures.Count == 0)
             {
@@ -436,7 +436,7 @@ public partial class MainWindow
             return;
         }
 
-        ShowPreview(Core.Models.RepairActionType.RenameUsingTagFormat, selectedRecords);
+        ShowPreview(Core.Models.RepairActionType.RenameFiles, selectedRecords);
     }
 
     private void PreviewSelectedOrganizeMenuItem_Click(object sender, RoutedEventArgs e)
@@ -447,7 +447,7 @@ public partial class MainWindow
             return;
         }
 
-        ShowPreview(Core.Models.RepairActionType.OrganizeUsingMetadata, selectedRecords);
+        ShowPreview(Core.Models.RepairActionType.OrganizeLibrary, selectedRecords);
     }
 
     private async void ExportCompatibleCopiesMenuItem_Click(object sender, RoutedEventArgs e)
@@ -497,8 +497,8 @@ public partial class MainWindow
         SetBusyState(
             true,
             LanguageCatalog.Format("compatible_export.busy", records.Count),
-            showCancel: false,
-            isIndeterminate: true);
+            showCancelButton: false,
+            showProgressPanel: true);
         try
         {
             var request = new Infrastructure.Exports.CompatibleExportRequest(records, exportWindow.SelectedProfile, exportWindow.OutputFolder);

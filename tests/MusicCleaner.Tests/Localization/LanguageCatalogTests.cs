@@ -118,7 +118,8 @@ public class LanguageCatalogTests
     /// The rules that find the keys, over every .cs file of the three parts:
     /// 1. A key is a plain string literal shaped like "word.word" (lower case, digits, underscores).
     /// 2. Inside a LanguageCatalog.Get/Format call (ternaries included) it is always a key.
-    /// 3. As the first argument of a DiagnosticsLog call it is a log event name, not a key.
+    /// 3. As the first argument of a DiagnosticsLog call it is a log event name, and inside a
+    ///    Path call a file name, not a key.
     /// 4. Anywhere else (tables, switches, wrappers such as SetContextMenuItemState, Validate
     ///    results) it is a key when its first word starts some key of rule 2; that leaves out host
     ///    and file names.
@@ -153,7 +154,8 @@ public class LanguageCatalogTests
                     direct.Add(key);
                 }
                 else if (!(callee.StartsWith("DiagnosticsLog.", StringComparison.Ordinal)
-                    && call!.ArgumentList.Arguments.FirstOrDefault()?.Expression == literal))
+                    && call!.ArgumentList.Arguments.FirstOrDefault()?.Expression == literal)
+                    && !callee.StartsWith("Path.", StringComparison.Ordinal))
                 {
                     elsewhere.Add(key);
                 }

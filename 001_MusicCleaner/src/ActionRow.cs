@@ -95,8 +95,8 @@ public sealed record ActionRow(
     }
 
     /// <summary>
-    /// Only Rename and MoveToFolder produce a comparison: Rename compares file names and
-    /// MoveToFolder compares folders.
+    /// Only RenameFiles and OrganizeLibrary produce a comparison: RenameFiles compares file names and
+    /// OrganizeLibrary compares folders.
     /// </summary>
     private IReadOnlyList<ActionRowDetailComparison> BuildLocationComparisons()
     {
@@ -110,11 +110,11 @@ public sealed record ActionRow(
 
         return ActionType switch
         {
-            RepairActionType.Rename => BuildChangedLocationComparison(
+            RepairActionType.RenameFiles => BuildChangedLocationComparison(
                 LanguageCatalog.Get("repair.result.detail.file_name"),
                 Path.GetFileName(beforePath),
                 Path.GetFileName(afterPath)),
-            RepairActionType.MoveToFolder => BuildChangedLocationComparison(
+            RepairActionType.OrganizeLibrary => BuildChangedLocationComparison(
                 LanguageCatalog.Get("repair.result.detail.folder"),
                 Path.GetDirectoryName(beforePath),
                 Path.GetDirectoryName(afterPath)),

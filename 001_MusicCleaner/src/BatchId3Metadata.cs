@@ -1,4 +1,3 @@
-using MusicCleaner;
 
 namespace MusicCleaner;
 

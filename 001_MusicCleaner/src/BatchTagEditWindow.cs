@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using MusicCleaner;
 using MusicCleaner.Localization;
 
 namespace MusicCleaner;

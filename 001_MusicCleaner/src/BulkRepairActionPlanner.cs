@@ -64,9 +64,9 @@ internal static class BulkRepairActionPlanner
     public static IReadOnlyList<RepairAction> CreateOnlineMatchActionsFromRows(IEnumerable<ActionRow> rows)
     {
         var onlineMatchActions = rows
-            .Where(row => row.ActionType == RepairActionType.AutoFillMissingTitleArtistAlbum && row.OnlineMatchSuggestion is not null)
+            .Where(row => row.ActionType == RepairActionType.FixId3Info && row.OnlineMatchSuggestion is not null)
             .Select(row => new RepairAction(
-                RepairActionType.AutoFillMissingTitleArtistAlbum,
+                RepairActionType.FixId3Info,
                 row.Status,
                 row.Summary,
                 row.Details,
@@ -93,7 +93,7 @@ internal static class BulkRepairActionPlanner
         var groupedTrackedActions = rows
             .Where(row => IsTrackedGroupedRepairRow(row, completedIndexes))
             .GroupBy(row => row.ActionType, new RepairActionTypeComparer())
-            .Where(group => group.Key is RepairActionType actionType && actionType != RepairActionType.AutoFillMissingTitleArtistAlbum)
+            .Where(group => group.Key is RepairActionType actionType && actionType != RepairActionType.FixId3Info)
             .Select(CreateGroupedActionFromRows)
             .Where(action => action is not null)
             .Cast<RepairAction>()
@@ -112,9 +112,9 @@ internal static class BulkRepairActionPlanner
     public static IReadOnlyList<RepairAction> CreateActionsFromRows(IEnumerable<ActionRow> rows)
     {
         var onlineAutoFillActions = rows
-            .Where(row => row.ActionType == RepairActionType.AutoFillMissingTitleArtistAlbum && row.OnlineMatchSuggestion is not null)
+            .Where(row => row.ActionType == RepairActionType.FixId3Info && row.OnlineMatchSuggestion is not null)
             .Select(row => new RepairAction(
-                RepairActionType.AutoFillMissingTitleArtistAlbum,
+                RepairActionType.FixId3Info,
                 row.Status,
                 row.Summary,
                 row.Details,
@@ -139,7 +139,7 @@ internal static class BulkRepairActionPlanner
         var groupedAutoFillActions = rows
             .Where(row => IsTrackedGroupedRepairRow(row, completedIndexes))
             .GroupBy(row => row.ActionType, new RepairActionTypeComparer())
-            .Where(group => group.Key != RepairActionType.AutoFillMissingTitleArtistAlbum)
+            .Where(group => group.Key != RepairActionType.FixId3Info)
             .Select(CreateGroupedActionFromRows)
             .Where(action => action is not null)
             .Cast<RepairAction>()
@@ -152,7 +152,7 @@ internal static class BulkRepairActionPlanner
         var groupedRemainingAutoFillActions = rows
             .Where(row => IsTrackedGroupedRepairRow(row, completedIndexes))
             .GroupBy(row => row.ActionType, new RepairActionTypeComparer())
-            .Where(group => group.Key == RepairActionType.AutoFillMissingTitleArtistAlbum)
+            .Where(group => group.Key == RepairActionType.FixId3Info)
             .Select(CreateGroupedActionFromRows)
             .Where(action => action is not null)
             .Cast<RepairAction>()
@@ -204,7 +204,7 @@ internal static class BulkRepairActionPlanner
             return false;
         }
 
-        if (actionType == RepairActionType.AutoFillMissingTitleArtistAlbum &&
+        if (actionType == RepairActionType.FixId3Info &&
             row.OnlineMatchSuggestion is not null &&
             completedFilePaths.Contains(row.FilePath, StringComparer.OrdinalIgnoreCase))
         {

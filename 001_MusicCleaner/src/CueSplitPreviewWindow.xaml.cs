@@ -4,7 +4,6 @@ using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
 using MusicCleaner.Localization;
 using Microsoft.Win32;
-using OpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
 using System.Windows;
 using System.Windows.Input;
 

@@ -112,10 +112,10 @@ internal static class LibraryPresentationFormatter
     {
         return category switch
         {
-            IssueCategory.Info => LanguageCatalog.Get("track.issue.attempted_review.info_missing"),
-            IssueCategory.InfoLowConfidence => LanguageCatalog.Get("track.issue.attempted_review.info_low_confidence"),
-            IssueCategory.Lyrics => LanguageCatalog.Get("track.issue.attempted_review.lyrics"),
-            IssueCategory.Cover or IssueCategory.CoverLowQuality => LanguageCatalog.Get("track.issue.attempted_review.cover"),
+            IssueCategory.MissingSongInfo => LanguageCatalog.Get("track.issue.attempted_review.info_missing"),
+            IssueCategory.LowConfidenceSongInfo => LanguageCatalog.Get("track.issue.attempted_review.info_low_confidence"),
+            IssueCategory.MissingLyrics => LanguageCatalog.Get("track.issue.attempted_review.lyrics"),
+            IssueCategory.MissingCoverArt or IssueCategory.LowQualityCoverArt => LanguageCatalog.Get("track.issue.attempted_review.cover"),
             _ => LanguageCatalog.Get("track.issue.attempted_review")
         };
     }
@@ -124,14 +124,14 @@ internal static class LibraryPresentationFormatter
     {
         return issue.Category switch
         {
-            IssueCategory.Info => LanguageCatalog.Get("track.issue.title.info"),
-            IssueCategory.InfoLowConfidence => LanguageCatalog.Get("track.issue.title.info_low_confidence"),
-            IssueCategory.Lyrics => LanguageCatalog.Get("track.issue.title.lyrics"),
-            IssueCategory.Cover => LanguageCatalog.Get("track.issue.title.cover"),
-            IssueCategory.CoverLowQuality => LanguageCatalog.Format("track.issue.title.cover_low", FormatCoverSize(file)),
-            IssueCategory.Filename => LanguageCatalog.Get("track.issue.title.filename"),
-            IssueCategory.FolderOrganization => LanguageCatalog.Get("track.issue.title.folder"),
-            IssueCategory.Volume => LanguageCatalog.Get("track.issue.title.volume"),
+            IssueCategory.MissingSongInfo => LanguageCatalog.Get("track.issue.title.info"),
+            IssueCategory.LowConfidenceSongInfo => LanguageCatalog.Get("track.issue.title.info_low_confidence"),
+            IssueCategory.MissingLyrics => LanguageCatalog.Get("track.issue.title.lyrics"),
+            IssueCategory.MissingCoverArt => LanguageCatalog.Get("track.issue.title.cover"),
+            IssueCategory.LowQualityCoverArt => LanguageCatalog.Format("track.issue.title.cover_low", FormatCoverSize(file)),
+            IssueCategory.FilenameIssues => LanguageCatalog.Get("track.issue.title.filename"),
+            IssueCategory.DirectoryIssues => LanguageCatalog.Get("track.issue.title.folder"),
+            IssueCategory.VolumeNotUnified => LanguageCatalog.Get("track.issue.title.volume"),
             _ => GetShortIssueLabel(issue.Category)
         };
     }
@@ -164,14 +164,14 @@ internal static class LibraryPresentationFormatter
     {
         return category switch
         {
-            IssueCategory.Info => LanguageCatalog.Get("issue.info"),
-            IssueCategory.InfoLowConfidence => LanguageCatalog.Get("issue.info_low_confidence"),
-            IssueCategory.Lyrics => LanguageCatalog.Get("issue.lyrics"),
-            IssueCategory.Cover => LanguageCatalog.Get("issue.cover"),
-            IssueCategory.CoverLowQuality => LanguageCatalog.Get("issue.cover_low"),
-            IssueCategory.Filename => LanguageCatalog.Get("issue.filename"),
-            IssueCategory.FolderOrganization => LanguageCatalog.Get("issue.folder"),
-            IssueCategory.Volume => LanguageCatalog.Get("issue.volume"),
+            IssueCategory.MissingSongInfo => LanguageCatalog.Get("issue.info"),
+            IssueCategory.LowConfidenceSongInfo => LanguageCatalog.Get("issue.info_low_confidence"),
+            IssueCategory.MissingLyrics => LanguageCatalog.Get("issue.lyrics"),
+            IssueCategory.MissingCoverArt => LanguageCatalog.Get("issue.cover"),
+            IssueCategory.LowQualityCoverArt => LanguageCatalog.Get("issue.cover_low"),
+            IssueCategory.FilenameIssues => LanguageCatalog.Get("issue.filename"),
+            IssueCategory.DirectoryIssues => LanguageCatalog.Get("issue.folder"),
+            IssueCategory.VolumeNotUnified => LanguageCatalog.Get("issue.volume"),
             _ => LanguageCatalog.Get("issue.generic")
         };
     }
@@ -187,8 +187,8 @@ internal static class LibraryPresentationFormatter
         {
             RepairActionType? actionType = issue.Category switch
             {
-                IssueCategory.Lyrics => RepairActionType.RetryLyrics,
-                IssueCategory.Cover or IssueCategory.CoverLowQuality => RepairActionType.RetryCover,
+                IssueCategory.MissingLyrics => RepairActionType.FixLyrics,
+                IssueCategory.MissingCoverArt or IssueCategory.LowQualityCoverArt => RepairActionType.UpgradeCoverArt,
                 _ => null
             };
 
@@ -255,14 +255,14 @@ internal static class LibraryPresentationFormatter
     {
         return category switch
         {
-            IssueCategory.Info => LanguageCatalog.Get("issue.info"),
-            IssueCategory.InfoLowConfidence => LanguageCatalog.Get("issue.info_low_confidence"),
-            IssueCategory.Lyrics => LanguageCatalog.Get("issue.lyrics"),
-            IssueCategory.Cover => LanguageCatalog.Get("issue.cover"),
-            IssueCategory.CoverLowQuality => LanguageCatalog.Get("issue.cover_low"),
-            IssueCategory.Filename => LanguageCatalog.Get("issue.filename"),
-            IssueCategory.FolderOrganization => LanguageCatalog.Get("issue.folder"),
-            IssueCategory.Volume => LanguageCatalog.Get("issue.volume"),
+            IssueCategory.MissingSongInfo => LanguageCatalog.Get("issue.info"),
+            IssueCategory.LowConfidenceSongInfo => LanguageCatalog.Get("issue.info_low_confidence"),
+            IssueCategory.MissingLyrics => LanguageCatalog.Get("issue.lyrics"),
+            IssueCategory.MissingCoverArt => LanguageCatalog.Get("issue.cover"),
+            IssueCategory.LowQualityCoverArt => LanguageCatalog.Get("issue.cover_low"),
+            IssueCategory.FilenameIssues => LanguageCatalog.Get("issue.filename"),
+            IssueCategory.DirectoryIssues => LanguageCatalog.Get("issue.folder"),
+            IssueCategory.VolumeNotUnified => LanguageCatalog.Get("issue.volume"),
             _ => LanguageCatalog.Get("library.section.tracks")
         };
     }
@@ -271,26 +271,26 @@ internal static class LibraryPresentationFormatter
     {
         switch (issue.Category)
         {
-            case IssueCategory.Info:
+            case IssueCategory.MissingSongInfo:
                 return LanguageCatalog.Format("track.issue.detail.info", GetMissingTagSummary(file));
-            case IssueCategory.InfoLowConfidence:
+            case IssueCategory.LowConfidenceSongInfo:
                 // Low-confidence info and filename issues carry their own message from the scan,
                 // so it is shown unchanged.
                 return issue.Message;
-            case IssueCategory.Lyrics:
+            case IssueCategory.MissingLyrics:
                 return LanguageCatalog.Get("track.issue.detail.lyrics");
-            case IssueCategory.Cover:
+            case IssueCategory.MissingCoverArt:
                 return LanguageCatalog.Get("track.issue.detail.cover");
-            case IssueCategory.CoverLowQuality:
+            case IssueCategory.LowQualityCoverArt:
                 return LanguageCatalog.Format("track.issue.detail.cover_low", FormatCoverSize(file));
-            case IssueCategory.Filename:
+            case IssueCategory.FilenameIssues:
                 return issue.Message;
-            case IssueCategory.FolderOrganization:
+            case IssueCategory.DirectoryIssues:
                 return LanguageCatalog.Format(
                     "track.issue.detail.folder",
                     GetCurrentFolderSummary(file),
                     GetExpectedFolderSummary(file, folderOrganizationSettings));
-            case IssueCategory.Volume:
+            case IssueCategory.VolumeNotUnified:
                 return LanguageCatalog.Get("track.issue.detail.volume");
             default:
                 return issue.Message;

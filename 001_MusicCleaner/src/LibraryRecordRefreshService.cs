@@ -40,14 +40,14 @@ internal sealed class LibraryRecordRefreshService
         // The old path is tried first because the scan result still holds the pre-repair record.
         var record = FindLibrarySourceRecord(context.ScanResult, originalFilePath)
             ?? FindLibrarySourceRecord(context.ScanResult, resolvedPath);
-        if (result.Status == RepairExecutionStatus.Success)
+        if (result.Status == RepairExecutionStatus.Succeeded)
         {
             // Only a successful repair can have changed the file, so only then are cached covers
             // for both paths dropped.
             InvalidateCoverCaches(context.CoverImageCache, context.CoverLoadsInFlight, originalFilePath, resolvedPath);
         }
 
-        MusicFileRecord? updatedRecord = result.Status == RepairExecutionStatus.Success
+        MusicFileRecord? updatedRecord = result.Status == RepairExecutionStatus.Succeeded
             ? await TryScanSingleRecordAsync(
                 resolvedPath,
                 context.ScanProgressMode,

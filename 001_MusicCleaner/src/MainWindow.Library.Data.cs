@@ -1,6 +1,4 @@
-using System.Windows;
 using MusicCleaner.Core.Models;
-using MusicCleaner.Services.Safety;
 
 namespace MusicCleaner;
 

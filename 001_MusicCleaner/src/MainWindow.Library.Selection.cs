@@ -1,9 +1,3 @@
-using System.IO;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using MusicCleaner.Infrastructure;
-using MusicCleaner.Services.Safety;
 
 namespace MusicCleaner;
 

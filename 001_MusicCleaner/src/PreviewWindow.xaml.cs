@@ -87,7 +87,7 @@ public partial class PreviewWindow : Window
             IssueType = item.IssueType;
             // For moves the current column shows the containing folder, falling back to the full
             // path when there is no directory part, such as a root path.
-            CurrentValue = actionType == RepairActionType.MoveUncategorized
+            CurrentValue = actionType == RepairActionType.OrganizeLibrary
                 ? Path.GetDirectoryName(item.FilePath) ?? item.FilePath
                 : item.CurrentValue;
             SuggestedValue = item.SuggestedValue;
@@ -228,7 +228,7 @@ public partial class PreviewWindow : Window
         CurrentColumn.Width = new DataGridLength(1.6, DataGridLengthUnitType.Star);
         SuggestedColumn.Width = new DataGridLength(1.6, DataGridLengthUnitType.Star);
 
-        if (actionType != RepairActionType.MoveUncategorized)
+        if (actionType != RepairActionType.OrganizeLibrary)
         {
             return;
         }

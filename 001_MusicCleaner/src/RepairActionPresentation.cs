@@ -18,13 +18,13 @@ namespace MusicCleaner
         {
             return actionType switch
             {
-                RepairActionType.RewriteId3 => LanguageCatalog.Get("action.display.id3"),
-                RepairActionType.RefreshDisplayFieldsToId3 => LanguageCatalog.Get("action.display.refresh"),
-                RepairActionType.SyncLyricsToEmbedded => LanguageCatalog.Get("action.display.lyrics"),
-                RepairActionType.SyncCoverToEmbedded => LanguageCatalog.Get("action.display.cover"),
-                RepairActionType.SyncVolumeGainToEmbedded => LanguageCatalog.Get("action.display.volume"),
-                RepairActionType.SyncFilenameFromMetadata => LanguageCatalog.Get("action.display.filename"),
-                RepairActionType.SyncFolderNameFromMetadata => LanguageCatalog.Get("action.display.folder"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("action.display.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("action.display.refresh"),
+                RepairActionType.FixLyrics => LanguageCatalog.Get("action.display.lyrics"),
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("action.display.cover"),
+                RepairActionType.NormalizeVolume => LanguageCatalog.Get("action.display.volume"),
+                RepairActionType.RenameFiles => LanguageCatalog.Get("action.display.filename"),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Get("action.display.folder"),
                 _ => LanguageCatalog.Get("action.display.default")
             };
         }
@@ -33,13 +33,13 @@ namespace MusicCleaner
         {
             return actionType switch
             {
-                RepairActionType.RewriteId3 => LanguageCatalog.Get("action.label.id3"),
-                RepairActionType.RefreshDisplayFieldsToId3 => LanguageCatalog.Get("action.label.refresh"),
-                RepairActionType.SyncLyricsToEmbedded => LanguageCatalog.Get("action.label.lyrics"),
-                RepairActionType.SyncCoverToEmbedded => LanguageCatalog.Get("action.label.cover"),
-                RepairActionType.SyncVolumeGainToEmbedded => LanguageCatalog.Get("action.label.volume"),
-                RepairActionType.SyncFilenameFromMetadata => LanguageCatalog.Get("action.label.filename"),
-                RepairActionType.SyncFolderNameFromMetadata => LanguageCatalog.Get("action.label.folder"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("action.label.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("action.label.refresh"),
+                RepairActionType.FixLyrics => LanguageCatalog.Get("action.label.lyrics"),
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("action.label.cover"),
+                RepairActionType.NormalizeVolume => LanguageCatalog.Get("action.label.volume"),
+                RepairActionType.RenameFiles => LanguageCatalog.Get("action.label.filename"),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Get("action.label.folder"),
                 _ => LanguageCatalog.Get("action.label.default")
             };
         }
@@ -48,13 +48,13 @@ namespace MusicCleaner
         {
             return actionType switch
             {
-                RepairActionType.RewriteId3 => LanguageCatalog.Get("action.description.id3"),
-                RepairActionType.RefreshDisplayFieldsToId3 => LanguageCatalog.Get("action.description.refresh"),
-                RepairActionType.SyncLyricsToEmbedded => LanguageCatalog.Get("action.description.lyrics"),
-                RepairActionType.SyncCoverToEmbedded => LanguageCatalog.Get("action.description.cover"),
-                RepairActionType.SyncVolumeGainToEmbedded => LanguageCatalog.Get("action.description.volume"),
-                RepairActionType.SyncFilenameFromMetadata => LanguageCatalog.Get("action.description.filename"),
-                RepairActionType.SyncFolderNameFromMetadata => LanguageCatalog.Get("action.description.folder"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("action.description.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("action.description.refresh"),
+                RepairActionType.FixLyrics => LanguageCatalog.Get("action.description.lyrics"),
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("action.description.cover"),
+                RepairActionType.NormalizeVolume => LanguageCatalog.Get("action.description.volume"),
+                RepairActionType.RenameFiles => LanguageCatalog.Get("action.description.filename"),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Get("action.description.folder"),
                 _ => LanguageCatalog.Get("action.description.default")
             };
         }
@@ -92,8 +92,8 @@ namespace MusicCleaner
             return items
                 .Select(item => new ActionRow(
                     item.FileName,
-                    item.Status == RepairExecutionStatus.Success ? LanguageCatalog.Get("restore.status.restored") : GetResultStatusText(item.Status),
-                    item.Status == RepairExecutionStatus.Success ? LanguageCatalog.Get("restore.summary.restored") : LanguageCatalog.Get("restore.summary.failed"),
+                    item.Status == RepairExecutionStatus.Succeeded ? LanguageCatalog.Get("restore.status.restored") : GetResultStatusText(item.Status),
+                    item.Status == RepairExecutionStatus.Succeeded ? LanguageCatalog.Get("restore.summary.restored") : LanguageCatalog.Get("restore.summary.failed"),
                     item.DetailMessage ?? item.Message,
                     item.FilePath,
                     item.TargetFilePath,
@@ -118,7 +118,7 @@ namespace MusicCleaner
         {
             return status switch
             {
-                RepairExecutionStatus.Success => LanguageCatalog.Get("result.status.updated"),
+                RepairExecutionStatus.Succeeded => LanguageCatalog.Get("result.status.updated"),
                 RepairExecutionStatus.Skipped => LanguageCatalog.Get("result.status.skipped"),
                 RepairExecutionStatus.Failed => LanguageCatalog.Get("result.status.failed"),
                 _ => status.ToString()
@@ -139,40 +139,40 @@ namespace MusicCleaner
             // skipped.
             return item.Status switch
             {
-                RepairExecutionStatus.Success => actionType switch
+                RepairExecutionStatus.Succeeded => actionType switch
                 {
-                    RepairActionType.RewriteId3 => LanguageCatalog.Get("result.summary.success.id3"),
-                    RepairActionType.RefreshDisplayFieldsToId3 => LanguageCatalog.Get("result.summary.success.refresh"),
-                    RepairActionType.SyncLyricsToEmbedded => LanguageCatalog.Get("result.summary.success.lyrics"),
-                    RepairActionType.SyncCoverToEmbedded => LanguageCatalog.Get("result.summary.success.cover"),
-                    RepairActionType.SyncVolumeGainToEmbedded => LanguageCatalog.Get("result.summary.success.volume"),
-                    RepairActionType.SyncFilenameFromMetadata => LanguageCatalog.Get("result.summary.success.filename"),
-                    RepairActionType.SyncFolderNameFromMetadata => LanguageCatalog.Get("result.summary.success.folder"),
+                    RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.success.id3"),
+                    RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.success.refresh"),
+                    RepairActionType.FixLyrics => LanguageCatalog.Get("result.summary.success.lyrics"),
+                    RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.summary.success.cover"),
+                    RepairActionType.NormalizeVolume => LanguageCatalog.Get("result.summary.success.volume"),
+                    RepairActionType.RenameFiles => LanguageCatalog.Get("result.summary.success.filename"),
+                    RepairActionType.OrganizeLibrary => LanguageCatalog.Get("result.summary.success.folder"),
                     _ => LanguageCatalog.Get("result.summary.success.default")
                 },
                 RepairExecutionStatus.Skipped => actionType switch
                 {
-                    RepairActionType.RewriteId3 when IsManualReviewSkippedResult(actionType, item) => item.Message,
-                    RepairActionType.RewriteId3 => LanguageCatalog.Get("result.summary.skip.id3"),
-                    RepairActionType.RefreshDisplayFieldsToId3 => LanguageCatalog.Get("result.summary.skip.refresh"),
-                    RepairActionType.SyncLyricsToEmbedded => item.Message,
-                    RepairActionType.SyncCoverToEmbedded => item.Message,
-                    RepairActionType.SyncVolumeGainToEmbedded => item.Message,
-                    RepairActionType.SyncFilenameFromMetadata when IsManualReviewSkippedResult(actionType, item) => item.Message,
-                    RepairActionType.SyncFilenameFromMetadata => LanguageCatalog.Get("result.summary.skip.filename"),
-                    RepairActionType.SyncFolderNameFromMetadata when IsManualReviewSkippedResult(actionType, item) => item.Message,
-                    RepairActionType.SyncFolderNameFromMetadata => LanguageCatalog.Get("result.summary.skip.folder"),
+                    RepairActionType.FixId3Info when IsManualReviewSkippedResult(actionType, item) => item.Message,
+                    RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.skip.id3"),
+                    RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.skip.refresh"),
+                    RepairActionType.FixLyrics => item.Message,
+                    RepairActionType.UpgradeCoverArt => item.Message,
+                    RepairActionType.NormalizeVolume => item.Message,
+                    RepairActionType.RenameFiles when IsManualReviewSkippedResult(actionType, item) => item.Message,
+                    RepairActionType.RenameFiles => LanguageCatalog.Get("result.summary.skip.filename"),
+                    RepairActionType.OrganizeLibrary when IsManualReviewSkippedResult(actionType, item) => item.Message,
+                    RepairActionType.OrganizeLibrary => LanguageCatalog.Get("result.summary.skip.folder"),
                     _ => LanguageCatalog.Get("result.status.skipped")
                 },
                 RepairExecutionStatus.Failed => actionType switch
                 {
-                    RepairActionType.RewriteId3 => LanguageCatalog.Get("result.summary.failed.id3"),
-                    RepairActionType.RefreshDisplayFieldsToId3 => LanguageCatalog.Get("result.summary.failed.refresh"),
-                    RepairActionType.SyncLyricsToEmbedded => LanguageCatalog.Get("result.summary.failed.lyrics"),
-                    RepairActionType.SyncCoverToEmbedded => LanguageCatalog.Get("result.summary.failed.cover"),
-                    RepairActionType.SyncVolumeGainToEmbedded => LanguageCatalog.Get("result.summary.failed.volume"),
-                    RepairActionType.SyncFilenameFromMetadata => item.Message,
-                    RepairActionType.SyncFolderNameFromMetadata => item.Message,
+                    RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.failed.id3"),
+                    RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.failed.refresh"),
+                    RepairActionType.FixLyrics => LanguageCatalog.Get("result.summary.failed.lyrics"),
+                    RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.summary.failed.cover"),
+                    RepairActionType.NormalizeVolume => LanguageCatalog.Get("result.summary.failed.volume"),
+                    RepairActionType.RenameFiles => item.Message,
+                    RepairActionType.OrganizeLibrary => item.Message,
                     _ => LanguageCatalog.Get("result.summary.failed.default")
                 },
                 _ => item.Message
@@ -181,19 +181,19 @@ namespace MusicCleaner
 
         private static string GetRepairDetails(RepairActionType actionType, RepairExecutionItemResult item)
         {
-            if (item.Status == RepairExecutionStatus.Success)
+            if (item.Status == RepairExecutionStatus.Succeeded)
             {
                 // Lyrics and cover successes use fixed catalog text, while the other actions show
                 // the executor's own detail.
                 return actionType switch
                 {
-                    RepairActionType.RewriteId3 => item.DetailMessage ?? item.Message,
-                    RepairActionType.RefreshDisplayFieldsToId3 => item.DetailMessage ?? item.Message,
-                    RepairActionType.SyncLyricsToEmbedded => LanguageCatalog.Get("result.detail.success.lyrics"),
-                    RepairActionType.SyncCoverToEmbedded => LanguageCatalog.Get("result.detail.success.cover"),
-                    RepairActionType.SyncVolumeGainToEmbedded => item.DetailMessage ?? item.Message,
-                    RepairActionType.SyncFilenameFromMetadata => item.DetailMessage ?? item.Message,
-                    RepairActionType.SyncFolderNameFromMetadata => item.DetailMessage ?? item.Message,
+                    RepairActionType.FixId3Info => item.DetailMessage ?? item.Message,
+                    RepairActionType.RefreshSongInfo => item.DetailMessage ?? item.Message,
+                    RepairActionType.FixLyrics => LanguageCatalog.Get("result.detail.success.lyrics"),
+                    RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.detail.success.cover"),
+                    RepairActionType.NormalizeVolume => item.DetailMessage ?? item.Message,
+                    RepairActionType.RenameFiles => item.DetailMessage ?? item.Message,
+                    RepairActionType.OrganizeLibrary => item.DetailMessage ?? item.Message,
                     _ => item.DetailMessage ?? item.Message
                 };
             }
@@ -209,7 +209,7 @@ namespace MusicCleaner
             // detail holds only DetailMessage, or empty when that is null, to avoid showing the
             // same text twice.
             return item.Status == RepairExecutionStatus.Failed &&
-                (actionType == RepairActionType.SyncFilenameFromMetadata || actionType == RepairActionType.SyncFolderNameFromMetadata)
+                (actionType == RepairActionType.RenameFiles || actionType == RepairActionType.OrganizeLibrary)
                 ? (item.DetailMessage ?? string.Empty)
                 : item.DetailMessage ?? item.Message;
         }
@@ -229,10 +229,10 @@ namespace MusicCleaner
 
             return actionType switch
             {
-                RepairActionType.RewriteId3 => string.Equals(item.Message, LanguageCatalog.Get("repair.id3.no_safe_changes"), StringComparison.Ordinal),
-                RepairActionType.SyncLyricsToEmbedded => string.Equals(item.Message, LanguageCatalog.Get("repair.lyrics.not_found"), StringComparison.Ordinal),
-                RepairActionType.SyncFilenameFromMetadata => string.Equals(item.Message, LanguageCatalog.Get("repair.filename.target_exists"), StringComparison.Ordinal),
-                RepairActionType.SyncFolderNameFromMetadata => string.Equals(item.Message, LanguageCatalog.Get("repair.folder.target_exists"), StringComparison.Ordinal),
+                RepairActionType.FixId3Info => string.Equals(item.Message, LanguageCatalog.Get("repair.id3.no_safe_changes"), StringComparison.Ordinal),
+                RepairActionType.FixLyrics => string.Equals(item.Message, LanguageCatalog.Get("repair.lyrics.not_found"), StringComparison.Ordinal),
+                RepairActionType.RenameFiles => string.Equals(item.Message, LanguageCatalog.Get("repair.filename.target_exists"), StringComparison.Ordinal),
+                RepairActionType.OrganizeLibrary => string.Equals(item.Message, LanguageCatalog.Get("repair.folder.target_exists"), StringComparison.Ordinal),
                 _ => false
             };
         }

@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
-using MusicCleaner.Core;
-using MusicCleaner.Infrastructure;
 using System.Windows.Input;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Parsing;
@@ -473,7 +471,7 @@ using MusicCleaner.Localization;
             };
             // A null SelectedValue falls back to the system preference. This can happen when
             // CurrentPreference matched none of the three language options.
-            SelectedCulture = LanguageComboBox.SelectedValue as string ?? LanguageCatalog.PreferenceSystem;
+            SelectedCulture = LanguageComboBox.SelectedValue as string ?? LanguageCatalog.SystemCulturePreference;
             SelectedImportChecks = new ImportCheckSettings
             {
                 CheckVolume = DetectVolumeCheckBox.IsChecked == true,

@@ -10,6 +10,12 @@ public sealed class RepairPreviewResult
     public required string Title { get; init; }
 
     public List<RepairPreviewItem> Items { get; } = [];
+
+    /// <summary>
+    /// The file changes the preview stands for, so it can be turned into a runnable action. Empty
+    /// (action None) when the builder made no plan.
+    /// </summary>
+    public RepairExecutionPlan Plan { get; init; } = new();
 }
 
 public sealed class RepairPreviewItem

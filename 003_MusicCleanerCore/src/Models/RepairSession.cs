@@ -11,7 +11,13 @@ public enum RepairActionType
     UpgradeCoverArt,
     NormalizeVolume,
     RenameFiles,
-    OrganizeLibrary
+    OrganizeLibrary,
+
+    /// <summary>
+    /// No action: a plan with nothing to run. Appended last so the saved values above keep their
+    /// numbers.
+    /// </summary>
+    None
 }
 
 public enum RepairExecutionStatus

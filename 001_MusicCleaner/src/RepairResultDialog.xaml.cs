@@ -74,13 +74,14 @@ public partial class RepairResultDialog : Window, INotifyPropertyChanged
         System.Action<string>? openFileLocation = null)
     {
         InitializeComponent();
-        DataContext = this;
         BorderlessWindowMaximizeHelper.Attach(this, 14);
         _openFileLocation = openFileLocation;
         _trackGroups = BuildTrackGroups(rows);
         // Zero or one track hides the track list, and the details area then shows the only group,
-        // or nothing when there are no rows.
+        // or nothing when there are no rows. Set before DataContext: the property raises no change
+        // notification, so the bindings must read it on first evaluation.
         IsSingleTrackMode = _trackGroups.Count <= 1;
+        DataContext = this;
         Title = title;
         SummaryText.Text = summary;
         ResultHintText.Text = MusicCleaner.Localization.LanguageCatalog.Get("result.dialog.hint");

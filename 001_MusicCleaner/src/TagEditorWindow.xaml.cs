@@ -17,6 +17,7 @@ public partial class TagEditorWindow : Window
 {
     private readonly IReadOnlyList<string> _paths;
     private readonly List<string> _editedFilePaths = [];
+    private readonly Dictionary<TextBox, string> _loadedText = [];
     private int _index;
     private bool _isLoading;
     private bool _isDirty;
@@ -107,10 +108,15 @@ public partial class TagEditorWindow : Window
 
             if (!canRead)
             {
-                foreach (var box in new[] { TitleBox, ArtistBox, AlbumBox, AlbumArtistBox, GenreBox, YearBox, TrackNumberBox, DiscNumberBox, CommentBox, LyricsBox })
+                foreach (var box in FieldBoxes)
                 {
                     box.Text = string.Empty;
                 }
+            }
+
+            foreach (var box in FieldBoxes)
+            {
+                _loadedText[box] = box.Text;
             }
 
             SaveButton.IsEnabled = canRead;
@@ -125,8 +131,10 @@ public partial class TagEditorWindow : Window
     }
 
     /// <summary>
-    /// Blank text clears a field; a number that does not parse clears it too, as in the batch
-    /// editor. The file is written through the same compatibility save as the other editors.
+    /// Only fields whose text the user changed are written, so a second artist or genre the form
+    /// does not show survives a save that did not touch that field. Blank text clears a field; a
+    /// number that does not parse clears it too, as in the batch editor. The file is written
+    /// through the same compatibility save as the other editors.
     /// </summary>
     private bool SaveCurrentTrack()
     {
@@ -141,17 +149,62 @@ public partial class TagEditorWindow : Window
             using (var file = TagLib.File.Create(path))
             {
                 var tag = file.Tag;
-                tag.Title = NormalizeText(TitleBox.Text);
-                tag.Performers = ToList(ArtistBox.Text);
-                tag.Album = NormalizeText(AlbumBox.Text);
-                tag.AlbumArtists = ToList(AlbumArtistBox.Text);
-                tag.Genres = ToList(GenreBox.Text);
-                tag.Year = ParseNumber(YearBox.Text);
-                tag.Track = ParseNumber(TrackNumberBox.Text);
-                tag.Disc = ParseNumber(DiscNumberBox.Text);
-                tag.Comment = NormalizeText(CommentBox.Text);
-                tag.Lyrics = NormalizeText(LyricsBox.Text);
+                if (IsChanged(TitleBox))
+                {
+                    tag.Title = NormalizeText(TitleBox.Text);
+                }
+
+                if (IsChanged(ArtistBox))
+                {
+                    tag.Performers = ToList(ArtistBox.Text);
+                }
+
+                if (IsChanged(AlbumBox))
+                {
+                    tag.Album = NormalizeText(AlbumBox.Text);
+                }
+
+                if (IsChanged(AlbumArtistBox))
+                {
+                    tag.AlbumArtists = ToList(AlbumArtistBox.Text);
+                }
+
+                if (IsChanged(GenreBox))
+                {
+                    tag.Genres = ToList(GenreBox.Text);
+                }
+
+                if (IsChanged(YearBox))
+                {
+                    tag.Year = ParseNumber(YearBox.Text);
+                }
+
+                if (IsChanged(TrackNumberBox))
+                {
+                    tag.Track = ParseNumber(TrackNumberBox.Text);
+                }
+
+                if (IsChanged(DiscNumberBox))
+                {
+                    tag.Disc = ParseNumber(DiscNumberBox.Text);
+                }
+
+                if (IsChanged(CommentBox))
+                {
+                    tag.Comment = NormalizeText(CommentBox.Text);
+                }
+
+                if (IsChanged(LyricsBox))
+                {
+                    tag.Lyrics = NormalizeText(LyricsBox.Text);
+                }
+
                 TagWriteCompatibility.SaveWithConservativeCompatibility(file, path);
+            }
+
+            foreach (var box in FieldBoxes)
+            {
+                _loadedText[box] = box.Text;
             }
 
             if (!_editedFilePaths.Contains(path, StringComparer.OrdinalIgnoreCase))
@@ -210,6 +263,10 @@ public partial class TagEditorWindow : Window
         _index = index;
         LoadCurrentTrack();
     }
+
+    private TextBox[] FieldBoxes => [TitleBox, ArtistBox, AlbumBox, AlbumArtistBox, GenreBox, YearBox, TrackNumberBox, DiscNumberBox, CommentBox, LyricsBox];
+
+    private bool IsChanged(TextBox box) => !_loadedText.TryGetValue(box, out var loaded) || !string.Equals(loaded, box.Text, StringComparison.Ordinal);
 
     private static string? NormalizeText(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 

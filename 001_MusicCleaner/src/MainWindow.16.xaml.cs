@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Parsing;
+using MusicCleaner.Core.Services;
 using MusicCleaner.Localization;
 
 namespace MusicCleaner;
@@ -45,20 +46,20 @@ public partial class MainWindow : Window
                 ? LanguageCatalog.Get("queue.card.action.duplicates_disabled")
                 : LanguageCatalog.Get("queue.card.action.duplicates_complete");
             UpdateQueueActionCardStyle(
-                active: _scanResult != null,
-                card: LibraryDuplicateReviewCardBorder,
-                titleText: LibraryDuplicateReviewTitleText,
-                countText: LibraryDuplicateReviewCountText,
-                hintText: LibraryDuplicateReviewHintText,
-                actionText: LibraryDuplicateReviewActionText,
+                isComplete: _scanResult != null,
+                border: LibraryDuplicateReviewCardBorder,
+                label: LibraryDuplicateReviewTitleText,
+                pill: LibraryDuplicateReviewCountText,
+                detail: LibraryDuplicateReviewHintText,
+                action: LibraryDuplicateReviewActionText,
                 iconBorder: LibraryDuplicateReviewIconBorder,
-                arrowText: LibraryDuplicateReviewArrowText,
-                idleBorderColor: Color.FromRgb(251, 249, 244),
-                activeBorderColor: Color.FromRgb(230, 224, 210),
-                idleCountColor: Color.FromRgb(122, 116, 102),
-                activeCountColor: Color.FromRgb(74, 80, 78),
-                hintColor: Color.FromRgb(124, 122, 114),
-                boxColor: Color.FromRgb(241, 238, 230));
+                iconText: LibraryDuplicateReviewArrowText,
+                defaultBackground: Color.FromRgb(251, 249, 244),
+                defaultBorder: Color.FromRgb(230, 224, 210),
+                defaultLabel: Color.FromRgb(122, 116, 102),
+                defaultPrimary: Color.FromRgb(74, 80, 78),
+                defaultSecondary: Color.FromRgb(124, 122, 114),
+                defaultIconBackground: Color.FromRgb(241, 238, 230));
             return;
         }
 
@@ -69,20 +70,20 @@ public partial class MainWindow : Window
         // With groups present the card is styled as inactive, unlike the finished-scan empty
         // state, which is styled as active.
         UpdateQueueActionCardStyle(
-            active: false,
-            card: LibraryDuplicateReviewCardBorder,
-            titleText: LibraryDuplicateReviewTitleText,
-            countText: LibraryDuplicateReviewCountText,
-            hintText: LibraryDuplicateReviewHintText,
-            actionText: LibraryDuplicateReviewActionText,
+            isComplete: false,
+            border: LibraryDuplicateReviewCardBorder,
+            label: LibraryDuplicateReviewTitleText,
+            pill: LibraryDuplicateReviewCountText,
+            detail: LibraryDuplicateReviewHintText,
+            action: LibraryDuplicateReviewActionText,
             iconBorder: LibraryDuplicateReviewIconBorder,
-            arrowText: LibraryDuplicateReviewArrowText,
-            idleBorderColor: Color.FromRgb(251, 249, 244),
-            activeBorderColor: Color.FromRgb(230, 224, 210),
-            idleCountColor: Color.FromRgb(122, 116, 102),
-            activeCountColor: Color.FromRgb(74, 80, 78),
-            hintColor: Color.FromRgb(124, 122, 114),
-            boxColor: Color.FromRgb(241, 238, 230));
+            iconText: LibraryDuplicateReviewArrowText,
+            defaultBackground: Color.FromRgb(251, 249, 244),
+            defaultBorder: Color.FromRgb(230, 224, 210),
+            defaultLabel: Color.FromRgb(122, 116, 102),
+            defaultPrimary: Color.FromRgb(74, 80, 78),
+            defaultSecondary: Color.FromRgb(124, 122, 114),
+            defaultIconBackground: Color.FromRgb(241, 238, 230));
     }
 
     private string BuildDuplicateReviewHintText()
@@ -124,13 +125,13 @@ public partial class MainWindow : Window
     {
         return
         [
-            RepairActionType.FixTitle,
-            RepairActionType.FixArtist,
-            RepairActionType.FixAlbum,
-            RepairActionType.MoveInvalidToLedidi,
-            RepairActionType.MoveUntaggedToUnknown,
-            RepairActionType.FormatFilename,
-            RepairActionType.MoveFolder
+            RepairActionType.FixId3Info,
+            RepairActionType.RefreshSongInfo,
+            RepairActionType.FixLyrics,
+            RepairActionType.UpgradeCoverArt,
+            RepairActionType.NormalizeVolume,
+            RepairActionType.RenameFiles,
+            RepairActionType.OrganizeLibrary
         ];
     }
 
@@ -144,7 +145,7 @@ public partial class MainWindow : Window
                 RepairActionPresentation.GetQuickRepairActionDescription(action),
                 GetQuickRepairPlannedActionCount(action, records),
                 IsOrganizationAction(action),
-                IncludeInQuickRepair: true))
+                isSelected: true))
             .Where(row => row.Count > 0)
             .ToList();
     }
@@ -174,22 +175,22 @@ public partial class MainWindow : Window
 
     private static bool IsOrganizationAction(RepairActionType actionType)
     {
-        return actionType is RepairActionType.FormatFilename or RepairActionType.MoveFolder;
+        return actionType is RepairActionType.RenameFiles or RepairActionType.OrganizeLibrary;
     }
 
     /// <summary>
-    /// FixArtist is not in either bucket, so Total comes from the snapshot and may exceed Cleanup
+    /// RefreshSongInfo is not in either bucket, so Total comes from the snapshot and may exceed Cleanup
     /// plus Organize.
     /// </summary>
     private (int Cleanup, int Organize, int Total) GetSuggestedActionCounts(IReadOnlyList<MusicFileRecord>? records = null)
     {
         var snapshot = GetLibraryRepairStatistics(records);
-        var cleanupCount = snapshot.ActionableTrackCounts[RepairActionType.FixTitle]
-                        + snapshot.ActionableTrackCounts[RepairActionType.FixAlbum]
-                        + snapshot.ActionableTrackCounts[RepairActionType.MoveInvalidToLedidi]
-                        + snapshot.ActionableTrackCounts[RepairActionType.MoveUntaggedToUnknown];
-        var organizeCount = snapshot.ActionableTrackCounts[RepairActionType.FormatFilename]
-                         + snapshot.ActionableTrackCounts[RepairActionType.MoveFolder];
+        var cleanupCount = snapshot.ActionableTrackCounts[RepairActionType.FixId3Info]
+                        + snapshot.ActionableTrackCounts[RepairActionType.FixLyrics]
+                        + snapshot.ActionableTrackCounts[RepairActionType.UpgradeCoverArt]
+                        + snapshot.ActionableTrackCounts[RepairActionType.NormalizeVolume];
+        var organizeCount = snapshot.ActionableTrackCounts[RepairActionType.RenameFiles]
+                         + snapshot.ActionableTrackCounts[RepairActionType.OrganizeLibrary];
         return (
             cleanupCount,
             organizeCount,
@@ -221,7 +222,7 @@ public partial class MainWindow : Window
         // stays 0 and the review button is disabled.
         if (_importCheckSettings.CheckDuplicateSongs)
         {
-            _duplicateReviewGroupsCache = DuplicateReviewService.BuildGroups(records);
+            _duplicateReviewGroupsCache = DuplicateDetectionService.FindDuplicateGroups(records);
             _duplicateReviewGroupCount = _duplicateReviewGroupsCache.Count;
         }
 
@@ -250,11 +251,11 @@ public partial class MainWindow : Window
         _duplicateReviewGroupsCache = null;
     }
 
-    private IReadOnlyList<DuplicateReviewGroup> GetDuplicateReviewGroups(IReadOnlyList<MusicFileRecord> records)
+    private IReadOnlyList<DuplicateMatchGroup> GetDuplicateReviewGroups(IReadOnlyList<MusicFileRecord> records)
     {
         if (!_importCheckSettings.CheckDuplicateSongs || records.Count == 0)
         {
-            return Array.Empty<DuplicateReviewGroup>();
+            return Array.Empty<DuplicateMatchGroup>();
         }
 
         // The cache is reused only when the caller passes the same list instance as the scan
@@ -267,7 +268,7 @@ public partial class MainWindow : Window
             return _duplicateReviewGroupsCache;
         }
 
-        return DuplicateReviewService.BuildGroups(records);
+        return DuplicateDetectionService.FindDuplicateGroups(records);
     }
 
     private IReadOnlyList<MusicFileRecord> GetCurrentLibrarySourceRecords()
@@ -720,12 +721,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Applied results always clear the repaired issues; every status other than Applied or Skipped
+    /// Succeeded results always clear the repaired issues; every status other than Succeeded or Skipped
     /// never does.
     /// </summary>
     private static bool ShouldClearIssuesFromRepairResult(RepairSessionItem item)
     {
-        if (item.Result.Status == RepairExecutionStatus.Applied)
+        if (item.Result.Status == RepairExecutionStatus.Succeeded)
         {
             return true;
         }
@@ -740,9 +741,9 @@ public partial class MainWindow : Window
         // catalog strings in the same language.
         return item.ActionType switch
         {
-            RepairActionType.FormatFilename => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.filename.already_clean"), StringComparison.Ordinal)
+            RepairActionType.RenameFiles => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.filename.already_clean"), StringComparison.Ordinal)
                 || string.Equals(item.Result.Message, LanguageCatalog.Get("repair.filename.already_target"), StringComparison.Ordinal),
-            RepairActionType.MoveFolder => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.folder.already_target"), StringComparison.Ordinal),
+            RepairActionType.OrganizeLibrary => string.Equals(item.Result.Message, LanguageCatalog.Get("repair.folder.already_target"), StringComparison.Ordinal),
             _ => false
         };
     }

@@ -5,17 +5,8 @@ using System.Windows;
 using System.Windows.Media;
 using Microsoft.Win32;
 using MusicCleaner.Localization;
-using MusicCleaner.Models;
-using MusicCleaner.Services;
-using MusicCleaner.Services.Support;
 using MusicCleaner.Core.Models;
-using MusicCleaner.Infrastructure.Audio;
-using MusicCleaner.Infrastructure.Cleanup;
 using MusicCleaner.Infrastructure.Licensing;
-using MusicCleaner.Infrastructure.Playback;
-using MusicCleaner.Infrastructure.Safety;
-using MusicCleaner.Infrastructure.Scanning;
-using MusicCleaner.Infrastructure.Tagging;
 using System.Text.Json;
 
 namespace MusicCleaner;
@@ -165,13 +156,13 @@ public partial class MainWindow : Window
             AllTracksFilterButton.ClearValue(ForegroundProperty);
         }
 
-        UpdateIssueFilterButtonState(MissingSongInfoCard, IssueCategory.SongInformation);
-        UpdateIssueFilterButtonState(MissingLyricsCard, IssueCategory.Lyrics);
-        UpdateIssueFilterButtonState(MissingCoverArtCard, IssueCategory.CoverArt);
-        UpdateIssueFilterButtonState(LowQualityCoverArtCard, IssueCategory.CoverQuality);
-        UpdateIssueFilterButtonState(FilenameIssuesCard, IssueCategory.Filename);
-        UpdateIssueFilterButtonState(VolumeNotUnifiedCard, IssueCategory.Metadata);
-        UpdateIssueFilterButtonState(DirectoryIssuesCard, IssueCategory.Directory);
+        UpdateIssueFilterButtonState(MissingSongInfoCard, IssueCategory.MissingSongInfo);
+        UpdateIssueFilterButtonState(MissingLyricsCard, IssueCategory.MissingLyrics);
+        UpdateIssueFilterButtonState(MissingCoverArtCard, IssueCategory.MissingCoverArt);
+        UpdateIssueFilterButtonState(LowQualityCoverArtCard, IssueCategory.LowQualityCoverArt);
+        UpdateIssueFilterButtonState(FilenameIssuesCard, IssueCategory.FilenameIssues);
+        UpdateIssueFilterButtonState(VolumeNotUnifiedCard, IssueCategory.VolumeNotUnified);
+        UpdateIssueFilterButtonState(DirectoryIssuesCard, IssueCategory.DirectoryIssues);
     }
 
     private void UpdateIssueFilterButtonState(System.Windows.Controls.Button button, IssueCategory category)

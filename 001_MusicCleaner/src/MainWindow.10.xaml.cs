@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     private bool HasSelection() => _selectedFiles.Count > 0 || _selectedFolderSources.Count > 0 || _selectedDirectFileSources.Count > 0 || _selectionBuiltFromAutoScan;
     private void ApplyLanguageSelection(string culture)
     {
-        LanguageCatalog.SetCulture(culture);
+        LanguageCatalog.SetCulture(culture, remember: true);
         UiTypographyCatalog.Apply(Application.Current.Resources, LanguageCatalog.CurrentCulture);
         ApplyLocalizedStaticText();
         UpdateLicenseUi();

@@ -2,6 +2,7 @@ using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Parsing;
 using MusicCleaner.Core.Services;
 using MusicCleaner.Localization;
+using MusicCleaner.Infrastructure.Backups;
 using MusicCleaner.Infrastructure.Scanning;
 
 namespace MusicCleaner.Infrastructure.Repairs;

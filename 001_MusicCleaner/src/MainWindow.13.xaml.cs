@@ -5,28 +5,15 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using MusicCleaner.Core.Models;
-using MusicCleaner.Core.Interfaces;
 using MusicCleaner.Core.Workflow;
 using MusicCleaner.Infrastructure.Library;
-using MusicCleaner.Infrastructure.Persistence;
 using MusicCleaner.Infrastructure.Repairs;
-using MusicCleaner.Infrastructure.Reporting;
-using MusicCleaner.Infrastructure.Scanners;
 
 using MusicCleaner.Localization;
 namespace MusicCleaner;
 
 public partial class MainWindow : Window
 {
-    private ScanResult? _scanResult;
-    private DateTimeOffset? _lastActionCompletedAt;
-    private bool _lastActionCanUndo;
-    private LastActionKind _lastActionKind = LastActionKind.None;
-    private readonly MusicRepairService _repairService;
-    private string? _lastActionSummary;
-    private string? _lastActionTitle;
-    private IReadOnlyList<ActionRow>? _lastActionRows;
-    private ImportCheckSettings _importCheckSettings = new();
 
     /// <summary>
     /// Picks the single repair action to offer for one track, or null when none of its issues has a
@@ -48,14 +35,14 @@ public partial class MainWindow : Window
         // entry changes which repair a track is offered first.
         var orderedCategories = new[]
         {
-            IssueCategory.MissingTags,
+            IssueCategory.MissingSongInfo,
             IssueCategory.MissingCoverArt,
-            IssueCategory.MetadataConflict,
-            IssueCategory.LossyAudio,
-            IssueCategory.CorruptFile,
-            IssueCategory.MergeRecord,
-            IssueCategory.BadFilename,
-            IssueCategory.BadFolder
+            IssueCategory.LowConfidenceSongInfo,
+            IssueCategory.VolumeNotUnified,
+            IssueCategory.LowQualityCoverArt,
+            IssueCategory.MissingLyrics,
+            IssueCategory.FilenameIssues,
+            IssueCategory.DirectoryIssues
         };
 
         foreach (var category in orderedCategories)
@@ -113,7 +100,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Maps an issue category to the repair that handles it. CorruptFile shares the LossyAudio
+    /// Maps an issue category to the repair that handles it. LowQualityCoverArt shares the MissingCoverArt
     /// repair. The default arm only gives the out value something to hold; the return value is what
     /// says whether a mapping exists, so callers must check it before using actionType.
     /// </summary>
@@ -121,25 +108,25 @@ public partial class MainWindow : Window
     {
         actionType = category switch
         {
-            IssueCategory.MissingTags => RepairActionType.MissingTags,
-            IssueCategory.MissingCoverArt => RepairActionType.MissingCoverArt,
-            IssueCategory.MetadataConflict => RepairActionType.MetadataConflicts,
-            IssueCategory.LossyAudio => RepairActionType.LossyAudio,
-            IssueCategory.CorruptFile => RepairActionType.LossyAudio,
-            IssueCategory.MergeRecord => RepairActionType.MergeRecords,
-            IssueCategory.BadFilename => RepairActionType.BadFilename,
-            IssueCategory.BadFolder => RepairActionType.BadFolder,
-            _ => RepairActionType.MissingTags
+            IssueCategory.MissingSongInfo => RepairActionType.FixId3Info,
+            IssueCategory.MissingCoverArt => RepairActionType.UpgradeCoverArt,
+            IssueCategory.LowConfidenceSongInfo => RepairActionType.RefreshSongInfo,
+            IssueCategory.VolumeNotUnified => RepairActionType.NormalizeVolume,
+            IssueCategory.LowQualityCoverArt => RepairActionType.UpgradeCoverArt,
+            IssueCategory.MissingLyrics => RepairActionType.FixLyrics,
+            IssueCategory.FilenameIssues => RepairActionType.RenameFiles,
+            IssueCategory.DirectoryIssues => RepairActionType.OrganizeLibrary,
+            _ => RepairActionType.FixId3Info
         };
 
-        return category is IssueCategory.MissingTags
+        return category is IssueCategory.MissingSongInfo
             or IssueCategory.MissingCoverArt
-            or IssueCategory.BadFilename
-            or IssueCategory.BadFolder
-            or IssueCategory.MetadataConflict
-            or IssueCategory.MergeRecord
-            or IssueCategory.LossyAudio
-            or IssueCategory.CorruptFile;
+            or IssueCategory.FilenameIssues
+            or IssueCategory.DirectoryIssues
+            or IssueCategory.LowConfidenceSongInfo
+            or IssueCategory.MissingLyrics
+            or IssueCategory.VolumeNotUnified
+            or IssueCategory.LowQualityCoverArt;
     }
 
     /// <summary>
@@ -153,7 +140,7 @@ public partial class MainWindow : Window
         Button applyButton)
     {
         var successBrush = (Brush)Application.Current.Resources["SuccessStrongTextBrush"];
-        // Merge records get their own amber count colour; every other action uses the accent
+        // The song-info refresh gets its own amber count colour; every other action uses the accent
         // brush.
         var mergeBrush = new SolidColorBrush(Color.FromRgb(185, 119, 19));
 
@@ -177,7 +164,7 @@ public partial class MainWindow : Window
             countText.Text = candidateCount == 1
                 ? LanguageCatalog.Format("general.file_ready.singular", candidateCount)
                 : LanguageCatalog.Format("general.file_ready.plural", candidateCount);
-            countText.Foreground = actionType == RepairActionType.MergeRecords
+            countText.Foreground = actionType == RepairActionType.RefreshSongInfo
                 ? mergeBrush
                 : (Brush)Application.Current.Resources["AccentBrush"];
         }
@@ -192,7 +179,7 @@ public partial class MainWindow : Window
     /// turned off when the caller has already checked that groups exist.
     /// </summary>
     private async Task RunDuplicateReviewAsync(
-        IReadOnlyList<DuplicateReviewGroup>? groupsOverride = null,
+        IReadOnlyList<DuplicateMatchGroup>? groupsOverride = null,
         bool showEmptyMessage = true)
     {
         var operationId = DiagnosticsLog.CreateOperationId();
@@ -251,7 +238,7 @@ public partial class MainWindow : Window
 
         try
         {
-            SetBusyState(true, LanguageCatalog.Get("duplicates.busy.deleting"), reduceMotion: true);
+            SetBusyState(true, LanguageCatalog.Get("duplicates.busy.deleting"), showProgressPanel: false);
             var result = await DuplicateReviewService.DeleteSelectedAsync(selectedItems);
             // Deleted rows are recognised by comparing their status with the localized "deleted"
             // text, so this depends on DeleteSelectedAsync writing exactly that catalog string.
@@ -274,7 +261,7 @@ public partial class MainWindow : Window
             _lastActionCanUndo = false;
             _lastActionKind = LastActionKind.SingleAction;
             UpdateLastActionUi();
-            ShowStep(AppStep.Done);
+            ShowStep(AppStep.Results);
             DiagnosticsLog.Info("duplicate_review.delete_completed", new
             {
                 SelectedCount = selectedItems.Count,
@@ -295,7 +282,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            SetBusyState(false, null, reduceMotion: true);
+            SetBusyState(false, null, showProgressPanel: false);
         }
     }
 
@@ -384,7 +371,7 @@ public partial class MainWindow : Window
 
         try
         {
-            SetBusyState(true, LanguageCatalog.Get("busy.restore.latest"), reduceMotion: true);
+            SetBusyState(true, LanguageCatalog.Get("busy.restore.latest"), showProgressPanel: false);
             var result = await _repairService.RestoreLatestBackupAsync();
             // Zero restored and zero failed means there was no backup to apply. The last-action
             // state is left unchanged in that case.
@@ -411,7 +398,7 @@ public partial class MainWindow : Window
                 await RunScanAsync();
             }
 
-            ShowStep(AppStep.Done);
+            ShowStep(AppStep.Results);
             StatusPillText.Text = LanguageCatalog.Get("restore.title.complete");
             ShowStatusBanner(LanguageCatalog.Get("restore.banner.title"), LanguageCatalog.Get("restore.banner.detail"), "#EEF4FF", "#C8D8EE");
             ShowLastActionDetails();
@@ -424,7 +411,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            SetBusyState(false, null, reduceMotion: true);
+            SetBusyState(false, null, showProgressPanel: false);
         }
     }
 
@@ -441,7 +428,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var preview = BuildRepairPreview(actionType, snapshot);
+        var preview = BuildRepairPreview(actionType, snapshot, showRenameTemplateErrors: true);
 
         if (preview is null)
         {
@@ -457,7 +444,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var window = new PreviewWindow(preview, selectable: true)
+        var window = new PreviewWindow(preview, allowApply: true)
         {
             Owner = this
         };
@@ -493,8 +480,8 @@ public partial class MainWindow : Window
     private static string GetEmptyPreviewMessageKey(RepairActionType actionType)
         => actionType switch
         {
-            RepairActionType.BadFilename => "context.menu.disabled.no_filename_changes",
-            RepairActionType.BadFolder => "context.menu.disabled.no_folder_changes",
+            RepairActionType.RenameFiles => "context.menu.disabled.no_filename_changes",
+            RepairActionType.OrganizeLibrary => "context.menu.disabled.no_folder_changes",
             _ => "preview.window.empty"
         };
 }

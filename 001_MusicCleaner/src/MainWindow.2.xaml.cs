@@ -2,9 +2,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Threading;
 using Microsoft.Win32;
-using MusicCleaner.CoreServices;
-using MusicCleaner.Infrastructure.Backups;
-using MusicCleaner.Infrastructure.Diagnostics;
 using MusicCleaner.Infrastructure.Repairs;
 using System.Windows.Controls;
 using System.Windows;
@@ -12,9 +9,7 @@ using MusicCleaner.Infrastructure.Scanning;
 using MusicCleaner.Core.Models;
 using TagLib;
 using System.Windows.Threading;
-using MusicCleaner.Core.Diagnostics;
 using MusicCleaner.Core.Workflow;
-using MusicCleaner.Infrastructure.ExternalTools.Acoustic;
 using MusicCleaner.Localization;
 
 namespace MusicCleaner;
@@ -300,39 +295,39 @@ public partial class MainWindow : Window
     {
         return item.Status switch
         {
-            RepairExecutionStatus.Modified => actionType switch
+            RepairExecutionStatus.Succeeded => actionType switch
             {
-                RepairActionType.FixId3 => LanguageCatalog.Get("result.summary.success.id3"),
-                RepairActionType.RefreshId3 => LanguageCatalog.Get("result.summary.success.refresh"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.success.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.success.refresh"),
                 RepairActionType.FixLyrics => LanguageCatalog.Get("result.summary.success.lyrics"),
-                RepairActionType.FixCover => LanguageCatalog.Get("result.summary.success.cover"),
-                RepairActionType.FixVolume => LanguageCatalog.Get("result.summary.success.volume"),
-                RepairActionType.FixFileName => LanguageCatalog.Get("result.summary.success.filename"),
-                RepairActionType.FixFolder => LanguageCatalog.Get("result.summary.success.folder"),
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.summary.success.cover"),
+                RepairActionType.NormalizeVolume => LanguageCatalog.Get("result.summary.success.volume"),
+                RepairActionType.RenameFiles => LanguageCatalog.Get("result.summary.success.filename"),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Get("result.summary.success.folder"),
                 _ => LanguageCatalog.Get("result.summary.success.default")
             },
             RepairExecutionStatus.Skipped => actionType switch
             {
-                RepairActionType.FixId3 when RepairActionPresentation.IsManualReviewSkippedResult(actionType, item)
+                RepairActionType.FixId3Info when RepairActionPresentation.IsManualReviewSkippedResult(actionType, item)
                     => item.Message,
-                RepairActionType.FixId3 => LanguageCatalog.Get("result.summary.skip.id3"),
-                RepairActionType.RefreshId3 => LanguageCatalog.Get("result.summary.skip.refresh"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.skip.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.skip.refresh"),
                 RepairActionType.FixLyrics => item.Message,
-                RepairActionType.FixCover => item.Message,
-                RepairActionType.FixVolume => item.Message,
-                RepairActionType.FixFileName => LanguageCatalog.Get("result.summary.skip.filename"),
-                RepairActionType.FixFolder => LanguageCatalog.Get("result.summary.skip.folder"),
+                RepairActionType.UpgradeCoverArt => item.Message,
+                RepairActionType.NormalizeVolume => item.Message,
+                RepairActionType.RenameFiles => LanguageCatalog.Get("result.summary.skip.filename"),
+                RepairActionType.OrganizeLibrary => LanguageCatalog.Get("result.summary.skip.folder"),
                 _ => LanguageCatalog.Get("result.status.skipped")
             },
             RepairExecutionStatus.Failed => actionType switch
             {
-                RepairActionType.FixId3 => LanguageCatalog.Get("result.summary.failed.id3"),
-                RepairActionType.RefreshId3 => LanguageCatalog.Get("result.summary.failed.refresh"),
+                RepairActionType.FixId3Info => LanguageCatalog.Get("result.summary.failed.id3"),
+                RepairActionType.RefreshSongInfo => LanguageCatalog.Get("result.summary.failed.refresh"),
                 RepairActionType.FixLyrics => LanguageCatalog.Get("result.summary.failed.lyrics"),
-                RepairActionType.FixCover => LanguageCatalog.Get("result.summary.failed.cover"),
-                RepairActionType.FixVolume => LanguageCatalog.Get("result.summary.failed.volume"),
-                RepairActionType.FixFileName => item.Message,
-                RepairActionType.FixFolder => item.Message,
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.summary.failed.cover"),
+                RepairActionType.NormalizeVolume => LanguageCatalog.Get("result.summary.failed.volume"),
+                RepairActionType.RenameFiles => item.Message,
+                RepairActionType.OrganizeLibrary => item.Message,
                 _ => LanguageCatalog.Get("result.summary.failed.default")
             },
             _ => item.Message
@@ -341,17 +336,17 @@ public partial class MainWindow : Window
 
     private static string GetRepairDetails(RepairActionType actionType, RepairExecutionItemResult item)
     {
-        if (item.Status == RepairExecutionStatus.Modified)
+        if (item.Status == RepairExecutionStatus.Succeeded)
         {
             return actionType switch
             {
-                RepairActionType.FixId3 => item.DetailMessage ?? item.Message,
-                RepairActionType.RefreshId3 => item.DetailMessage ?? item.Message,
+                RepairActionType.FixId3Info => item.DetailMessage ?? item.Message,
+                RepairActionType.RefreshSongInfo => item.DetailMessage ?? item.Message,
                 RepairActionType.FixLyrics => LanguageCatalog.Get("result.detail.success.lyrics"),
-                RepairActionType.FixCover => LanguageCatalog.Get("result.detail.success.cover"),
-                RepairActionType.FixVolume => item.DetailMessage ?? item.Message,
-                RepairActionType.FixFileName => string.Empty,
-                RepairActionType.FixFolder => string.Empty,
+                RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("result.detail.success.cover"),
+                RepairActionType.NormalizeVolume => item.DetailMessage ?? item.Message,
+                RepairActionType.RenameFiles => string.Empty,
+                RepairActionType.OrganizeLibrary => string.Empty,
                 _ => item.DetailMessage ?? item.Message
             };
         }
@@ -359,7 +354,7 @@ public partial class MainWindow : Window
         // For file name and folder failures the summary already holds Message, so the details use
         // only DetailMessage and fall back to empty rather than repeating it.
         if (item.Status == RepairExecutionStatus.Failed
-            && actionType is RepairActionType.FixFileName or RepairActionType.FixFolder)
+            && actionType is RepairActionType.RenameFiles or RepairActionType.OrganizeLibrary)
         {
             return item.DetailMessage ?? string.Empty;
         }
@@ -422,7 +417,7 @@ public partial class MainWindow : Window
             _scanCancellation = new CancellationTokenSource();
             var cancellationToken = _scanCancellation.Token;
 
-            ShowStep(AppStep.ReadyToScan);
+            ShowStep(AppStep.Scan);
             SetBusyState(
                 true,
                 LanguageCatalog.Get("scan.auto.status.searching_pc"),
@@ -437,7 +432,7 @@ public partial class MainWindow : Window
             // the long Task.Run starts.
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
 
-            var discoveryProgress = CreateThrottledScanProgressReporter(showImportCounts: true);
+            var discoveryProgress = CreateThrottledScanProgressReporter(showProgressUi: true);
             _selectedFiles = await Task.Run(() =>
             {
                 var results = new List<string>();
@@ -617,11 +612,11 @@ public partial class MainWindow : Window
         }
 
         await RunScanAsync(
-            appendToActiveLibrary: true,
-            useSelectionBanner: true,
-            allowManualFilePromptAfterPartial: true,
+            showStepAfterScan: true,
+            showCompletionBanner: true,
+            showProgressUi: true,
             "AutoScan",
-            useActiveLibraryImportTarget: true);
+            reuseBusyState: true);
     }
 
     private async void ImportFolderButton_Click(object sender, RoutedEventArgs e)
@@ -667,7 +662,7 @@ public partial class MainWindow : Window
                     discoveredFiles.Count
                 });
             // Only the files added by this import are passed on to be scanned.
-            var incomingFiles = AppendImportedSources([folderPath], discoveredFiles);
+            var incomingFiles = AppendImportedSources([folderPath], discoveredFiles, []);
             await RunScanForImportedFilesAsync(
                 incomingFiles,
                 "FolderImport");
@@ -733,7 +728,7 @@ public partial class MainWindow : Window
             ScanProgressPanel.BringIntoView();
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
 
-            var progress = CreateThrottledScanProgressReporter(showImportCounts: true);
+            var progress = CreateThrottledScanProgressReporter(showProgressUi: true);
             var discoveredFiles = await Task.Run(
                 () => DiscoverImportedFolderFiles(folderPaths, progress, cancellationToken),
                 cancellationToken);

@@ -11,11 +11,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using WpfShapes = System.Windows.Shapes;
-using MusicCleaner.Infrastructure.AudioMatching;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Localization;
-using static MusicCleaner.WorkflowStateService;
 
 namespace MusicCleaner;
 
@@ -41,9 +38,9 @@ public partial class MainWindow : Window
 
         SetBusyState(
             isBusy: true,
-            message: LanguageCatalog.Format("batch_id3.busy", records.Count),
-            overlay: false,
-            allowCancel: true);
+            busyText: LanguageCatalog.Format("batch_id3.busy", records.Count),
+            showProgressPanel: false,
+            showCancelButton: true);
 
         try
         {
@@ -66,7 +63,7 @@ public partial class MainWindow : Window
                     (record, ex) => LanguageCatalog.Format("batch_id3.result.failure_item", record.FileName, ex.Message)));
 
             await RefreshEditedLibraryRecordsAsync(result.UpdatedPaths, originalSelectionPaths, selectionRestoreContext);
-            ShowStep(MusicCleaner.Core.Workflow.AppStep.Library);
+            ShowStep(MusicCleaner.Core.Workflow.AppStep.Scan);
 
             if (result.Failures.Count == 0)
             {
@@ -108,9 +105,9 @@ public partial class MainWindow : Window
     {
         SetBusyState(
             isBusy: true,
-            message: LanguageCatalog.Format("find_replace.busy.apply", records.Count),
-            overlay: false,
-            allowCancel: true);
+            busyText: LanguageCatalog.Format("find_replace.busy.apply", records.Count),
+            showProgressPanel: false,
+            showCancelButton: true);
 
         try
         {
@@ -123,7 +120,7 @@ public partial class MainWindow : Window
                     (record, ex) => LanguageCatalog.Format("find_replace.result.failure_item", record.FileName, ex.Message)));
 
             await RefreshEditedLibraryRecordsAsync(result.UpdatedPaths, originalSelectionPaths, selectionRestoreContext);
-            ShowStep(MusicCleaner.Core.Workflow.AppStep.Library);
+            ShowStep(MusicCleaner.Core.Workflow.AppStep.Scan);
 
             if (result.Failures.Count == 0)
             {
@@ -626,12 +623,11 @@ public partial class MainWindow : Window
 
         foreach (var action in new[]
                  {
-                     RepairActionType.RecalculateLength,
-                     RepairActionType.WriteId3FromTrackTitle,
-                     RepairActionType.WriteId3FromFilename,
-                     RepairActionType.RetagCover,
-                     RepairActionType.Rename,
-                     RepairActionType.ConvertWavToFlac
+                     RepairActionType.NormalizeVolume,
+                     RepairActionType.FixId3Info,
+                     RepairActionType.UpgradeCoverArt,
+                     RepairActionType.RenameFiles,
+                     RepairActionType.OrganizeLibrary
                  })
         {
             if (GetRepairCandidateCount(action, records) > 0)
@@ -640,8 +636,8 @@ public partial class MainWindow : Window
             }
         }
 
-        // With no candidates for any action, RecalculateLength is returned as the default.
-        return RepairActionType.RecalculateLength;
+        // With no candidates for any action, NormalizeVolume is returned as the default.
+        return RepairActionType.NormalizeVolume;
     }
 
     private void SetLibraryItems(IReadOnlyList<IssueRow> items, string title, bool showTitle)

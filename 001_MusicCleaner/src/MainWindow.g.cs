@@ -33,7 +33,7 @@ namespace MusicCleaner {
     /// <summary>
     /// MainWindow
     /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class MainWindow : System.Windows.Window {
         
         private DateTime _ignoreImportClicksUntilUtc = DateTime.MinValue;
         private readonly Brush _activeStepBrush = new SolidColorBrush(Color.FromRgb(36, 38, 42));
@@ -74,7 +74,7 @@ namespace MusicCleaner {
         private readonly object _scanProgressDispatchLock = new object();
         private readonly List<RenameTemplatePreset> _renameTemplatePresets = new List<RenameTemplatePreset>();
         private readonly List<FolderTemplatePreset> _folderTemplatePresets = new List<FolderTemplatePreset>();
-        private AppStep _activeStep = AppStep.Import;
+        private AppStep _activeStep = AppStep.Scan;
         private string _scanProgressPhase = "";
         private string _scanProgressStatus = "";
         private string _scanProgressMode = "";
@@ -87,79 +87,17 @@ namespace MusicCleaner {
         private FolderOrganizationSettings _folderOrganizationSettings = new FolderOrganizationSettings();
         private ImportCheckSettings _importCheckSettings = new ImportCheckSettings();
         
-        public MainWindow() {
-            InitializeComponent();
-            ApplyAdaptiveStartupBounds();
-            
-            _scanner = new MusicLibraryScanner(_localLibraryStore);
-            _cleanupProgressDispatchService = new CleanupProgressDispatchService(TimeSpan.FromMilliseconds(90));
-            _libraryRecordRefreshService = new LibraryRecordRefreshService(_scanner, _localLibraryStore);
-            _librarySelectionRestoreService = new LibrarySelectionRestoreService();
-            _recentImportsStore = new RecentImportsStore(RecentImportsFilePath, 8);
-            _shellLaunchService = new ShellLaunchService();
-            
-            BorderlessWindowMaximizeHelper.Attach(this, 14);
-            UpdateWindowControlButtons();
-            
-            _scanUiTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            _scanUiTimer.Tick += ScanUiTimer_Tick;
-            _cleanupUiTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            _cleanupUiTimer.Tick += CleanupUiTimer_Tick;
-            _statusBannerTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3.5) };
-            _statusBannerTimer.Tick += StatusBannerTimer_Tick;
-            _libraryQueueSummaryAutoCollapseTimer = new DispatcherTimer { Interval = LibraryQueueSummaryAutoCollapseDelay };
-            _libraryQueueSummaryAutoCollapseTimer.Tick += LibraryQueueSummaryAutoCollapseTimer_Tick;
-            _librarySearchDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(180) };
-            _librarySearchDebounceTimer.Tick += LibrarySearchDebounceTimer_Tick;
-            _audioPreviewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
-            _audioPreviewTimer.Tick += AudioPreviewTimer_Tick;
-            _repairStatusPulseTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(420) };
-            _repairStatusPulseTimer.Tick += RepairStatusPulseTimer_Tick;
-            
-            _selectedTrackPlayer.MediaOpened += SelectedTrackPlayer_MediaOpened;
-            _selectedTrackPlayer.MediaEnded += SelectedTrackPlayer_MediaEnded;
-            _selectedTrackPlayer.MediaFailed += SelectedTrackPlayer_MediaFailed;
-            _selectedTrackPlayer.Volume = 0.85;
-            
-            IssueDetailsGrid.ItemsSource = _libraryItems;
-            
-            LoadRecentImports();
-            InitializeRenameTemplate();
-            ApplyLocalizedStaticText();
-            
-            _lastActionSummary = LanguageCatalog.Get("history.last_action.none_summary");
-            _lastActionTitle = LanguageCatalog.Get("history.last_action.none_title");
-            _lastActionKind = LastActionKind.None;
-            
-            UpdateSidebarLibrarySummary();
-            UpdateLastActionUi();
-            UpdateQuickRepairCallToAction();
-            UpdateRepairAvailability();
-            RefreshLatestBackupUndoStateAsync();
-            ShowStatusBanner(
-                LanguageCatalog.Get("status.ready.title"),
-                LanguageCatalog.Get("status.ready.detail"),
-                "#EAF1FD",
-                "#B8CAE6",
-                null,
-                null,
-                null);
-            ShowStep(AppStep.Import);
-            UpdateResponsiveLayout();
-            RefreshActionState();
-        }
-        
         private static string BuildLiveProgressSummary(RepairProgressInfo info) {
             switch (info.Status) {
                 case RepairExecutionStatus.Succeeded:
                     return info.ActionType switch {
-                        RepairActionType.FixTags => LanguageCatalog.Get("progress.id3.done"),
-                        RepairActionType.RefreshMetadata => LanguageCatalog.Get("progress.refresh.done"),
-                        RepairActionType.AddLyrics => LanguageCatalog.Get("progress.lyrics.done"),
-                        RepairActionType.AddCover => LanguageCatalog.Get("progress.cover.done"),
+                        RepairActionType.FixId3Info => LanguageCatalog.Get("progress.id3.done"),
+                        RepairActionType.RefreshSongInfo => LanguageCatalog.Get("progress.refresh.done"),
+                        RepairActionType.FixLyrics => LanguageCatalog.Get("progress.lyrics.done"),
+                        RepairActionType.UpgradeCoverArt => LanguageCatalog.Get("progress.cover.done"),
                         RepairActionType.NormalizeVolume => LanguageCatalog.Get("progress.volume.done"),
-                        RepairActionType.RenameFile => LanguageCatalog.Get("progress.filename.done"),
-                        RepairActionType.OrganizeFolder => LanguageCatalog.Get("progress.folder.done"),
+                        RepairActionType.RenameFiles => LanguageCatalog.Get("progress.filename.done"),
+                        RepairActionType.OrganizeLibrary => LanguageCatalog.Get("progress.folder.done"),
                         _ => LanguageCatalog.Get("result.status.updated")
                     };
                 case RepairExecutionStatus.Skipped:
@@ -177,6 +115,12 @@ namespace MusicCleaner {
             }
             return null;
         }
+        
+        /// <summary>
+        /// Set once the markup is loaded. The XAML compiler generates this field together with
+        /// InitializeComponent; both go from this file when MainWindow.xaml is compiled.
+        /// </summary>
+        private bool _contentLoaded;
         
         /// <summary>
         /// InitializeComponent

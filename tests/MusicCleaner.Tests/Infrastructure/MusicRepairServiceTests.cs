@@ -52,6 +52,22 @@ public class MusicRepairServiceTests
     }
 
     [Fact]
+    public async Task RestoreLatestBackup_UndoesOnlyTheLastRun()
+    {
+        var folder = Path.Combine(_root, "library");
+        var first = await RepairTestTracks.CreateAsync(folder, "track01.mp3", "Artist", "First", "Album");
+        var second = await RepairTestTracks.CreateAsync(folder, "track02.mp3", "Artist", "Second", "Album");
+        await _service.ExecuteAsync(RepairActionType.RenameFiles, [first], FolderOrganizationSettings.Default, "{artist} - {title}");
+        await _service.ExecuteAsync(RepairActionType.RenameFiles, [second], FolderOrganizationSettings.Default, "{artist} - {title}");
+
+        await _service.RestoreLatestBackupAsync();
+
+        Assert.True(File.Exists(second.FilePath));
+        Assert.False(File.Exists(first.FilePath));
+        Assert.True(File.Exists(Path.Combine(folder, "Artist - First.mp3")));
+    }
+
+    [Fact]
     public async Task Rename_OntoAnExistingTarget_GivesAFailedItemWithTheTargetExistsReason()
     {
         var folder = Path.Combine(_root, "library");

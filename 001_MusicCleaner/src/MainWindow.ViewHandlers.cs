@@ -8,8 +8,8 @@ namespace MusicCleaner;
 
 /// <summary>
 /// Handlers of the MainWindow.xaml controls that no other piece serves: the borderless window's
-/// chrome, the main menu, step navigation, the licence buttons, the library footer and queue card,
-/// and the status banner's action. Each one hands over to the method that already does the job.
+/// chrome, the main menu, step navigation, the licence buttons, the library footer and the queue
+/// card. Each one hands over to the method that already does the job.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -156,34 +156,12 @@ public partial class MainWindow : Window
         OpenExternalUrl(_licenseSnapshot.IsActivated ? _licenseSnapshot.SupportUrl : _licenseSnapshot.PurchaseUrl);
     }
 
+    /// <summary>
+    /// Also the main menu's "enter licence key"; the same dialog deactivates an active licence.
+    /// </summary>
     private async void ActivateLicenseButton_Click(object sender, RoutedEventArgs e)
     {
-        await ShowActivationDialogAndApplyAsync();
-    }
-
-    /// <summary>
-    /// The dialog activates with the entered e-mail and key, or deactivates when the licence is
-    /// already active; the snapshot is then reloaded so every licence text follows the new state.
-    /// </summary>
-    private async Task ShowActivationDialogAndApplyAsync()
-    {
-        var dialog = new ActivationDialog(_licenseSnapshot) { Owner = this };
-        if (dialog.ShowDialog() != true)
-        {
-            return;
-        }
-
-        var reply = dialog.SelectedAction == ActivationDialogAction.Deactivate
-            ? await _licenseService.DeactivateAsync()
-            : await _licenseService.ActivateAsync(dialog.Email, dialog.LicenseKey);
-        _licenseSnapshot = await _licenseService.RefreshAsync();
-        UpdateLicenseUi();
-        AppMessageBox.Show(
-            this,
-            reply.Message,
-            dialog.Title,
-            MessageBoxButton.OK,
-            reply.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
+        await ShowActivationDialogAsync();
     }
 
     private void ScanStepButton_Click(object sender, RoutedEventArgs e)
@@ -242,29 +220,6 @@ public partial class MainWindow : Window
         _libraryQueueSummaryDismissed = false;
         _libraryQueueSummaryAutoCollapsed = false;
         _libraryQueueSummaryManuallyExpanded = true;
-        RefreshLibraryQueueCollapsedCopy();
         UpdateLibraryQueueSummaryChrome();
-    }
-
-    /// <summary>
-    /// The banner offers either a folder to open or an action to run (ShowStatusBanner keeps one
-    /// of them); both are read before hiding the banner, which clears the folder.
-    /// </summary>
-    private async void StatusBannerActionButton_Click(object sender, RoutedEventArgs e)
-    {
-        var folder = _statusBannerActionFolder;
-        var actionAsync = _statusBannerActionAsync;
-        _statusBannerActionAsync = null;
-        HideStatusBanner();
-        if (actionAsync is not null)
-        {
-            await actionAsync();
-            return;
-        }
-
-        if (!string.IsNullOrWhiteSpace(folder))
-        {
-            _shellLaunchService.OpenFolder(folder);
-        }
     }
 }

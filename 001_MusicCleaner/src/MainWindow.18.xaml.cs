@@ -8,9 +8,7 @@ using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
 using MusicCleaner.Core.Workflow;
 using MusicCleaner.Infrastructure.Library;
-using MusicCleaner.Infrastructure.Services;
 using MusicCleaner.Localization;
-using MessageBox = System.Windows.MessageBox;
 
 namespace MusicCleaner;
 
@@ -454,11 +452,11 @@ public partial class MainWindow : Window
             LanguageCatalog.Get("library.restore.non_library_sources.action"),
             null,
             () => RunScanAsync(
-                showReport: true,
-                forceFileTask: true,
-                runFullLibraryPipeline: true,
-                mode: "RefreshLibrary",
-                forceFullRescan: true));
+                showStepAfterScan: true,
+                showCompletionBanner: true,
+                showProgressUi: true,
+                progressMode: "RefreshLibrary",
+                preserveLibraryView: false));
     }
 
     /// <summary>
@@ -620,12 +618,12 @@ public partial class MainWindow : Window
         }
 
         await RunScanAsync(
-            showReport: false,
-            forceFileTask: false,
-            runFullLibraryPipeline: true,
-            mode: "RefreshLibrary",
-            forceFullRescan: true);
-        ShowStep(AppStep.Import);
+            showStepAfterScan: false,
+            showCompletionBanner: false,
+            showProgressUi: true,
+            progressMode: "RefreshLibrary",
+            preserveLibraryView: false);
+        ShowStep(AppStep.Scan);
         ShowStatusBanner(
             LanguageCatalog.Get("library.refresh.banner.title"),
             LanguageCatalog.Format("library.refresh.banner.detail", _scanResult?.TotalFiles ?? 0),

@@ -11,31 +11,16 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.FileIO;
-using MusicCleaner.Core.Contracts;
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
 using MusicCleaner.Core.Workflow;
-using MusicCleaner.Infrastructure.Services;
 using MusicCleaner.Localization;
-using Button = System.Windows.Controls.Button;
-using DataFormats = System.Windows.DataFormats;
-using DataGrid = System.Windows.Controls.DataGrid;
 using DataObject = System.Windows.DataObject;
 using DragDropEffects = System.Windows.DragDropEffects;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
-using Orientation = System.Windows.Controls.Orientation;
-using Panel = System.Windows.Controls.Panel;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using Size = System.Windows.Size;
-using Thickness = System.Windows.Thickness;
-using TextBox = System.Windows.Controls.TextBox;
-using UserControl = System.Windows.Controls.UserControl;
-using Vector = System.Windows.Vector;
 
 namespace MusicCleaner;
 
@@ -222,13 +207,13 @@ public partial class MainWindow : Window
         foreach (var token in tokens)
         {
             IssueCategory? category =
-                token == LanguageCatalog.Get("issue.info") ? IssueCategory.CompleteMetadata :
-                token == LanguageCatalog.Get("issue.lyrics") ? IssueCategory.IncompleteLyrics :
-                token == LanguageCatalog.Get("issue.cover") ? IssueCategory.MissingCover :
-                token == LanguageCatalog.Get("issue.cover_low") ? IssueCategory.LowQualityCover :
-                token == LanguageCatalog.Get("issue.filename") ? IssueCategory.FilenameIssue :
-                token == LanguageCatalog.Get("issue.folder") ? IssueCategory.FolderPlacement :
-                token == LanguageCatalog.Get("issue.volume") ? IssueCategory.AudioVolume :
+                token == LanguageCatalog.Get("issue.info") ? IssueCategory.MissingSongInfo :
+                token == LanguageCatalog.Get("issue.lyrics") ? IssueCategory.MissingLyrics :
+                token == LanguageCatalog.Get("issue.cover") ? IssueCategory.MissingCoverArt :
+                token == LanguageCatalog.Get("issue.cover_low") ? IssueCategory.LowQualityCoverArt :
+                token == LanguageCatalog.Get("issue.filename") ? IssueCategory.FilenameIssues :
+                token == LanguageCatalog.Get("issue.folder") ? IssueCategory.DirectoryIssues :
+                token == LanguageCatalog.Get("issue.volume") ? IssueCategory.VolumeNotUnified :
                 null;
 
             if (category is null)
@@ -268,12 +253,12 @@ public partial class MainWindow : Window
 
         return LanguageCatalog.Format(
             "results.summary.main",
-            GetIssueCount(IssueCategory.CompleteMetadata),
-            GetIssueCount(IssueCategory.IncompleteLyrics),
-            GetIssueCount(IssueCategory.MissingCover) + GetIssueCount(IssueCategory.LowQualityCover),
-            GetIssueCount(IssueCategory.FilenameIssue),
-            GetIssueCount(IssueCategory.FolderPlacement),
-            GetIssueCount(IssueCategory.AudioVolume));
+            GetIssueCount(IssueCategory.MissingSongInfo),
+            GetIssueCount(IssueCategory.MissingLyrics),
+            GetIssueCount(IssueCategory.MissingCoverArt) + GetIssueCount(IssueCategory.LowQualityCoverArt),
+            GetIssueCount(IssueCategory.FilenameIssues),
+            GetIssueCount(IssueCategory.DirectoryIssues),
+            GetIssueCount(IssueCategory.VolumeNotUnified));
     }
     private void IssueDetailsGrid_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {

@@ -116,31 +116,6 @@ namespace MusicCleaner {
             return null;
         }
         
-        /// <summary>
-        /// Set once the markup is loaded. The XAML compiler generates this field together with
-        /// InitializeComponent; both go from this file when MainWindow.xaml is compiled.
-        /// </summary>
-        private bool _contentLoaded;
-        
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.10.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/MusicCleaner;V1.1.3.0;component/mainwindow.xaml", System.UriKind.Relative);
-            
-            #line 1 "..\..\MainWindow.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
-        }
-        
         [System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.10.0")]
         internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {

@@ -517,6 +517,7 @@ public partial class MainWindow : Window
         bool preserveLibraryView = false)
     {
         var operationId = DiagnosticsLog.CreateOperationId();
+        var offerDuplicateReview = false;
         // Any previous token source is disposed and replaced; each scan owns its own cancellation.
         _scanCancellation?.Dispose();
         _scanCancellation = new CancellationTokenSource();
@@ -614,6 +615,7 @@ public partial class MainWindow : Window
             }
 
             ShowCueAlbumDiscoveryBannerIfNeeded();
+            offerDuplicateReview = showCompletionBanner;
         }
         catch (OperationCanceledException)
         {
@@ -670,6 +672,12 @@ public partial class MainWindow : Window
 
             // Busy state is always released, whether the scan completes, is cancelled or fails.
             SetBusyState(false, null, true, false, false);
+        }
+
+        // A finished import scan offers the duplicate review once the busy state is gone.
+        if (offerDuplicateReview)
+        {
+            await PromptDuplicateReviewAfterScanAsync();
         }
     }
 

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using MusicCleaner.Core.Models;
+using MusicCleaner.Infrastructure.Scanning;
 using StandInServer;
 
 namespace MusicCleaner.Tests.Infrastructure.OnlineLookups;
@@ -38,6 +40,28 @@ internal static class OnlineLookupStandIn
         process.WaitForExit();
         Assert.True(process.ExitCode == 0, error);
         return path;
+    }
+
+    /// <summary>
+    /// A downloaded-looking track: an mp3 in a folder whose name gives no album, with only the
+    /// given tags and a cover already embedded (embedding a found cover re-encodes it with WPF,
+    /// which does not run here), scanned into a record as the app reads its library.
+    /// </summary>
+    public static async Task<MusicFileRecord> CreateTrackAsync(string fileName, string lavfiSource, string? artist, string? title)
+    {
+        var directory = Path.Combine(TestEnvironment.CreateTempDirectory(), "www.freemp3download.com");
+        Directory.CreateDirectory(directory);
+        var path = RenderMp3(directory, fileName, lavfiSource);
+        using (var file = TagLib.File.Create(path))
+        {
+            file.Tag.Performers = artist is null ? [] : [artist];
+            file.Tag.Title = title;
+            file.Tag.Pictures = [new TagLib.Picture(Path.Combine(AppContext.BaseDirectory, "Catalog", "cover.jpg"))];
+            file.Save();
+        }
+
+        var scan = await new MusicLibraryScanner().ScanAsync(path, MusicLibraryScanOptions.Lightweight);
+        return Assert.Single(scan.Files);
     }
 
     /// <summary>The lavfi source the stand-in catalog names as this recording's audio.</summary>

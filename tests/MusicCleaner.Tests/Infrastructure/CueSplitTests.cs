@@ -1,34 +1,33 @@
 using MusicCleaner.Core.Models;
 using MusicCleaner.Core.Services;
 using MusicCleaner.Infrastructure.Exports;
+using MusicCleaner.Infrastructure.Scanning;
 
 namespace MusicCleaner.Tests.Infrastructure;
 
 public class CueSplitTests
 {
     [Fact]
-    public async Task ThreeTrackCueSheet_IsPlannedAndSplitIntoTaggedTracksOfTheRightLength()
+    public async Task ThreeTrackCueSheet_IsFoundPlannedAndSplitIntoTaggedTracksOfTheRightLength()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var audioPath = await FfmpegJobsTestAudio.WriteToneAsync(Path.Combine(folder, "Album.wav"), 0.5, 3);
-        var candidate = new CueAlbumCandidate
-        {
-            CuePath = Path.Combine(folder, "Album.cue"),
-            AudioPath = audioPath,
-            AlbumTitle = "Live",
-            AlbumArtist = "Band",
-            Status = CueCandidateStatus.Ready
-        };
-        candidate.Tracks.Add(new CueTrackCandidate { Number = 1, Title = "One", StartTime = TimeSpan.Zero });
-        candidate.Tracks.Add(new CueTrackCandidate { Number = 2, Title = "Two", Artist = "Guest", StartTime = TimeSpan.FromSeconds(1) });
-        candidate.Tracks.Add(new CueTrackCandidate { Number = 3, Title = "Three", StartTime = TimeSpan.FromSeconds(1.5) });
+        await FfmpegJobsTestAudio.WriteToneAsync(Path.Combine(folder, "Album.wav"), 0.5, 4);
+        await File.WriteAllLinesAsync(Path.Combine(folder, "Album.cue"),
+        [
+            "PERFORMER \"Band\"", "TITLE \"Live\"", "FILE \"Album.wav\" WAVE",
+            "  TRACK 01 AUDIO", "    TITLE \"One\"", "    INDEX 01 00:00:00",
+            "  TRACK 02 AUDIO", "    TITLE \"Two\"", "    PERFORMER \"Guest\"", "    INDEX 01 00:01:00",
+            "  TRACK 03 AUDIO", "    TITLE \"Three\"", "    INDEX 01 00:02:00"
+        ]);
+        // The app finds the album through a folder scan, as its CUE discovery banner does.
+        var candidate = Assert.Single((await new MusicLibraryScanner().ScanAsync(folder, MusicLibraryScanOptions.Lightweight)).CueAlbums);
 
         var plan = new CueSplitPlanBuilder().Build(candidate);
 
         Assert.True(plan.CanExecute);
         Assert.Equal(Path.Combine(folder, "Album"), plan.OutputDirectory);
         Assert.Equal(["01 - One.flac", "02 - Two.flac", "03 - Three.flac"], plan.Tracks.Select(track => track.OutputFileName));
-        Assert.Equal([TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1.5), (TimeSpan?)null], plan.Tracks.Select(track => track.EndTime));
+        Assert.Equal([TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(2), (TimeSpan?)null], plan.Tracks.Select(track => track.EndTime));
         Assert.Equal(["Band", "Guest", "Band"], plan.Tracks.Select(track => track.Artist));
         var warning = Assert.Single(plan.Warnings);
         Assert.Equal((CueSplitWarningKind.UnknownDuration, (int?)3), (warning.Kind, warning.TrackNumber));
@@ -38,7 +37,7 @@ public class CueSplitTests
 
         Assert.Equal(3, result.SuccessCount);
         Assert.Equal(3, progress[^1].ProcessedCount);
-        var expectedSeconds = new[] { 1.0, 0.5, 1.5 };
+        var expectedSeconds = new[] { 1.0, 1.0, 2.0 };
         for (var index = 0; index < 3; index++)
         {
             using var file = TagLib.File.Create(plan.Tracks[index].OutputPath);

@@ -6,7 +6,7 @@ public class BatchId3EditServiceTests
     public void Writes_only_the_ticked_fields()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var path = AppTestAudio.CreateMp3(folder, "track.mp3", tag =>
+        var path = TestAudio.CopyMp3(folder, "track.mp3", tag =>
         {
             tag.Album = "Old Album";
             tag.Genres = ["Jazz"];
@@ -32,9 +32,9 @@ public class BatchId3EditServiceTests
     public void Runner_numbers_tracks_in_sequence_and_reports_each_failed_file()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var first = AppTestAudio.CreateMp3(folder, "01.mp3");
+        var first = TestAudio.CopyMp3(folder, "01.mp3");
         var missing = Path.Combine(folder, "missing.mp3");
-        var third = AppTestAudio.CreateMp3(folder, "03.mp3");
+        var third = TestAudio.CopyMp3(folder, "03.mp3");
         var records = new[] { first, missing, third }.Select(path => AppTestAudio.Record(path)).ToList();
         var metadata = new BatchId3Metadata
         {

@@ -41,7 +41,7 @@ public class FindReplaceTextServiceTests
     public void Apply_rewrites_only_ticked_fields_that_match()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var path = AppTestAudio.CreateMp3(folder, "track.mp3", tag =>
+        var path = TestAudio.CopyMp3(folder, "track.mp3", tag =>
         {
             tag.Title = "Old Love";
             tag.Album = "Keep This";
@@ -71,7 +71,7 @@ public class FindReplaceTextServiceTests
     public void Apply_without_a_match_leaves_the_file_untouched()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var path = AppTestAudio.CreateMp3(folder, "track.mp3", tag => tag.Title = "Old Love");
+        var path = TestAudio.CopyMp3(folder, "track.mp3", tag => tag.Title = "Old Love");
         var before = File.ReadAllBytes(path);
 
         var changed = FindReplaceTextService.ApplyToFile(path, new FindReplaceTextRequest

@@ -57,7 +57,7 @@ public class CompatibleExportServiceTests
         var records = new List<MusicFileRecord>();
         foreach (var name in new[] { "first", "second" })
         {
-            var path = await FfmpegJobsTestAudio.WriteToneAsync(Path.Combine(folder, name + ".flac"), 0.5, 0.5);
+            var path = TestAudio.WriteTone(Path.Combine(folder, name + ".flac"), 0.5, 0.5);
             var title = char.ToUpperInvariant(name[0]) + name[1..] + " Song";
             records.Add(new MusicFileRecord { FilePath = path, FileName = name + ".flac", Title = title, Artist = "Band" });
         }

@@ -11,7 +11,7 @@ public class CueSplitTests
     public async Task ThreeTrackCueSheet_IsFoundPlannedAndSplitIntoTaggedTracksOfTheRightLength()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        await FfmpegJobsTestAudio.WriteToneAsync(Path.Combine(folder, "Album.wav"), 0.5, 4);
+        TestAudio.WriteTone(Path.Combine(folder, "Album.wav"), 0.5, 4);
         await File.WriteAllLinesAsync(Path.Combine(folder, "Album.cue"),
         [
             "PERFORMER \"Band\"", "TITLE \"Live\"", "FILE \"Album.wav\" WAVE",

@@ -10,8 +10,8 @@ public class ReplayGainAnalyzerTests
     public async Task AnalyzeAsync_GivesLoudAndQuietTonesGainsOfOppositeSign()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var loud = await FfmpegJobsTestAudio.WriteToneAsync(Path.Combine(folder, "loud.mp3"), 0.9, 1);
-        var quiet = await FfmpegJobsTestAudio.WriteToneAsync(Path.Combine(folder, "quiet.flac"), 0.01, 1);
+        var loud = TestAudio.WriteTone(Path.Combine(folder, "loud.mp3"), 0.9, 1);
+        var quiet = TestAudio.WriteTone(Path.Combine(folder, "quiet.flac"), 0.01, 1);
         var analyzer = new ReplayGainAnalyzer();
 
         var loudResult = await analyzer.AnalyzeAsync(loud, NoProgress, CancellationToken.None);

@@ -12,7 +12,7 @@ public class VolumeRepairTests
     public async Task NormalizeVolume_WritesReplayGainTrackTags_AndFailsAFileThatIsNotAudio()
     {
         var root = TestEnvironment.CreateTempDirectory();
-        var path = await FfmpegJobsTestAudio.WriteToneAsync(Path.Combine(root, "loud.mp3"), 0.9, 1);
+        var path = TestAudio.WriteTone(Path.Combine(root, "loud.mp3"), 0.9, 1);
         var record = Assert.Single((await new MusicLibraryScanner().ScanAsync(path, MusicLibraryScanOptions.Default)).Files);
         var junkPath = Path.Combine(root, "junk.mp3");
         await File.WriteAllTextAsync(junkPath, "not audio");

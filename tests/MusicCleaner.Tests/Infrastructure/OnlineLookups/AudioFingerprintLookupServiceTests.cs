@@ -32,8 +32,8 @@ public class AudioFingerprintLookupServiceTests
     public async Task TryLookupAsync_DoesNotRecogniseAnUnrelatedSound()
     {
         await OnlineLookupStandIn.EnsureStartedAsync();
-        var path = OnlineLookupStandIn.RenderMp3(
-            TestEnvironment.CreateTempDirectory(), "noise.mp3", "anoisesrc=seed=11:color=brown:duration=10");
+        var path = TestAudio.Render(
+            Path.Combine(TestEnvironment.CreateTempDirectory(), "noise.mp3"), "anoisesrc=seed=11:color=brown:duration=10");
 
         var result = await new AudioFingerprintLookupService().TryLookupAsync(path, NoProgress, CancellationToken.None);
 

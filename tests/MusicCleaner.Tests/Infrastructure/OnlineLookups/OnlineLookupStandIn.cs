@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -23,26 +22,6 @@ internal static class OnlineLookupStandIn
     public static Task EnsureStartedAsync() => Started.Value;
 
     /// <summary>
-    /// Renders the catalog recording's own audio source (or any other lavfi source) to an mp3
-    /// without tags.
-    /// </summary>
-    public static string RenderMp3(string directory, string fileName, string lavfiSource)
-    {
-        var path = Path.Combine(directory, fileName);
-        var startInfo = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true, UseShellExecute = false };
-        foreach (var argument in new[] { "-v", "error", "-nostdin", "-y", "-f", "lavfi", "-i", lavfiSource, "-map_metadata", "-1", "-b:a", "128k", path })
-        {
-            startInfo.ArgumentList.Add(argument);
-        }
-
-        using var process = Process.Start(startInfo)!;
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, error);
-        return path;
-    }
-
-    /// <summary>
     /// A downloaded-looking track: an mp3 in a folder whose name gives no album, with only the
     /// given tags and a cover already embedded (embedding a found cover re-encodes it with WPF,
     /// which does not run here), scanned into a record as the app reads its library.
@@ -51,7 +30,7 @@ internal static class OnlineLookupStandIn
     {
         var directory = Path.Combine(TestEnvironment.CreateTempDirectory(), "www.freemp3download.com");
         Directory.CreateDirectory(directory);
-        var path = RenderMp3(directory, fileName, lavfiSource);
+        var path = TestAudio.Render(Path.Combine(directory, fileName), lavfiSource, "-map_metadata", "-1", "-b:a", "128k");
         using (var file = TagLib.File.Create(path))
         {
             file.Tag.Performers = artist is null ? [] : [artist];

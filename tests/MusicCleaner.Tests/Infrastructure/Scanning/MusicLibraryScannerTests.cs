@@ -17,7 +17,7 @@ public class MusicLibraryScannerTests
     public async Task ScanAsync_Folder_ReadsTagsOfEverySupportedFileAndFindsTheirIssues()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var tagged = ScannerTestAudio.CopyMp3(Path.Combine(folder, "Artist", "Album"), "Artist - Song.mp3", tag =>
+        var tagged = TestAudio.CopyMp3(Path.Combine(folder, "Artist", "Album"), "Artist - Song.mp3", tag =>
         {
             tag.Title = "Song";
             tag.Performers = ["Artist"];
@@ -28,7 +28,7 @@ public class MusicLibraryScannerTests
             tag.MusicBrainzTrackId = "rec-id";
             tag.Pictures = [new TagLib.Picture(new TagLib.ByteVector(SmallPngCover)) { Type = TagLib.PictureType.FrontCover }];
         });
-        var untagged = ScannerTestAudio.CopyMp3(folder, "01.mp3");
+        var untagged = TestAudio.CopyMp3(folder, "01.mp3");
         File.WriteAllText(Path.Combine(folder, "notes.txt"), "not audio");
         File.WriteAllText(Path.Combine(folder, "broken.mp3"), "not really an mp3");
         var reports = new List<ScanProgressInfo>();
@@ -66,8 +66,8 @@ public class MusicLibraryScannerTests
     public async Task ScanAsync_SingleFile_ReturnsThatOneRecord()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var path = ScannerTestAudio.CopyMp3(folder, "Artist - Song.mp3", tag => tag.Title = "Song");
-        ScannerTestAudio.CopyMp3(folder, "Other.mp3");
+        var path = TestAudio.CopyMp3(folder, "Artist - Song.mp3", tag => tag.Title = "Song");
+        TestAudio.CopyMp3(folder, "Other.mp3");
 
         var result = await new MusicLibraryScanner().ScanAsync(path, MusicLibraryScanOptions.Default);
 
@@ -80,7 +80,7 @@ public class MusicLibraryScannerTests
     public async Task ScanFilesAsync_WithStore_RemembersRecordsAndReusesThemUntilInvalidated()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var path = ScannerTestAudio.CopyMp3(folder, "Artist - Song.mp3", tag => tag.Title = "Song");
+        var path = TestAudio.CopyMp3(folder, "Artist - Song.mp3", tag => tag.Title = "Song");
         var storePath = Path.Combine(folder, "library.json");
         var scanner = new MusicLibraryScanner(new LocalMusicLibraryStore(storePath));
         var options = MusicLibraryScanOptions.Default;
@@ -111,7 +111,7 @@ public class MusicLibraryScannerTests
     public async Task ScanFilesAsync_FindsCueSheetsBesideTheFiles()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        var album = ScannerTestAudio.CopyMp3(folder, "Album.mp3");
+        var album = TestAudio.CopyMp3(folder, "Album.mp3");
         File.WriteAllText(Path.Combine(folder, "Album.cue"), """
             REM GENRE Pop
             PERFORMER "The Band"
@@ -150,8 +150,8 @@ public class MusicLibraryScannerTests
     public async Task ScanAsync_CancelledDuringTheScan_Stops()
     {
         var folder = TestEnvironment.CreateTempDirectory();
-        ScannerTestAudio.CopyMp3(folder, "a.mp3");
-        ScannerTestAudio.CopyMp3(folder, "b.mp3");
+        TestAudio.CopyMp3(folder, "a.mp3");
+        TestAudio.CopyMp3(folder, "b.mp3");
         using var cancellation = new CancellationTokenSource();
         var scanned = 0;
         var progress = new SyncProgress(report =>

@@ -48,9 +48,9 @@ internal sealed class BackupStore
     }
 
     /// <summary>
-    /// The newest session is the one whose manifest was written last; the timestamp that starts
-    /// each session id breaks a tie. Sessions that backed nothing up have no manifest and are
-    /// passed over.
+    /// The newest session is the one created last, by the time its manifest records; file times
+    /// and the second-resolution timestamp in the session ids cannot order two runs made within
+    /// moments of each other. Sessions that backed nothing up have no manifest and are passed over.
     /// </summary>
     public async Task<BackupManifest?> LoadLatestManifestAsync(CancellationToken cancellationToken)
     {
@@ -59,18 +59,19 @@ internal sealed class BackupStore
             return null;
         }
 
-        var latestManifestPath = Directory.EnumerateDirectories(_rootDirectory)
-            .Select(directory => Path.Combine(directory, ManifestFileName))
-            .Where(File.Exists)
-            .OrderByDescending(File.GetLastWriteTimeUtc)
-            .ThenByDescending(path => path, StringComparer.Ordinal)
-            .FirstOrDefault();
-        if (latestManifestPath is null)
+        BackupManifest? latest = null;
+        foreach (var manifestPath in Directory.EnumerateDirectories(_rootDirectory)
+                     .Select(directory => Path.Combine(directory, ManifestFileName))
+                     .Where(File.Exists))
         {
-            return null;
+            await using var stream = File.OpenRead(manifestPath);
+            var manifest = await JsonSerializer.DeserializeAsync<BackupManifest>(stream, cancellationToken: cancellationToken);
+            if (manifest is not null && (latest is null || manifest.CreatedAtUtc > latest.CreatedAtUtc))
+            {
+                latest = manifest;
+            }
         }
 
-        await using var stream = File.OpenRead(latestManifestPath);
-        return await JsonSerializer.DeserializeAsync<BackupManifest>(stream, cancellationToken: cancellationToken);
+        return latest;
     }
 }

@@ -470,15 +470,7 @@ public partial class MainWindow : Window
     /// </summary>
     private (string Title, bool ShowTitle) PrepareScanUiForLibraryView(bool preserveLibraryView)
     {
-        AllTracksFilterButton.Content = LanguageCatalog.Get("filter.all_tracks");
-        MissingSongInfoCard.Content = LanguageCatalog.Get("filter.missing_info");
-        MissingLyricsCard.Content = LanguageCatalog.Get("filter.missing_lyrics");
-        MissingCoverArtCard.Content = LanguageCatalog.Get("filter.missing_cover");
-        LowQualityCoverArtCard.Content = LanguageCatalog.Get("filter.low_cover");
-        FilenameIssuesCard.Content = LanguageCatalog.Get("filter.filename");
-        DirectoryIssuesCard.Content = LanguageCatalog.Get("filter.folder");
-        VolumeNotUnifiedCard.Content = LanguageCatalog.Get("filter.volume");
-
+        // The filter labels are set by ApplyLocalizedStaticText, at start and on a language change.
         if (!preserveLibraryView)
         {
             _libraryQueueSummaryDismissed = false;

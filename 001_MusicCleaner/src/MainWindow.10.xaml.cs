@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         // chosen here.
         e.Handled = true;
     }
-    private void RecentImportsList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    private async void RecentImportsList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (RecentImportsList.SelectedItem is not string selectedPath)
         {
@@ -80,15 +80,17 @@ public partial class MainWindow : Window
         // so stale recent entries do nothing.
         if (Directory.Exists(selectedPath))
         {
-            AppendImportedSources([selectedPath], [], []);
+            CancelStartupLibraryRestore("recent_import");
+            await ImportFolderAsync(selectedPath);
             return;
         }
 
         if (File.Exists(selectedPath))
         {
+            CancelStartupLibraryRestore("recent_import");
             // A single file is passed both as a file to add and as a direct source, so it is
             // counted in the summary as well as added.
-            AppendImportedSources([], [selectedPath], [selectedPath]);
+            await RunScanForImportedFilesAsync(AppendImportedSources([], [selectedPath], [selectedPath]), "FileImport");
         }
     }
     private string BuildSelectedSourceSummaryText()

@@ -637,36 +637,44 @@ public partial class MainWindow : Window
         {
             var folderPath = dialog.FolderName!;
             DiagnosticsLog.Info("import.folder.selected", new { folderPath });
-
-            // A null result means discovery was cancelled or failed and the user has already been
-            // told, so the import stops without another message.
-            var discoveredFiles = await DiscoverImportedFolderFilesAsync([folderPath]);
-            if (discoveredFiles == null)
-            {
-                return;
-            }
-
-            if (discoveredFiles.Count == 0)
-            {
-                DiagnosticsLog.Info("import.folder.no_supported_files", new { folderPath });
-                StatusPillText.Text = LanguageCatalog.Get("selection.no_supported_files");
-                DropZoneHintText.Text = LanguageCatalog.Get("selection.no_supported_files_detail");
-                return;
-            }
-
-            DiagnosticsLog.Info(
-                "import.folder.discovered",
-                new
-                {
-                    folderPath,
-                    discoveredFiles.Count
-                });
-            // Only the files added by this import are passed on to be scanned.
-            var incomingFiles = AppendImportedSources([folderPath], discoveredFiles, []);
-            await RunScanForImportedFilesAsync(
-                incomingFiles,
-                "FolderImport");
+            await ImportFolderAsync(folderPath);
         }
+    }
+
+    /// <summary>
+    /// Finds the folder's music files, adds them to the selection and scans the new ones; the
+    /// folder button and a recent folder import through here.
+    /// </summary>
+    private async Task ImportFolderAsync(string folderPath)
+    {
+        // A null result means discovery was cancelled or failed and the user has already been
+        // told, so the import stops without another message.
+        var discoveredFiles = await DiscoverImportedFolderFilesAsync([folderPath]);
+        if (discoveredFiles == null)
+        {
+            return;
+        }
+
+        if (discoveredFiles.Count == 0)
+        {
+            DiagnosticsLog.Info("import.folder.no_supported_files", new { folderPath });
+            StatusPillText.Text = LanguageCatalog.Get("selection.no_supported_files");
+            DropZoneHintText.Text = LanguageCatalog.Get("selection.no_supported_files_detail");
+            return;
+        }
+
+        DiagnosticsLog.Info(
+            "import.folder.discovered",
+            new
+            {
+                folderPath,
+                discoveredFiles.Count
+            });
+        // Only the files added by this import are passed on to be scanned.
+        var incomingFiles = AppendImportedSources([folderPath], discoveredFiles, []);
+        await RunScanForImportedFilesAsync(
+            incomingFiles,
+            "FolderImport");
     }
 
     private async void ImportFilesButton_Click(object sender, RoutedEventArgs e)

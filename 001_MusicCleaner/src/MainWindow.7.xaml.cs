@@ -655,6 +655,7 @@ public partial class MainWindow : Window
     private void RefreshActionState()
     {
         var hasScanResult = _scanResult is not null;
+        ImportStepPanel.Visibility = _activeStep == AppStep.Scan && !hasScanResult ? Visibility.Visible : Visibility.Collapsed;
         ScanStepPanel.Visibility = _activeStep == AppStep.Scan ? Visibility.Visible : Visibility.Collapsed;
         FixStepPanel.Visibility = hasScanResult && _activeStep == AppStep.Fix ? Visibility.Visible : Visibility.Collapsed;
         ResultsStepPanel.Visibility = hasScanResult && _activeStep == AppStep.Results ? Visibility.Visible : Visibility.Collapsed;

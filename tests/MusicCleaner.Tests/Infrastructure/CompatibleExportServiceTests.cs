@@ -25,6 +25,12 @@ public class CompatibleExportServiceTests
         Assert.Equal(junk, failed.SourcePath);
         Assert.False(File.Exists(failed.OutputPath));
         Assert.Null(result.CueSheetPath);
+
+        // AIFF is its own muxer branch: the artist must survive, not only the title.
+        var aiff = new CompatibleExportProfile("format-aiff", "AIFF", string.Empty, CompatibleExportFormat.Aiff, null, false);
+        var aiffResult = await new CompatibleExportService().ExportAsync(new CompatibleExportRequest(records[..1], aiff, Path.Combine(folder, "aiff")));
+        using var exported = TagLib.File.Create(aiffResult.Items[0].OutputPath);
+        Assert.Equal(("First Song", "Band"), (exported.Tag.Title, exported.Tag.FirstPerformer));
     }
 
     [Fact]
@@ -59,6 +65,13 @@ public class CompatibleExportServiceTests
         {
             var path = TestAudio.WriteTone(Path.Combine(folder, name + ".flac"), 0.5, 0.5);
             var title = char.ToUpperInvariant(name[0]) + name[1..] + " Song";
+            using (var file = TagLib.File.Create(path))
+            {
+                file.Tag.Title = title;
+                file.Tag.Performers = ["Band"];
+                file.Save();
+            }
+
             records.Add(new MusicFileRecord { FilePath = path, FileName = name + ".flac", Title = title, Artist = "Band" });
         }
 

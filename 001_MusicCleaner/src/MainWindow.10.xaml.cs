@@ -28,6 +28,8 @@ public partial class MainWindow : Window
         LanguageCatalog.SetCulture(culture, remember: true);
         UiTypographyCatalog.Apply(Application.Current.Resources, LanguageCatalog.CurrentCulture);
         ApplyLocalizedStaticText();
+        // Sets the page heading again from the step's newly translated label.
+        ShowStep(_activeStep);
         UpdateLicenseUi();
         UpdateScanUi();
         UpdateSelectedTrackPanel();

@@ -430,7 +430,7 @@ public partial class MainWindow : Window
         // would skip the saved-settings banner and availability update.
         RefreshLibraryAfterWorkflowSettingsChanged(previousFolderOrganizationSettings, previousRenameTemplate);
 
-        if (!string.Equals(dialog.SelectedCulture, LanguageCatalog.CurrentCulture, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(dialog.SelectedCulture, LanguageCatalog.CurrentPreference, StringComparison.OrdinalIgnoreCase))
         {
             ApplyLanguageSelection(dialog.SelectedCulture);
             return;

@@ -349,9 +349,10 @@ public partial class MainWindow : Window
             removed = true;
         }
 
-        // Cached scan metrics are invalidated only when something was actually removed.
+        // The track count and cached scan metrics change only when something was actually removed.
         if (removed)
         {
+            _scanResult.TotalFiles = _scanResult.Files.Count;
             InvalidateScanMetrics();
         }
     }

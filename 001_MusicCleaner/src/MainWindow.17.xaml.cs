@@ -517,7 +517,7 @@ public partial class MainWindow : Window
         bool preserveLibraryView = false)
     {
         var operationId = DiagnosticsLog.CreateOperationId();
-        var offerDuplicateReview = false;
+        var scanCompleted = false;
         // Any previous token source is disposed and replaced; each scan owns its own cancellation.
         _scanCancellation?.Dispose();
         _scanCancellation = new CancellationTokenSource();
@@ -614,8 +614,7 @@ public partial class MainWindow : Window
                 HideStatusBanner();
             }
 
-            ShowCueAlbumDiscoveryBannerIfNeeded();
-            offerDuplicateReview = showCompletionBanner;
+            scanCompleted = true;
         }
         catch (OperationCanceledException)
         {
@@ -674,10 +673,16 @@ public partial class MainWindow : Window
             SetBusyState(false, null, true, false, false);
         }
 
-        // A finished import scan offers the duplicate review once the busy state is gone.
-        if (offerDuplicateReview)
+        // A finished scan offers the duplicate review once the busy state is gone, and the CUE
+        // banner after it, so the duplicate banner cannot hide the only way into the CUE split.
+        if (scanCompleted)
         {
-            await PromptDuplicateReviewAfterScanAsync();
+            if (showCompletionBanner)
+            {
+                await PromptDuplicateReviewAfterScanAsync();
+            }
+
+            ShowCueAlbumDiscoveryBannerIfNeeded();
         }
     }
 

@@ -396,6 +396,13 @@ public partial class MainWindow : Window
             // this happens only if a scan had been run before.
             if (_scanResult is not null)
             {
+                // The restored originals replace the moved copies the restore deleted, so the
+                // rescan keeps the undone files.
+                _selectedFiles = _selectedFiles
+                    .Concat(result.Items.Where(static item => item.Status == RepairExecutionStatus.Succeeded).Select(static item => item.FilePath))
+                    .Where(File.Exists)
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
+                    .ToList();
                 await RunScanAsync();
             }
 

@@ -462,6 +462,10 @@ public partial class MainWindow : Window
         // The source list is normalized before metrics are rebuilt, so counts are taken from the
         // settled list.
         NormalizeCurrentScanResultFiles("repair_session_refresh");
+        // Renamed and moved files stay selected and saved under their new paths, so Refresh and
+        // the next start still find them.
+        _selectedFiles = _scanResult.Files.Select(static record => record.FilePath).ToList();
+        SaveCurrentLibrarySession();
 
         RebuildScanMetrics();
         RefreshCurrentLibraryView();

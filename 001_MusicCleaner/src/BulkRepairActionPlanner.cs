@@ -44,7 +44,7 @@ internal static class BulkRepairActionPlanner
                     row.FileName,
                     row.FilePath,
                     hasTargetFolderPath
-                        ? Path.Combine(row.TargetFilePath, row.FileName)
+                        ? row.TargetFilePath!
                         : hasTargetFilePath
                             ? row.TargetFilePath!
                             : row.FilePath,

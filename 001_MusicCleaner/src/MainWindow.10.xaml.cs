@@ -346,8 +346,22 @@ public partial class MainWindow : Window
             builder.AppendLine($"{Csv(row.FileName)},{Csv(row.Status)},{Csv(row.Summary)},{Csv(row.Details)}");
         }
 
-        // Write errors here are not caught and will reach the caller.
-        File.WriteAllText(saveFileDialog.FileName, builder.ToString(), Encoding.UTF8);
+        // Write errors here are shown to the user and the export stops.
+        try
+        {
+            File.WriteAllText(saveFileDialog.FileName, builder.ToString(), Encoding.UTF8);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            AppMessageBox.Show(
+                this,
+                ex.Message,
+                LanguageCatalog.Get("dialog.export.save_title"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+            return;
+        }
+
         AppMessageBox.Show(
             this,
             LanguageCatalog.Get("dialog.export.success.body"),

@@ -107,6 +107,10 @@ internal sealed class CoverLookupService
                             width,
                             height);
                     }
+                    catch (OperationCanceledException) when (!token.IsCancellationRequested)
+                    {
+                        return null;
+                    }
                     catch (OperationCanceledException)
                     {
                         throw;

@@ -181,14 +181,14 @@ internal sealed class FileOrganizationRepairService
     }
 
     /// <summary>
-    /// Without a target root the boundary is the source folder itself, so at most that one folder
-    /// can be removed.
+    /// Without a target root the boundary is the parent of the source folder, so at most the source
+    /// folder itself can be removed.
     /// </summary>
     private static string GetCleanupBoundary(string sourceDirectory, string? targetRootFolderPath)
     {
         return !string.IsNullOrWhiteSpace(targetRootFolderPath)
             ? Path.GetFullPath(targetRootFolderPath)
-            : Path.GetFullPath(sourceDirectory);
+            : Path.GetDirectoryName(Path.GetFullPath(sourceDirectory)) ?? Path.GetFullPath(sourceDirectory);
     }
 
     /// <summary>

@@ -473,6 +473,8 @@ public partial class MainWindow : Window
             "#EDF3FA",
             "#B8CAE6");
         HideCleanupProgressPanel();
+        // A cancelled run keeps a restore point for the files it already changed.
+        _ = RefreshLatestBackupUndoStateAsync();
     }
 
     private void EndRepairSessionUi()

@@ -445,34 +445,43 @@ public sealed partial class MusicRepairService
         // regardless of which worker finishes first.
         var resultsByRecord = new List<QuickRepairExecutionEntry>[limitedRecords.Count];
 
-        await Parallel.ForEachAsync(
-            limitedRecords.Select((record, index) => (record, index)),
-            new ParallelOptions
-            {
-                CancellationToken = cancellationToken,
-                MaxDegreeOfParallelism = ParallelSongInfoRepairs
-            },
-            async (item, token) =>
-            {
-                // Each worker takes its own copy of the record, because it replaces and patches
-                // records as actions run. The caller's records are never mutated.
-                var entries = await ExecuteQuickRepairRecordAsync(
-                    CloneRecord(item.record),
-                    orderedActions,
-                    folderOrganizationSettings,
-                    renameTemplate,
-                    scanOptions,
-                    progress,
-                    token,
-                    manifest,
-                    sessionDirectory,
-                    manifestGate,
-                    totalWork,
-                    progressCounter,
-                    forceSelectedRecords);
+        try
+        {
+            await Parallel.ForEachAsync(
+                limitedRecords.Select((record, index) => (record, index)),
+                new ParallelOptions
+                {
+                    CancellationToken = cancellationToken,
+                    MaxDegreeOfParallelism = ParallelSongInfoRepairs
+                },
+                async (item, token) =>
+                {
+                    // Each worker takes its own copy of the record, because it replaces and patches
+                    // records as actions run. The caller's records are never mutated.
+                    var entries = await ExecuteQuickRepairRecordAsync(
+                        CloneRecord(item.record),
+                        orderedActions,
+                        folderOrganizationSettings,
+                        renameTemplate,
+                        scanOptions,
+                        progress,
+                        token,
+                        manifest,
+                        sessionDirectory,
+                        manifestGate,
+                        totalWork,
+                        progressCounter,
+                        forceSelectedRecords);
 
-                resultsByRecord[item.index] = entries;
-            });
+                    resultsByRecord[item.index] = entries;
+                });
+        }
+        catch (OperationCanceledException) when (manifest.Files.Count > 0)
+        {
+            // Files already backed up keep a restore point even when the run is cancelled.
+            await _backupStore.SaveManifestAsync(sessionDirectory, manifest, CancellationToken.None);
+            throw;
+        }
 
         // Slots that were never filled are skipped.
         foreach (var entries in resultsByRecord.Where(entries => entries is not null))

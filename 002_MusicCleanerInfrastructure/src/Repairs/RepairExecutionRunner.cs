@@ -55,110 +55,119 @@ internal sealed class RepairExecutionRunner
         // Stored by input index, so the items keep the input order whichever worker ends first.
         var itemResults = new RepairExecutionItemResult[targets.Count];
 
-        await Parallel.ForEachAsync(
-            targets.Select((record, index) => (record, index)),
-            new ParallelOptions
-            {
-                CancellationToken = cancellationToken,
-                MaxDegreeOfParallelism = Math.Max(1, parallelism)
-            },
-            async (item, token) =>
-            {
-                if (throttleDelay is { } delay)
+        try
+        {
+            await Parallel.ForEachAsync(
+                targets.Select((record, index) => (record, index)),
+                new ParallelOptions
                 {
-                    // Each start reserves the next slot, so starts are at least one delay apart
-                    // however many workers run.
-                    TimeSpan wait;
-                    lock (gate)
+                    CancellationToken = cancellationToken,
+                    MaxDegreeOfParallelism = Math.Max(1, parallelism)
+                },
+                async (item, token) =>
+                {
+                    if (throttleDelay is { } delay)
                     {
-                        var now = DateTimeOffset.UtcNow;
-                        var start = nextStartUtc > now ? nextStartUtc : now;
-                        nextStartUtc = start + delay;
-                        wait = start - now;
+                        // Each start reserves the next slot, so starts are at least one delay apart
+                        // however many workers run.
+                        TimeSpan wait;
+                        lock (gate)
+                        {
+                            var now = DateTimeOffset.UtcNow;
+                            var start = nextStartUtc > now ? nextStartUtc : now;
+                            nextStartUtc = start + delay;
+                            wait = start - now;
+                        }
+
+                        if (wait > TimeSpan.Zero)
+                        {
+                            await Task.Delay(wait, token);
+                        }
                     }
 
-                    if (wait > TimeSpan.Zero)
+                    var record = item.record;
+                    void ReportStarted(string? stageDetail)
                     {
-                        await Task.Delay(wait, token);
+                        var processed = Volatile.Read(ref processedCount);
+                        progress?.Report(new RepairProgressInfo
+                        {
+                            ActionType = actionType,
+                            FilePath = record.FilePath,
+                            FileName = record.FileName,
+                            Status = RepairExecutionStatus.Skipped,
+                            Message = string.Empty,
+                            StageDetail = stageDetail,
+                            ProcessedCount = processed,
+                            TotalCount = Math.Max(targets.Count, processed),
+                            IsFinal = false
+                        });
                     }
-                }
 
-                var record = item.record;
-                void ReportStarted(string? stageDetail)
-                {
-                    var processed = Volatile.Read(ref processedCount);
+                    ReportStarted(null);
+                    RepairExecutionItemResult itemResult;
+                    try
+                    {
+                        BackupManifestEntry backupEntry;
+                        // The backup number and the Add happen under one lock, so two workers never
+                        // take the same number.
+                        lock (gate)
+                        {
+                            backupEntry = BackupRecord(record, sessionDirectory, manifest);
+                        }
+
+                        var stepResult = await step(record, new RepairItemProgressReporter(ReportStarted), token);
+                        // A moved file keeps its new path on the entry, so restore can remove it.
+                        backupEntry.NewFilePath = stepResult.NewFilePath;
+                        itemResult = new RepairExecutionItemResult
+                        {
+                            FilePath = stepResult.NewFilePath ?? record.FilePath,
+                            TargetFilePath = stepResult.NewFilePath,
+                            OriginalFilePath = record.FilePath,
+                            FileName = Path.GetFileName(stepResult.NewFilePath ?? record.FilePath),
+                            Status = stepResult.Changed ? RepairExecutionStatus.Succeeded : RepairExecutionStatus.Skipped,
+                            Message = stepResult.Message,
+                            DetailMessage = stepResult.DetailMessage,
+                            OnlineMatchSuggestion = stepResult.OnlineMatchSuggestion
+                        };
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+                    {
+                        // A move failure brings its own reason and target; anything else gets the
+                        // generic reason with the exception text as detail.
+                        var moveFailure = ex as RepairMoveFailureException;
+                        itemResult = new RepairExecutionItemResult
+                        {
+                            FilePath = record.FilePath,
+                            TargetFilePath = moveFailure?.TargetPath,
+                            OriginalFilePath = record.FilePath,
+                            FileName = record.FileName,
+                            Status = RepairExecutionStatus.Failed,
+                            Message = moveFailure?.FriendlyReason ?? LanguageCatalog.Get("repair.error.action_failed"),
+                            DetailMessage = moveFailure?.SystemDetail ?? ex.Message
+                        };
+                    }
+
+                    itemResults[item.index] = itemResult;
+                    var processedNow = Interlocked.Increment(ref processedCount);
                     progress?.Report(new RepairProgressInfo
                     {
                         ActionType = actionType,
-                        FilePath = record.FilePath,
-                        FileName = record.FileName,
-                        Status = RepairExecutionStatus.Skipped,
-                        Message = string.Empty,
-                        StageDetail = stageDetail,
-                        ProcessedCount = processed,
-                        TotalCount = Math.Max(targets.Count, processed),
-                        IsFinal = false
+                        FilePath = itemResult.FilePath,
+                        FileName = itemResult.FileName,
+                        Status = itemResult.Status,
+                        Message = itemResult.Message,
+                        ProcessedCount = processedNow,
+                        TotalCount = Math.Max(targets.Count, processedNow),
+                        IsFinal = true
                     });
-                }
-
-                ReportStarted(null);
-                RepairExecutionItemResult itemResult;
-                try
-                {
-                    BackupManifestEntry backupEntry;
-                    // The backup number and the Add happen under one lock, so two workers never
-                    // take the same number.
-                    lock (gate)
-                    {
-                        backupEntry = BackupRecord(record, sessionDirectory, manifest);
-                    }
-
-                    var stepResult = await step(record, new RepairItemProgressReporter(ReportStarted), token);
-                    // A moved file keeps its new path on the entry, so restore can remove it.
-                    backupEntry.NewFilePath = stepResult.NewFilePath;
-                    itemResult = new RepairExecutionItemResult
-                    {
-                        FilePath = stepResult.NewFilePath ?? record.FilePath,
-                        TargetFilePath = stepResult.NewFilePath,
-                        OriginalFilePath = record.FilePath,
-                        FileName = Path.GetFileName(stepResult.NewFilePath ?? record.FilePath),
-                        Status = stepResult.Changed ? RepairExecutionStatus.Succeeded : RepairExecutionStatus.Skipped,
-                        Message = stepResult.Message,
-                        DetailMessage = stepResult.DetailMessage,
-                        OnlineMatchSuggestion = stepResult.OnlineMatchSuggestion
-                    };
-                }
-                catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
-                {
-                    // A move failure brings its own reason and target; anything else gets the
-                    // generic reason with the exception text as detail.
-                    var moveFailure = ex as RepairMoveFailureException;
-                    itemResult = new RepairExecutionItemResult
-                    {
-                        FilePath = record.FilePath,
-                        TargetFilePath = moveFailure?.TargetPath,
-                        OriginalFilePath = record.FilePath,
-                        FileName = record.FileName,
-                        Status = RepairExecutionStatus.Failed,
-                        Message = moveFailure?.FriendlyReason ?? LanguageCatalog.Get("repair.error.action_failed"),
-                        DetailMessage = moveFailure?.SystemDetail ?? ex.Message
-                    };
-                }
-
-                itemResults[item.index] = itemResult;
-                var processedNow = Interlocked.Increment(ref processedCount);
-                progress?.Report(new RepairProgressInfo
-                {
-                    ActionType = actionType,
-                    FilePath = itemResult.FilePath,
-                    FileName = itemResult.FileName,
-                    Status = itemResult.Status,
-                    Message = itemResult.Message,
-                    ProcessedCount = processedNow,
-                    TotalCount = Math.Max(targets.Count, processedNow),
-                    IsFinal = true
                 });
-            });
+        }
+        catch (OperationCanceledException) when (manifest.Files.Count > 0)
+        {
+            // Files already backed up keep a restore point even when the run is cancelled.
+            await _backupStore.SaveManifestAsync(sessionDirectory, manifest, CancellationToken.None);
+            throw;
+        }
 
         result.Items.AddRange(itemResults);
 

@@ -136,11 +136,47 @@ public class MusicRepairServiceTests
         Assert.NotNull(result.BackupSessionId);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Cancelling_AfterAFileChanged_KeepsARestorePointForIt(bool quickRepair)
+    {
+        var folder = Path.Combine(_root, "library");
+        var records = new List<MusicFileRecord>();
+        for (var number = 1; number <= 4; number++)
+        {
+            records.Add(await RepairTestTracks.CreateAsync(folder, $"track0{number}.mp3", "Artist", $"Title {number}", "Album"));
+        }
+
+        using var cancellation = new CancellationTokenSource();
+        var progress = new CancelOnFirstFinalReport(cancellation);
+        Task run = quickRepair
+            ? _service.ExecuteQuickRepairAsync(records, [RepairActionType.RenameFiles], FolderOrganizationSettings.Default, "{artist} - {title}", progress: progress, cancellationToken: cancellation.Token)
+            : _service.ExecuteAsync(RepairActionType.RenameFiles, records, FolderOrganizationSettings.Default, "{artist} - {title}", progress: progress, cancellationToken: cancellation.Token);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+
+        var restore = await _service.RestoreLatestBackupAsync();
+        Assert.True(restore.RestoredCount > 0);
+        Assert.All(records, record => Assert.True(File.Exists(record.FilePath)));
+    }
+
     /// <summary>
     /// Reports synchronously, unlike Progress&lt;T&gt;, so every report is in before the run returns.
     /// </summary>
     private sealed class CollectingProgress(ConcurrentQueue<RepairProgressInfo> reports) : IProgress<RepairProgressInfo>
     {
         public void Report(RepairProgressInfo value) => reports.Enqueue(value);
+    }
+
+    private sealed class CancelOnFirstFinalReport(CancellationTokenSource cancellation) : IProgress<RepairProgressInfo>
+    {
+        public void Report(RepairProgressInfo value)
+        {
+            if (value.IsFinal)
+            {
+                cancellation.Cancel();
+            }
+        }
     }
 }

@@ -665,7 +665,7 @@ public static class FileNameHeuristics
 
         foreach (Match token in tokens)
         {
-            if (TryResolveToken(token, record, out var value) && !string.IsNullOrWhiteSpace(value))
+            if (TryResolveMeaningfulToken(token, record, out var value) && !string.IsNullOrWhiteSpace(value))
             {
                 return true;
             }
@@ -704,7 +704,8 @@ public static class FileNameHeuristics
 
     private static bool TryResolveToken(Match tokenMatch, MusicFileRecord? record, out string? value)
     {
-        if (!TryGetTokenValue(tokenMatch.Groups["name"].Value, record, allowSafeFallbacks: true, out value))
+        if (!TryGetTokenValue(tokenMatch.Groups["name"].Value, record, allowSafeFallbacks: true, out value) &&
+            !TryResolveToken(tokenMatch.Groups["name"].Value, null, out _))
         {
             return false;
         }
@@ -752,7 +753,8 @@ public static class FileNameHeuristics
 
     private static bool TryResolveMeaningfulToken(Match tokenMatch, MusicFileRecord? record, out string? value)
     {
-        if (!TryGetTokenValue(tokenMatch.Groups["name"].Value, record, allowSafeFallbacks: false, out value))
+        if (!TryGetTokenValue(tokenMatch.Groups["name"].Value, record, allowSafeFallbacks: false, out value) &&
+            !TryResolveToken(tokenMatch.Groups["name"].Value, null, out _))
         {
             return false;
         }

@@ -57,6 +57,17 @@ public class FileNameHeuristicsTests
     }
 
     [Fact]
+    public void TryBuildRepairFileName_DropsAnOptionalGroupWithoutItsTag_AndUsesATokenFallback()
+    {
+        var record = Tagged("/m/x.mp3", album: null);
+
+        Assert.True(FileNameHeuristics.TryBuildRepairFileName(record, "[{album} - ]{title}", out var fileName));
+        Assert.Equal("Hello.mp3", fileName);
+        Assert.True(FileNameHeuristics.TryBuildRepairFileName(record, "{year|Undated} - {title}", out fileName));
+        Assert.Equal("Undated - Hello.mp3", fileName);
+    }
+
+    [Fact]
     public void TryConstrainFileNameForPath_ShortensNamesPastThePathLimit()
     {
         var folder = Path.Combine(Path.GetTempPath(), "music");

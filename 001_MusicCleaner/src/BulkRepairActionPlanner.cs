@@ -83,15 +83,15 @@ internal static class BulkRepairActionPlanner
                 }))
             .ToArray();
 
-        // These are file paths. They keep files already covered by a per-file online action out of
-        // the grouped actions, so no file appears twice.
-        var completedIndexes = onlineMatchActions
+        // These keep files already covered by a per-file online action out of the grouped actions,
+        // so no file appears twice.
+        var completedFilePaths = onlineMatchActions
             .SelectMany(action => action.Changes)
             .Select(change => change.FilePath)
             .ToArray();
 
         var groupedTrackedActions = rows
-            .Where(row => IsTrackedGroupedRepairRow(row, completedIndexes))
+            .Where(row => IsTrackedGroupedRepairRow(row, completedFilePaths))
             .GroupBy(row => row.ActionType, new RepairActionTypeComparer())
             .Where(group => group.Key is RepairActionType actionType && actionType != RepairActionType.FixId3Info)
             .Select(CreateGroupedActionFromRows)
@@ -131,13 +131,13 @@ internal static class BulkRepairActionPlanner
                 }))
             .ToArray();
 
-        var completedIndexes = onlineAutoFillActions
+        var completedFilePaths = onlineAutoFillActions
             .SelectMany(action => action.Changes)
             .Select(change => change.FilePath)
             .ToArray();
 
         var groupedAutoFillActions = rows
-            .Where(row => IsTrackedGroupedRepairRow(row, completedIndexes))
+            .Where(row => IsTrackedGroupedRepairRow(row, completedFilePaths))
             .GroupBy(row => row.ActionType, new RepairActionTypeComparer())
             .Where(group => group.Key != RepairActionType.FixId3Info)
             .Select(CreateGroupedActionFromRows)
@@ -147,10 +147,10 @@ internal static class BulkRepairActionPlanner
             .Select(group => group.First())
             .ToArray();
 
-        // Every auto-fill row with a suggestion already has its path in completedIndexes, so this
+        // Every auto-fill row with a suggestion already has its path in completedFilePaths, so this
         // group holds only ready or moved auto-fill rows that lack a suggestion.
         var groupedRemainingAutoFillActions = rows
-            .Where(row => IsTrackedGroupedRepairRow(row, completedIndexes))
+            .Where(row => IsTrackedGroupedRepairRow(row, completedFilePaths))
             .GroupBy(row => row.ActionType, new RepairActionTypeComparer())
             .Where(group => group.Key == RepairActionType.FixId3Info)
             .Select(CreateGroupedActionFromRows)

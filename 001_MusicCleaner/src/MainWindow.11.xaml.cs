@@ -123,7 +123,7 @@ public partial class MainWindow : Window
             UpdateLicenseUi();
 
             // With the preview bypass set, an expired trial falls through and the repair runs, and
-            // line 280 then skips consumption as well.
+            // the trial consumption after the run is skipped as well.
             if (!_licenseSnapshot.IsTrialAvailable)
             {
                 if (!LocalPreviewBuildBypassesTrial)
@@ -383,8 +383,8 @@ public partial class MainWindow : Window
         }
         finally
         {
-            // Runs on every exit from the try block, including the early return at 158, so the
-            // busy state is always cleared.
+            // Runs on every exit from the try block, including the early return when the trimmed
+            // set has nothing to do, so the busy state is always cleared.
             EndRepairSessionUi();
             SetBusyState(false);
         }

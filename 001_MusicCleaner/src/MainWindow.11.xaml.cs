@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using MusicCleaner.Core.Models;
+using MusicCleaner.Core.Parsing;
 using MusicCleaner.Infrastructure.Repairs;
 using MusicCleaner.Localization;
 
@@ -227,7 +228,7 @@ public partial class MainWindow : Window
                 workingRecords,
                 actions,
                 folderOrganizationSettings,
-                renameTemplate ?? "{artist} - {title}",
+                renameTemplate ?? FileNameHeuristics.DefaultFileNameTemplate,
                 finalNormalizedQuality,
                 progress,
                 cancellationToken);

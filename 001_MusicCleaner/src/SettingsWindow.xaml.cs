@@ -46,7 +46,7 @@ using MusicCleaner.Localization;
 
         public string SelectedCulture { get; private set; } = LanguageCatalog.CurrentCulture;
 
-        public string SelectedTemplate { get; private set; } = "{artist} - {title}";
+        public string SelectedTemplate { get; private set; } = FileNameHeuristics.DefaultFileNameTemplate;
 
         internal FolderOrganizationSettings SelectedFolderOrganizationSettings { get; private set; } = new();
 
@@ -212,7 +212,7 @@ using MusicCleaner.Localization;
             // A null or whitespace-only stored template falls back to the same default used by the
             // preview and by SelectedTemplate.
             TemplateTextBox.Text = string.IsNullOrWhiteSpace(currentTemplate)
-                ? "{artist} - {title}"
+                ? FileNameHeuristics.DefaultFileNameTemplate
                 : currentTemplate;
             _isUpdatingControls = false;
             SyncPresetSelection();
@@ -571,7 +571,7 @@ using MusicCleaner.Localization;
         private void UpdatePreviewText()
         {
             var template = string.IsNullOrWhiteSpace(TemplateTextBox.Text)
-                ? "{artist} - {title}"
+                ? FileNameHeuristics.DefaultFileNameTemplate
                 : TemplateTextBox.Text.Trim();
             var folderTemplate = string.IsNullOrWhiteSpace(FolderTemplateTextBox.Text)
                 ? "{artist}\\{album}"

@@ -195,7 +195,7 @@ public sealed partial class MusicRepairService
             RepairActionType.FixLyrics => ApplyLyricsFixesAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
             RepairActionType.UpgradeCoverArt => ApplyCoverFixesAsync(records, writeLimit, progress, cancellationToken, forceSelectedRecords),
             RepairActionType.NormalizeVolume => ApplyVolumeFixesAsync(records, writeLimit, progress, cancellationToken),
-            RepairActionType.RenameFiles => ApplyRenameFilesAsync(records, renameTemplate ?? "{artist} - {title}", writeLimit, progress, cancellationToken),
+            RepairActionType.RenameFiles => ApplyRenameFilesAsync(records, renameTemplate ?? FileNameHeuristics.DefaultFileNameTemplate, writeLimit, progress, cancellationToken),
             RepairActionType.OrganizeLibrary => ApplyOrganizeLibraryAsync(records, folderOrganizationSettings, writeLimit, progress, cancellationToken),
             _ => throw new NotSupportedException($"Unsupported repair action: {actionType}")
         };

@@ -1,3 +1,5 @@
+using MusicCleaner.Core.Parsing;
+
 namespace MusicCleaner.Core.Models;
 
 public sealed class MusicLibraryScanOptions
@@ -29,7 +31,7 @@ public sealed class MusicLibraryScanOptions
     /// <summary>
     /// The default names files by artist, a hyphen, then title.
     /// </summary>
-    public string FileNameTemplate { get; init; } = "{artist} - {title}";
+    public string FileNameTemplate { get; init; } = FileNameHeuristics.DefaultFileNameTemplate;
     /// <summary>
     /// Shares the single Default instance unless replaced.
     /// </summary>

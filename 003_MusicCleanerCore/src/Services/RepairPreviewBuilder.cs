@@ -46,7 +46,7 @@ public static class RepairPreviewBuilder
                 case RepairActionType.RenameFiles:
                     // Without a caller template, files are renamed as "artist - title", e.g.
                     // "Adele - Hello.mp3".
-                    AddRenamePreview(result, record, renameTemplate ?? "{artist} - {title}");
+                    AddRenamePreview(result, record, renameTemplate ?? FileNameHeuristics.DefaultFileNameTemplate);
                     break;
                 case RepairActionType.OrganizeLibrary:
                     AddOrganizePreview(result, record, folderOrganizationSettings);

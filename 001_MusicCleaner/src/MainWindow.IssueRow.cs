@@ -10,7 +10,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// The identity half of a library row: what the grid binds to besides the display texts, the
     /// record the row was built from and the drag-and-drop markers. The other half
-    /// (MainWindow.20.xaml.cs) holds the display properties that read these backing fields.
+    /// (MainWindow.IssueRowDisplay.cs) holds the display properties that read these backing fields.
     /// </summary>
     private sealed partial class IssueRow : INotifyPropertyChanged
     {

@@ -24,7 +24,7 @@ public class LanguageCatalogCollection
 public class LanguageCatalogTests
 {
     private static readonly Regex KeyShape = new(@"^[a-z][a-z0-9_]*(\.[a-z0-9_]+)+$", RegexOptions.Compiled);
-    private static readonly string[] SourceFolders = ["001_MusicCleaner", "002_MusicCleanerInfrastructure", "003_MusicCleanerCore"];
+    private static readonly string[] SourceFolders = ["MusicCleaner", "MusicCleaner.Infrastructure", "MusicCleaner.Core"];
 
     private static readonly Lazy<SourceKeys> Keys = new(ScanSource);
 

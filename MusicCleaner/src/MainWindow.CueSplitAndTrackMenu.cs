@@ -290,6 +290,11 @@ public partial class MainWindow : Window
             return;
         }
 
+        // The cancel button reads _scanCancellation. A scan left running in the background keeps
+        // its own source, which then also stops this run; only a source made here is released.
+        var ownsCancellation = _scanCancellation is null;
+        _scanCancellation ??= new CancellationTokenSource();
+        var cancellationToken = _scanCancellation.Token;
         try
         {
             SetBusyState(
@@ -299,7 +304,7 @@ public partial class MainWindow : Window
                 showProgressPanel: false,
                 enableScanButton: false);
 
-            var rows = await Task.Run(() => MoveLibraryRecordsToRecycleBin(records));
+            var rows = await Task.Run(() => MoveLibraryRecordsToRecycleBin(records, cancellationToken));
             // Rows are matched by comparing their localized status text with the "deleted" string,
             // so the status written in MoveLibraryRecordsToRecycleBin must use this exact key or
             // deleted files stay in the library.
@@ -334,20 +339,32 @@ public partial class MainWindow : Window
         }
         finally
         {
+            if (ownsCancellation)
+            {
+                _scanCancellation?.Dispose();
+                _scanCancellation = null;
+            }
+
             SetBusyState(false, showProgressPanel: false);
         }
     }
 
     /// <summary>
-    /// Runs on a worker thread and never throws: each file yields exactly one row, Deleted or
-    /// Failed, so one locked or missing file does not stop the rest of the batch.
+    /// Runs on a worker thread and never throws: each file reached yields exactly one row, Deleted
+    /// or Failed, so one locked or missing file does not stop the rest of the batch. On cancel the
+    /// files not yet reached are left in place with no row.
     /// </summary>
-    private static IReadOnlyList<ActionRow> MoveLibraryRecordsToRecycleBin(IReadOnlyList<MusicFileRecord> records)
+    private static IReadOnlyList<ActionRow> MoveLibraryRecordsToRecycleBin(IReadOnlyList<MusicFileRecord> records, CancellationToken cancellationToken)
     {
         var rows = new List<ActionRow>();
 
         foreach (var record in records)
         {
+            if (cancellationToken.IsCancellationRequested)
+            {
+                break;
+            }
+
             try
             {
                 // A file already gone from disk is reported as failed with a "missing" summary and
